@@ -1,0 +1,275 @@
+using System.IO.Compression;
+using SolvoZo.Formats;
+using SolvoZo.License;
+using SolvoZo.Paths;
+
+namespace SolvoZo.Convert;
+
+/// <summary>
+/// Checks the paths, runs the licence preflight, converts each requested format in order, and can
+/// zip the result.
+/// </summary>
+internal sealed class ConvertEngine
+{
+    public object Run(
+        ConvertRequest request,
+        CancellationToken cancellationToken,
+        Action<double, string>? reportProgress)
+    {
+        var formatCount = request.Formats.Count;
+        // Path checks run before the licence evaluation, and the allowlist is checked against the
+        // resolved absolute path.
+        if (!PathValidation.TryResolveAbsolute(request.Source, out var sourcePath, out var sourceError))
+            return Fail("invalid_source", sourceError);
+        if (!File.Exists(sourcePath))
+            return Fail("invalid_source", "Source path does not exist or is not a file.");
+        if (!PathAllowlist.IsPathAllowed(sourcePath))
+            return Fail("allowlist_rejected", "Source path is outside CALDENIX_MCP_ALLOWED_ROOTS.");
+
+        string destinationDir;
+        if (string.IsNullOrWhiteSpace(request.Destination))
+        {
+            // An empty destination means the source file's directory.
+            destinationDir = Path.GetDirectoryName(sourcePath) ?? string.Empty;
+        }
+        else if (!PathValidation.TryResolveAbsolute(request.Destination, out destinationDir, out var destinationError))
+        {
+            return Fail("invalid_destination", destinationError);
+        }
+
+        if (!Directory.Exists(destinationDir))
+            return Fail("invalid_destination", "Destination directory must already exist.");
+        if (!PathAllowlist.IsPathAllowed(destinationDir))
+            return Fail("allowlist_rejected", "Destination path is outside CALDENIX_MCP_ALLOWED_ROOTS.");
+        // Writability is tested by creating and deleting a temporary file.
+        if (!IsDirectoryWritable(destinationDir))
+            return Fail("permission_denied", "Destination directory is not writable.");
+        if (cancellationToken.IsCancellationRequested)
+            return Fail("cancelled", "Conversion was cancelled.");
+
+        var evaluation = HeadlessLicenseGate.Evaluate();
+        var licensePayload = HeadlessLicenseGate.ConvertPreflightError(
+            evaluation,
+            request.Formats);
+        if (licensePayload is not null)
+            return licensePayload;
+
+        // The certificate id is passed to the native converters, and is empty when the evaluation
+        // has none.
+        var certificateId = evaluation.CertificateId ?? string.Empty;
+        var outputFolder = ResolveOutputFolder(sourcePath, destinationDir, request);
+        try
+        {
+            Directory.CreateDirectory(outputFolder);
+        }
+        catch (Exception ex)
+        {
+            return Fail("permission_denied", "Unable to create output folder: " + ex.Message);
+        }
+
+        var outputs = new List<string>();
+        // The first failing format stops the loop, and the error returns the outputs completed so
+        // far.
+        for (var formatIndex = 0; formatIndex < formatCount; formatIndex++)
+        {
+            if (cancellationToken.IsCancellationRequested)
+                return PartialFail("cancelled", "Conversion was cancelled.", sourcePath, outputFolder, request.Formats, outputs);
+
+            var format = request.Formats[formatIndex];
+            int status;
+
+            switch (format)
+            {
+                case "idml":
+                    // Overall percent = (formatIndex + pct/100) / formatCount * 100. Example: with
+                    // 2 formats and the second at 50%, (1 + 0.5) / 2 * 100 = 75.
+                    status = NativeConverters.ConvertToIdml(
+                        sourcePath,
+                        outputFolder,
+                        certificateId,
+                        request.LoResPreviews,
+                        request.Relink,
+                        pct => reportProgress?.Invoke((formatIndex + Math.Clamp(pct, 0, 100) / 100d) / formatCount * 100d, "Converting " + format));
+                    break;
+                case "mzjson":
+                    status = NativeConverters.ConvertToMzjson(
+                        sourcePath,
+                        outputFolder,
+                        certificateId,
+                        request.LoResPreviews,
+                        request.Relink,
+                        pct => reportProgress?.Invoke((formatIndex + Math.Clamp(pct, 0, 100) / 100d) / formatCount * 100d, "Converting " + format));
+                    break;
+                default:
+                    status = -1000;
+                    break;
+            }
+            // Status -2 is read as a password failure only for .pdf sources. For any other source
+            // it falls through to the generic failure.
+            if (status == -2 && sourcePath.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase))
+                return PartialFail("password_unsupported", "Password-protected PDFs are unsupported in v1.", sourcePath, outputFolder, request.Formats, outputs);
+            // The token is not passed to the native call, so cancellation is only seen between
+            // these checks.
+            if (cancellationToken.IsCancellationRequested)
+                return PartialFail("cancelled", "Conversion was cancelled.", sourcePath, outputFolder, request.Formats, outputs);
+            if (!Convert2IDML.ConversionWizard.ConversionNativeWarningStatuses.IsSuccessStatus(status))
+            {
+                var detail = status == -1000
+                    ? "Unsupported or invalid source file for conversion."
+                    : $"Conversion failed (status {status}).";
+                return PartialFail("conversion_failed", detail, sourcePath, outputFolder, request.Formats, outputs);
+            }
+
+            // Looks first for the source base name with the format's extension, then falls back to
+            // the newest matching file in the folder.
+            var outputLeaf = FindOutputLeaf(sourcePath, outputFolder, format);
+            if (outputLeaf is null)
+                return PartialFail("conversion_failed", "Converted " + format + " output was not found.", sourcePath, outputFolder, request.Formats, outputs);
+
+            outputs.Add(outputLeaf);
+            reportProgress?.Invoke((formatIndex + 1d) / formatCount * 100d, "Finished " + format);
+        }
+
+        if (request.Zip)
+        {
+            try
+            {
+                // The zip is placed next to the output folder and named after it, with a free name
+                // chosen by UniquePath.
+                var zipPath = UniquePath(
+                    Path.Combine(Path.GetDirectoryName(outputFolder) ?? destinationDir, Path.GetFileName(outputFolder) + ".zip"));
+                if (File.Exists(zipPath))
+                    File.Delete(zipPath);
+                ZipFile.CreateFromDirectory(outputFolder, zipPath, CompressionLevel.Optimal, includeBaseDirectory: false);
+                // The folder is deleted only when it is a created subfolder. Without one,
+                // outputFolder is the destination itself and must stay. After deletion, outputs
+                // still lists the removed file paths.
+                if (request.Subfolder)
+                    Directory.Delete(outputFolder, recursive: true);
+                outputs.Add(zipPath);
+            }
+            catch (Exception ex)
+            {
+                return PartialFail("zip_error", ex.Message, sourcePath, outputFolder, request.Formats, outputs);
+            }
+        }
+
+        return new
+        {
+            ok = true,
+            status = "success",
+            source = sourcePath,
+            destination = outputFolder,
+            formats = request.Formats,
+            outputs
+        };
+    }
+
+    /// <summary>
+    /// Example: report.pdf with idml and mzjson gives "report_idml-mzjson", then _1 to _999 if that
+    /// name is taken, then a GUID suffix.
+    /// </summary>
+    private static string ResolveOutputFolder(
+        string source,
+        string destinationDir,
+        ConvertRequest request)
+    {
+        if (!request.Subfolder)
+            return destinationDir;
+
+        var baseName = Path.GetFileNameWithoutExtension(source);
+        var formatLabel = string.Join("-", request.Formats.Select(ConversionFormats.SubfolderToken));
+        var candidateName = baseName + "_" + formatLabel;
+        var candidate = Path.Combine(destinationDir, candidateName);
+        if (!Directory.Exists(candidate) && !File.Exists(candidate))
+            return candidate;
+
+        for (var i = 1; i < 1000; i++)
+        {
+            var next = Path.Combine(destinationDir, $"{candidateName}_{i}");
+            if (!Directory.Exists(next) && !File.Exists(next))
+                return next;
+        }
+
+        return Path.Combine(destinationDir, $"{candidateName}_{Guid.NewGuid():N}");
+    }
+
+    private static string? FindOutputLeaf(string source, string outputFolder, string format)
+    {
+        // Any format other than mzjson is looked up as .idml.
+        var projectExtension = format.Equals("mzjson", StringComparison.OrdinalIgnoreCase)
+            ? ".mzjson"
+            : ".idml";
+        var preferred = Path.Combine(
+            outputFolder,
+            Path.GetFileNameWithoutExtension(source) + projectExtension);
+        if (File.Exists(preferred))
+            return preferred;
+
+        var candidates = Directory.GetFiles(outputFolder, "*" + projectExtension);
+        return candidates.Length > 0
+            ? candidates.OrderByDescending(File.GetLastWriteTimeUtc).First()
+            : null;
+    }
+
+    /// <summary>
+    /// Uses the same numbering scheme as folders, with the suffix placed before the extension.
+    /// </summary>
+    private static string UniquePath(string path)
+    {
+        if (!File.Exists(path))
+            return path;
+        var dir = Path.GetDirectoryName(path) ?? ".";
+        var name = Path.GetFileNameWithoutExtension(path);
+        var ext = Path.GetExtension(path);
+        for (var i = 1; i < 1000; i++)
+        {
+            var next = Path.Combine(dir, $"{name}_{i}{ext}");
+            if (!File.Exists(next))
+                return next;
+        }
+
+        return Path.Combine(dir, $"{name}_{Guid.NewGuid():N}{ext}");
+    }
+
+    private static bool IsDirectoryWritable(string directory)
+    {
+        try
+        {
+            var probe = Path.Combine(directory, $".caldenix_mcp_write_{Guid.NewGuid():N}");
+            File.WriteAllText(probe, "ok");
+            File.Delete(probe);
+            return true;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    private static object Fail(string code, string message) =>
+        new { ok = false, status = "error", errorCode = code, message };
+
+    /// <summary>
+    /// Carries source, folder, formats and outputs so the client can see which files were already
+    /// written.
+    /// </summary>
+    private static object PartialFail(
+        string code,
+        string message,
+        string? source,
+        string? destination,
+        IReadOnlyList<string>? formats,
+        IReadOnlyList<string> outputs) =>
+        new
+        {
+            ok = false,
+            status = "error",
+            errorCode = code,
+            message,
+            source,
+            destination,
+            formats,
+            outputs
+        };
+}

@@ -1,0 +1,142 @@
+using System.Runtime.InteropServices;
+using System.Windows;
+using Convert2IDML.FileConversionSE;
+using Convert2IDML.Utilities;
+
+namespace Convert2IDML.Readers
+{
+    public class AffinityReader
+    {
+        ILogService _loggingService;
+
+        public AffinityReader(ILogService loggingService)
+        {
+            _loggingService = loggingService;
+        }
+
+        [DllImport("Affinity.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
+        public static extern void SetProgressCallbacks([MarshalAs(UnmanagedType.FunctionPtr)] ProgressPercentCompleteCallback percentCompletePtr,
+                                                       [MarshalAs(UnmanagedType.FunctionPtr)] ProgressMessageCallback statusMessagePtr,
+                                                       IntPtr theId);
+
+        // Declares the native method within the Affinity.dll with the character set and calling convention.
+        [DllImport("Affinity.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
+        public static extern int ConvertAffinityFile(IntPtr inputPathFile,
+                                                     IntPtr outputPath,
+                                                     IntPtr applicationLicenseId,
+                                                     IntPtr applicationNameVersion,
+                                                     FenleLioSeEnums.LowResolutionPreferenceStates createLowResolutionImagesMode,
+                                                     int linkLowResolutionImages);
+
+        // Determines the callback method signature.
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
+        public delegate void ProgressPercentCompleteCallback(int percentCompleteValue, string fileTrackingId);
+
+        // Determines the callback method signature.
+        public delegate void ProgressMessageCallback(string conversionStatusMessage, string fileTrackingId);
+
+        // Defines the callback method.
+        public void PercentCompleteCallbacks(int percentCompleteValue, string fileTrackingId)
+        {
+            // Native progress arrives on the engine's thread; Invoke marshals onto the UI thread
+            // and blocks the engine until the tracking entry is updated.
+            Application.Current.Dispatcher.Invoke(() =>
+            {
+                Guid pathID = new Guid();
+                Dictionary<Guid, FileTracking> fileConversionTrackingList = new Dictionary<Guid, FileTracking>();
+                // The id comes back as the same string passed to SetProgressCallbacks, so it must
+                // parse as a Guid and already be a key in the tracking dictionary or this throws
+                // on the UI thread.
+                pathID = Guid.Parse(fileTrackingId);
+
+                ConversionStatusUtilities.StatusDispatcher sd = ((MainWindow)Application.Current.MainWindow).FileStatusEventDispatcher;
+                fileConversionTrackingList = ((MainWindow)Application.Current.MainWindow).FileConversionTrackingDictionary;
+
+                fileConversionTrackingList[pathID].PercentageComplete = percentCompleteValue;
+
+                sd.BroadcastFileConversionList(fileConversionTrackingList);
+            });
+        }
+
+        // Defines the callback method.
+        public void StatusMessageCompleteCallbacks(string fileStatusMessage, string fileTrackingId)
+        {
+            // Same thread hop as the percent callback, so status text and percentages are applied
+            // in the order the engine reports them.
+            Application.Current.Dispatcher.Invoke(() =>
+            {
+                Guid pathID = new Guid();
+                Dictionary<Guid, FileTracking> fileConversionTrackingList = new Dictionary<Guid, FileTracking>();
+                pathID = Guid.Parse(fileTrackingId);
+
+                ConversionStatusUtilities.StatusDispatcher sd = ((MainWindow)Application.Current.MainWindow).FileStatusEventDispatcher;
+                fileConversionTrackingList = ((MainWindow)Application.Current.MainWindow).FileConversionTrackingDictionary;
+
+                fileConversionTrackingList[pathID].FileConversionStatusText = fileStatusMessage;
+
+                sd.BroadcastFileConversionList(fileConversionTrackingList);
+            });
+        }
+
+        public int ConvertAffinityFile(string inputDirectoryFile, string outputDirectory, string fileTrackingId, string applicationLicenseId,
+            string applicationNameVersion, FenleLioSeEnums.LowResolutionPreferenceStates createLowResolutionImagesMode, int linkLowResolutionImages)
+        {
+            int returnedStatusCode = -1000;
+
+            try
+            {
+                _loggingService.AddInformationEntry("Entered ConvertInDesignFile()");
+                // Throws on an empty output directory; the catch below then turns that into -999.
+                string outputDirectoryCheck = outputDirectory.Substring(outputDirectory.Length - 1, 1);
+
+                // Linking to low-resolution images is forced off when none are to be created, so
+                // the engine never gets a link request without images.
+                if (createLowResolutionImagesMode == FenleLioSeEnums.LowResolutionPreferenceStates.DoNotCreate)
+                {
+                    linkLowResolutionImages = 0;
+                }
+
+                _loggingService.AddInformationEntry($"Low Resolution Preference Setting State: {createLowResolutionImagesMode} ");
+                _loggingService.AddInformationEntry($"Link to Low Resolution State: {linkLowResolutionImages} ");
+
+                string outputDirecoryCorrected;
+
+                // One trailing backslash is removed before the engine gets the path; "C:\Out\"
+                // becomes "C:\Out".
+                if (outputDirectoryCheck == @"\")
+                {
+                    outputDirecoryCorrected = outputDirectory.Substring(0, outputDirectory.Length - 1);
+                }
+                else
+                {
+                    outputDirecoryCorrected = outputDirectory;
+                }
+
+                // Conversions ///////////////////////////////////
+                IntPtr inputDirectoryPointer = Marshal.StringToHGlobalUni(inputDirectoryFile);
+                IntPtr outputDirectoryPointer = Marshal.StringToHGlobalUni(outputDirecoryCorrected);
+                IntPtr applicationNameVersionPointer = Marshal.StringToHGlobalUni(applicationNameVersion);
+                IntPtr applicationLicenseIdPointer = Marshal.StringToHGlobalUni(applicationLicenseId);
+                IntPtr fileTrackingIdPointer = Marshal.StringToHGlobalUni(fileTrackingId);
+
+                // Callbacks are registered before the conversion call so progress from the very
+                // start of the run reaches this instance.
+                SetProgressCallbacks(PercentCompleteCallbacks, StatusMessageCompleteCallbacks, fileTrackingIdPointer);
+
+                returnedStatusCode = ConvertAffinityFile(inputDirectoryPointer,
+                                                  outputDirectoryPointer,
+                                                  applicationLicenseIdPointer,
+                                                  applicationNameVersionPointer,
+                                                  createLowResolutionImagesMode,
+                                                  linkLowResolutionImages);
+            }
+            catch (Exception)
+            {
+                // -999 marks a managed exception, distinct from the -1000 start value and from
+                // codes the engine returns.
+                returnedStatusCode = -999;
+            }
+            return returnedStatusCode;
+        }
+    }
+}

@@ -1,0 +1,134 @@
+using System;
+using System.IO;
+
+namespace Convert2IDML.Utilities
+{
+    public class LogUtilities
+    {
+        private StreamWriter _tmpLogSw;
+        private StreamReader _sourceLogSw;
+        private string _sourceLogFile;
+        private string _tempLogFile;
+
+        public LogUtilities()
+        {
+            _tmpLogSw = null;
+            _sourceLogSw = null;
+            _sourceLogFile = string.Empty;
+            _tempLogFile = string.Empty;
+        }
+
+        /// <summary>
+        /// Keeps only the lines dated within the last 7 days by copying them to a temp file that
+        /// then replaces the log. Every failure is ignored and leaves the log as it was, or only
+        /// partly trimmed.
+        /// </summary>
+        public void TrimLogFile(string logPathFileName)
+        {
+            var tmpLogFileName = "tmp_log_" + Guid.NewGuid().ToString() + ".tmp";
+
+            try
+            {
+                _sourceLogFile = logPathFileName;
+                if (logPathFileName == null || logPathFileName == "")
+                {
+                    return;
+                }
+
+                // GetTempPath already ends in a separator, so the result contains a doubled
+                // backslash.
+                var temporaryFilePath = Path.GetTempPath() + @"\" + tmpLogFileName;
+                if (!CreateTempLogFile(temporaryFilePath))
+                {
+                    return;
+                }
+
+                _tempLogFile = temporaryFilePath;
+
+                if (!OpenLogFile(logPathFileName))
+                {
+                    return;
+                }
+
+                if (!CreateTrimmedTempLogFile())
+                {
+                    return;
+                }
+
+                FinishLogFileTrim();
+            }
+
+            catch (Exception) { }
+        }
+
+        private bool CreateTrimmedTempLogFile()
+        {
+            try
+            {
+
+                string line = "";
+                while ((line = _sourceLogSw.ReadLine()) != null)
+                {
+                    // Each line has to start with a 10-character date. A shorter line or one that
+                    // cannot be parsed ends the copy through the catch, and true is still
+                    // returned.
+                    var logLineDate = DateTime.Parse(line.Substring(0, 10));
+                    var daysDifference = (DateTime.Now - logLineDate).TotalDays;
+
+                    if (daysDifference <= 7)
+                    {
+                         _tmpLogSw.WriteLine(line);
+                    }
+                }
+
+                _tmpLogSw.Close();
+                _sourceLogSw.Close();
+            }
+
+            catch (Exception) { }
+
+            return true;
+        }
+
+        private void FinishLogFileTrim()
+        {
+            try
+            {
+                // The source is deleted before the move, so a failed move leaves no log file at
+                // all.
+                File.Delete(_sourceLogFile);
+                File.Move(_tempLogFile, _sourceLogFile);
+                // After a successful move the temp path no longer exists, so this delete does
+                // nothing.
+                File.Delete(_tempLogFile);
+            }
+            catch (Exception) { }
+
+        }
+
+        private bool OpenLogFile(string logFileName)
+        {
+            bool Success = true;
+            try
+            {
+                _sourceLogSw = File.OpenText(logFileName);
+            }
+            catch (Exception) { Success = false; }
+
+            return Success;
+        }
+
+        private bool CreateTempLogFile(string fileName)
+        {
+            bool tempLogFileCreated = true;
+
+            try
+            {
+                _tmpLogSw = File.CreateText(fileName);
+            }
+            catch (Exception) { tempLogFileCreated = false; }
+            return tempLogFileCreated;
+        }
+
+    }
+}

@@ -1,0 +1,170 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Convert2IDML.TormelixUtilities
+{
+	public class TormelixIndesignUtilities
+	{
+		[DllImport("IndesignReader.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+		public static extern int IsValidMzjsonFile (IntPtr inputPathFile);
+
+		[DllImport("PdfReader.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+		public static extern int IsValidPdfFile (IntPtr inputPathFile);
+
+		[DllImport("IndesignReader.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+		public static extern double IsValidInDesignFile (IntPtr inputPathFile);
+
+		[DllImport("QuarkReader.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+		public static extern double IsValidQuarkFile (IntPtr inputPathFile);
+
+		[DllImport("Affinity.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+		public static extern int IsValidAffinityFile (IntPtr inputPathFile);
+
+		[DllImport("MsPublisher.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+		public static extern int IsValidMsPublisherFile (IntPtr inputPathFile);
+
+		[DllImport("QuarkReader.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+		public static extern double FileVersion (IntPtr inputPathFile);
+
+		public bool IsValidOmniCaldenixFile (string inputPathFile)
+		{
+			try {
+				if (IsMzjsonPath(inputPathFile)) {
+					return IsMzjsonFileValid (inputPathFile);
+				}
+
+				if (IsQuarkXPressFileValid(inputPathFile)
+				    || IsPdfFileValid(inputPathFile)
+				    || IsInDesignFileValid(inputPathFile)
+				    || IsValidPublisherFile(inputPathFile)
+				    || IsValidAffinityFile(inputPathFile)) {
+					return true;
+				}
+			} catch (Exception) {
+				return false;
+			}
+			
+			return false;
+		}
+
+		public bool IsMzjsonFileValid (string inputPathFileName)
+		{
+			try {	
+				var inputPathFileName2 = Marshal.StringToHGlobalUni(inputPathFileName);
+				var result = IsValidMzjsonFile (inputPathFileName2);
+
+				if (result == 1) {
+					return true;
+				}
+			} catch (Exception) {
+				return false;
+			}
+			
+			return false;
+		}
+
+		private static bool IsMzjsonPath (string path)
+		{
+			return !string.IsNullOrEmpty(path) && path.EndsWith(".mzjson", StringComparison.OrdinalIgnoreCase);
+		}
+
+		public bool IsPdfFileValid (string inputPathFileName)
+		{
+			var result = false;
+			try {	
+				var inputPathFileName2 = Marshal.StringToHGlobalUni(inputPathFileName);
+				var PdfFileResult = IsValidPdfFile (inputPathFileName2);
+
+				if (PdfFileResult > 0) {
+					result = true;
+				}
+			} catch (Exception) {
+				result = false;
+			}
+			
+			return result;
+		}
+
+		public bool IsInDesignFileValid (string inputPathFileName)
+		{
+			var result = false;
+			try {	
+				var inputPathFileName2 = Marshal.StringToHGlobalUni(inputPathFileName);
+				var InDesignFileResult = IsValidInDesignFile (inputPathFileName2);
+
+				if (InDesignFileResult >= 1) {
+					result = true;
+				}
+			} catch (Exception) {
+				result = false;
+			}
+			
+			return result;
+		}
+
+		public bool IsQuarkXPressFileValid (string inputPathFileName)
+		{
+			var result = false;
+			try {	
+				var inputPathFileName2 = Marshal.StringToHGlobalUni(inputPathFileName);
+				var QuarkFileResult = IsValidQuarkFile (inputPathFileName2);
+
+				if (QuarkFileResult >= 1) {
+					result = true;
+				}
+			} catch (Exception) {
+				result = false;
+			}
+			
+			return result;
+		}
+
+		public bool IsValidAffinityFile (string inputPathFileName)
+		{
+			var result = false;
+			try {	
+				var inputPathFileName2 = Marshal.StringToHGlobalUni(inputPathFileName);
+				var AffinityFileResult = IsValidAffinityFile (inputPathFileName2);
+
+				if (AffinityFileResult >= 0) {
+					result = true;
+				}
+			} catch (Exception) {
+				result = false;
+			}
+			
+			return result;
+		}
+
+		public bool IsValidPublisherFile (string inputPathFileName)
+		{
+			var result = false;
+			try {	
+				var inputPathFileName2 = Marshal.StringToHGlobalUni(inputPathFileName);
+				var MsFileResult = IsValidMsPublisherFile (inputPathFileName2);
+
+				if (MsFileResult >= 0) {
+					result = true;
+				}
+			} catch (Exception) {
+				result = false;
+			}
+			
+			return result;
+		}
+
+		public double FileVersion (string inputPathFileName)
+		{
+			double result;
+			try {			
+				var inputPathFileName2 = Marshal.StringToHGlobalUni(inputPathFileName);
+				result = FileVersion (inputPathFileName2);
+			} catch (Exception) {
+				result = 0.0;
+			}
+
+			return result;
+		}
+		
+	}
+}
