@@ -68,6 +68,7 @@ internal sealed class ConvertEngine
         }
 
         var outputs = new List<string>();
+        double lastOverall = 0;
         // The first failing format stops the loop, and the error returns the outputs completed so
         // far.
         for (var formatIndex = 0; formatIndex < formatCount; formatIndex++)
@@ -78,18 +79,26 @@ internal sealed class ConvertEngine
             var format = request.Formats[formatIndex];
             int status;
 
+            // Overall percent = (formatIndex + pct/100) / formatCount * 100. Example: with 2
+            // formats and the second at 50%, (1 + 0.5) / 2 * 100 = 75. It never steps back, so a
+            // reader that reports a lower percentage keeps the last value.
+            void OnFormatProgress(int pct)
+            {
+                lastOverall = Math.Max(lastOverall, (formatIndex + Math.Clamp(pct, 0, 100) / 100d) / formatCount * 100d);
+                reportProgress?.Invoke(lastOverall, "Converting " + format);
+            }
+
             switch (format)
             {
                 case "idml":
-                    // Overall percent = (formatIndex + pct/100) / formatCount * 100. Example: with
-                    // 2 formats and the second at 50%, (1 + 0.5) / 2 * 100 = 75.
                     status = NativeConverters.ConvertToIdml(
                         sourcePath,
                         outputFolder,
                         certificateId,
                         request.LoResPreviews,
                         request.Relink,
-                        pct => reportProgress?.Invoke((formatIndex + Math.Clamp(pct, 0, 100) / 100d) / formatCount * 100d, "Converting " + format));
+                        OnFormatProgress,
+                        request.AllLayouts);
                     break;
                 case "mzjson":
                     status = NativeConverters.ConvertToMzjson(
@@ -98,7 +107,8 @@ internal sealed class ConvertEngine
                         certificateId,
                         request.LoResPreviews,
                         request.Relink,
-                        pct => reportProgress?.Invoke((formatIndex + Math.Clamp(pct, 0, 100) / 100d) / formatCount * 100d, "Converting " + format));
+                        OnFormatProgress,
+                        request.AllLayouts);
                     break;
                 default:
                     status = -1000;
@@ -120,14 +130,15 @@ internal sealed class ConvertEngine
                 return PartialFail("conversion_failed", detail, sourcePath, outputFolder, request.Formats, outputs);
             }
 
-            // Looks first for the source base name with the format's extension, then falls back to
-            // the newest matching file in the folder.
-            var outputLeaf = FindOutputLeaf(sourcePath, outputFolder, format);
-            if (outputLeaf is null)
+            var outputLeaves = CollectOutputLeaves(sourcePath, outputFolder, format);
+            if (outputLeaves.Count == 0)
                 return PartialFail("conversion_failed", "Converted " + format + " output was not found.", sourcePath, outputFolder, request.Formats, outputs);
 
-            outputs.Add(outputLeaf);
-            reportProgress?.Invoke((formatIndex + 1d) / formatCount * 100d, "Finished " + format);
+            outputs.AddRange(outputLeaves);
+            // Progress ends each format exactly at its boundary, even when the reader never
+            // reported 100%.
+            lastOverall = (formatIndex + 1d) / formatCount * 100d;
+            reportProgress?.Invoke(lastOverall, "Finished " + format);
         }
 
         if (request.Zip)
@@ -140,13 +151,18 @@ internal sealed class ConvertEngine
                     Path.Combine(Path.GetDirectoryName(outputFolder) ?? destinationDir, Path.GetFileName(outputFolder) + ".zip"));
                 if (File.Exists(zipPath))
                     File.Delete(zipPath);
-                ZipFile.CreateFromDirectory(outputFolder, zipPath, CompressionLevel.Optimal, includeBaseDirectory: false);
+                // Release shared-file handles from native PDF/IDML extraction before zipping.
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                GC.Collect();
+                Thread.Sleep(250);
+                CreateZipWithRetry(outputFolder, zipPath);
+                outputs.Add(zipPath);
                 // The folder is deleted only when it is a created subfolder. Without one,
                 // outputFolder is the destination itself and must stay. After deletion, outputs
-                // still lists the removed file paths.
+                // still lists the removed file paths; a folder that cannot be deleted stays.
                 if (request.Subfolder)
-                    Directory.Delete(outputFolder, recursive: true);
-                outputs.Add(zipPath);
+                    TryDeleteDirectory(outputFolder);
             }
             catch (Exception ex)
             {
@@ -194,22 +210,107 @@ internal sealed class ConvertEngine
         return Path.Combine(destinationDir, $"{candidateName}_{Guid.NewGuid():N}");
     }
 
-    private static string? FindOutputLeaf(string source, string outputFolder, string format)
+    /// <summary>
+    /// Returns the source base name with the format's extension first, then its per-layout files
+    /// stem[...].ext sorted by name (both compared without case). Only when neither exists does it
+    /// fall back to the newest matching file in the folder.
+    /// </summary>
+    internal static IReadOnlyList<string> CollectOutputLeaves(string source, string outputFolder, string format)
     {
         // Any format other than mzjson is looked up as .idml.
         var projectExtension = format.Equals("mzjson", StringComparison.OrdinalIgnoreCase)
             ? ".mzjson"
             : ".idml";
-        var preferred = Path.Combine(
-            outputFolder,
-            Path.GetFileNameWithoutExtension(source) + projectExtension);
+        var stem = Path.GetFileNameWithoutExtension(source);
+        var leaves = new List<string>();
+        var preferred = Path.Combine(outputFolder, stem + projectExtension);
         if (File.Exists(preferred))
-            return preferred;
+            leaves.Add(preferred);
 
-        var candidates = Directory.GetFiles(outputFolder, "*" + projectExtension);
-        return candidates.Length > 0
-            ? candidates.OrderByDescending(File.GetLastWriteTimeUtc).First()
-            : null;
+        // Brackets are literal in the search pattern, so this matches names like "stem[2].idml".
+        foreach (var path in Directory.EnumerateFiles(outputFolder, stem + "[*]" + projectExtension)
+                     .OrderBy(p => Path.GetFileName(p), StringComparer.OrdinalIgnoreCase))
+        {
+            if (!leaves.Contains(path, StringComparer.OrdinalIgnoreCase))
+                leaves.Add(path);
+        }
+
+        if (leaves.Count > 0)
+            return leaves;
+
+        return Directory.GetFiles(outputFolder, "*" + projectExtension)
+            .OrderByDescending(File.GetLastWriteTimeUtc)
+            .Take(1)
+            .ToList();
+    }
+
+    /// <summary>
+    /// Up to 8 attempts, with linear backoff of 150, 300 … 1200 ms, about 5.4 s in total. Only IO
+    /// and access errors are retried; any other exception fails at once.
+    /// </summary>
+    private static void CreateZipWithRetry(string outputFolder, string zipPath)
+    {
+        Exception? lastError = null;
+        for (var attempt = 0; attempt < 8; attempt++)
+        {
+            try
+            {
+                if (File.Exists(zipPath))
+                    File.Delete(zipPath);
+                CreateZipSharingReads(outputFolder, zipPath);
+                return;
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                lastError = ex;
+                Thread.Sleep(150 * (attempt + 1));
+            }
+        }
+
+        throw lastError ?? new IOException("Unable to create zip at " + zipPath);
+    }
+
+    /// <summary>
+    /// Entry names are relative to the folder with forward slashes. Files are opened with
+    /// ReadWrite | Delete sharing, so a file another handle still holds open can be read.
+    /// </summary>
+    private static void CreateZipSharingReads(string outputFolder, string zipPath)
+    {
+        var prefix = Path.TrimEndingDirectorySeparator(Path.GetFullPath(outputFolder)) + Path.DirectorySeparatorChar;
+        using var archive = ZipFile.Open(zipPath, ZipArchiveMode.Create);
+        foreach (var file in Directory.EnumerateFiles(outputFolder, "*", SearchOption.AllDirectories))
+        {
+            var fullPath = Path.GetFullPath(file);
+            // Skips any enumerated path that does not resolve under the root.
+            if (!fullPath.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                continue;
+
+            var entry = archive.CreateEntry(fullPath.Substring(prefix.Length).Replace('\\', '/'), CompressionLevel.Optimal);
+            using var source = new FileStream(fullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            using var destination = entry.Open();
+            source.CopyTo(destination);
+        }
+    }
+
+    /// <summary>
+    /// Best effort only: five tries with 100-500 ms waits, and the last failure is dropped
+    /// silently.
+    /// </summary>
+    private static void TryDeleteDirectory(string directory)
+    {
+        for (var attempt = 0; attempt < 5; attempt++)
+        {
+            try
+            {
+                if (Directory.Exists(directory))
+                    Directory.Delete(directory, recursive: true);
+                return;
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                Thread.Sleep(100 * (attempt + 1));
+            }
+        }
     }
 
     /// <summary>
@@ -232,7 +333,7 @@ internal sealed class ConvertEngine
         return Path.Combine(dir, $"{name}_{Guid.NewGuid():N}{ext}");
     }
 
-    private static bool IsDirectoryWritable(string directory)
+    internal static bool IsDirectoryWritable(string directory)
     {
         try
         {

@@ -13,6 +13,10 @@ internal sealed class ConvertRequest
     public bool Relink { get; init; }
     public bool Zip { get; init; }
     public int? Resolution { get; init; }
+    /// <summary>
+    /// Defaults to true; the Quark reader then converts every layout of the project.
+    /// </summary>
+    public bool AllLayouts { get; init; } = true;
 
     /// <summary>
     /// Parses tool arguments into a request; on failure returns false with an error payload shaped
@@ -64,6 +68,7 @@ internal sealed class ConvertRequest
         var loResPreviews = ReadBool(arguments, "lo_res_previews", false);
         var relink = ReadBool(arguments, "relink", false);
         var zip = ReadBool(arguments, "zip", false);
+        var allLayouts = ReadBool(arguments, "all_layouts", true);
 
         int? resolution = null;
         if (arguments.TryGetProperty("resolution", out var resolutionElement) &&
@@ -83,7 +88,8 @@ internal sealed class ConvertRequest
             LoResPreviews = loResPreviews,
             Relink = relink,
             Zip = zip,
-            Resolution = resolution
+            Resolution = resolution,
+            AllLayouts = allLayouts
         };
 
         return true;

@@ -29,7 +29,7 @@ internal static class NativeConverters
     private static extern int ConvertPdfFile(IntPtr input, IntPtr output, IntPtr license, IntPtr appName, FenleLioSeEnums.LowResolutionPreferenceStates loRes, int link);
 
     [DllImport("QuarkReader.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-    private static extern int ConvertQuarkFile(IntPtr input, IntPtr output, IntPtr license, IntPtr appName, FenleLioSeEnums.LowResolutionPreferenceStates loRes, int link);
+    private static extern int ConvertQuarkFile(IntPtr input, IntPtr output, IntPtr license, IntPtr appName, FenleLioSeEnums.LowResolutionPreferenceStates loRes, int link, int allLayouts);
 
     [DllImport("MsPublisher.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
     private static extern int ConvertMsPublisherFile(IntPtr input, IntPtr output, IntPtr license, IntPtr appName, FenleLioSeEnums.LowResolutionPreferenceStates loRes, int link);
@@ -47,7 +47,7 @@ internal static class NativeConverters
     private static extern int ConvertPdfFileToMzjson(IntPtr input, IntPtr output, IntPtr license, IntPtr appName, FenleLioSeEnums.LowResolutionPreferenceStates loRes, int link);
 
     [DllImport("IndesignReader.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
-    private static extern int ConvertQuarkFileToMzjson(IntPtr input, IntPtr output, IntPtr license, IntPtr appName, FenleLioSeEnums.LowResolutionPreferenceStates loRes, int link);
+    private static extern int ConvertQuarkFileToMzjson(IntPtr input, IntPtr output, IntPtr license, IntPtr appName, FenleLioSeEnums.LowResolutionPreferenceStates loRes, int link, int allLayouts);
 
     [DllImport("IndesignReader.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
     private static extern int ConvertMsPublisherFileToMzjson(IntPtr input, IntPtr output, IntPtr license, IntPtr appName, FenleLioSeEnums.LowResolutionPreferenceStates loRes, int link);
@@ -56,7 +56,8 @@ internal static class NativeConverters
     private static extern int ConvertAffinityFileToMzjson(IntPtr input, IntPtr output, IntPtr license, IntPtr appName, FenleLioSeEnums.LowResolutionPreferenceStates loRes, int link);
 
     /// <summary>
-    /// Returns the native status code; -1000 means no reader accepted the source.
+    /// Returns the native status code; -1000 means no reader accepted the source. allLayouts
+    /// reaches only the Quark reader, as its seventh argument (1 or 0).
     /// </summary>
     public static int ConvertToIdml(
         string sourcePath,
@@ -64,7 +65,8 @@ internal static class NativeConverters
         string licenseId,
         bool loResPreviews,
         bool relink,
-        Action<int>? progress)
+        Action<int>? progress,
+        bool allLayouts = true)
     {
         var lowRes = loResPreviews
             ? FenleLioSeEnums.LowResolutionPreferenceStates.All
@@ -86,7 +88,7 @@ internal static class NativeConverters
         if (IsValidPdf(input) || IsValidPdf(sourcePath))
             return InvokeWithProgress(input, outputDirectory, licenseId, lowRes, link, progress, ConvertPdfFile, NativeConverters.PdfNative.SetProgressCallbacks);
         if (IsValidQuark(input) || IsValidQuark(sourcePath))
-            return InvokeWithProgress(input, outputDirectory, licenseId, lowRes, link, progress, ConvertQuarkFile, NativeConverters.QuarkNative.SetProgressCallbacks);
+            return InvokeWithProgress(input, outputDirectory, licenseId, lowRes, link, progress, (i, o, l, a, r, k) => ConvertQuarkFile(i, o, l, a, r, k, allLayouts ? 1 : 0), NativeConverters.QuarkNative.SetProgressCallbacks);
         if (IsValidPublisher(input) || IsValidPublisher(sourcePath))
             return InvokeWithProgress(input, outputDirectory, licenseId, lowRes, link, progress, ConvertMsPublisherFile, NativeConverters.PublisherNative.SetProgressCallbacks);
         if (IsValidAffinity(input) || IsValidAffinity(sourcePath))
@@ -105,7 +107,8 @@ internal static class NativeConverters
         string licenseId,
         bool loResPreviews,
         bool relink,
-        Action<int>? progress)
+        Action<int>? progress,
+        bool allLayouts = true)
     {
         var lowRes = loResPreviews
             ? FenleLioSeEnums.LowResolutionPreferenceStates.All
@@ -125,7 +128,7 @@ internal static class NativeConverters
         if (IsValidPdf(input) || IsValidPdf(sourcePath))
             return InvokeWithProgress(input, outputDirectory, licenseId, lowRes, link, progress, ConvertPdfFileToMzjson, NativeConverters.PdfNative.SetProgressCallbacks);
         if (IsValidQuark(input) || IsValidQuark(sourcePath))
-            return InvokeWithProgress(input, outputDirectory, licenseId, lowRes, link, progress, ConvertQuarkFileToMzjson, NativeConverters.QuarkNative.SetProgressCallbacks);
+            return InvokeWithProgress(input, outputDirectory, licenseId, lowRes, link, progress, (i, o, l, a, r, k) => ConvertQuarkFileToMzjson(i, o, l, a, r, k, allLayouts ? 1 : 0), NativeConverters.QuarkNative.SetProgressCallbacks);
         if (IsValidPublisher(input) || IsValidPublisher(sourcePath))
             return InvokeWithProgress(input, outputDirectory, licenseId, lowRes, link, progress, ConvertMsPublisherFileToMzjson, NativeConverters.PublisherNative.SetProgressCallbacks);
         if (IsValidAffinity(input) || IsValidAffinity(sourcePath))
@@ -170,7 +173,7 @@ internal static class NativeConverters
             // code, e.g. "C:\out\" becomes "C:\out".
             outputPtr = Marshal.StringToHGlobalUni(StripTrailingSlash(outputDirectory));
             licensePtr = Marshal.StringToHGlobalUni(licenseId ?? string.Empty);
-            appNamePtr = Marshal.StringToHGlobalUni("OmniCaldenix SE 2026");
+            appNamePtr = Marshal.StringToHGlobalUni("OmniCaldenix SE 2027");
 
             return convert(sourcePtr, outputPtr, licensePtr, appNamePtr, lowRes, link);
         }

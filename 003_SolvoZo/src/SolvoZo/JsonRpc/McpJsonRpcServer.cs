@@ -311,9 +311,10 @@ internal sealed class McpJsonRpcServer
                     },
                     destination = new { },
                     subfolder = new { type = "boolean", @default = true },
-                    loResPreviews = new { type = "boolean", @default = false },
+                    lo_res_previews = new { type = "boolean", @default = false },
                     relink = new { type = "boolean", @default = false },
                     zip = new { type = "boolean", @default = false },
+                    all_layouts = new { type = "boolean", @default = true },
                     timeoutSeconds = new { type = "integer" }
                 },
                 required = new[] { "source", "formats" }
