@@ -52,6 +52,20 @@ public sealed class ConversionWizardProcessPool
             .FirstOrDefault(File.Exists);
     }
 
+    /// <summary>A hidden worker with its standard streams redirected as UTF-8 without a BOM.</summary>
+    internal static ProcessStartInfo WorkerStartInfo(string workerPath, string arguments) =>
+        new ProcessStartInfo(workerPath, arguments)
+        {
+            UseShellExecute = false,
+            CreateNoWindow = true,
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            StandardInputEncoding = Utf8,
+            StandardOutputEncoding = Utf8,
+            StandardErrorEncoding = Utf8
+        };
+
     public void StartJob(Guid itemId, ConversionJobSpec job, ConversionJobToken token)
     {
         var running = new RunningJob { ItemId = itemId, Job = job };
@@ -130,18 +144,7 @@ public sealed class ConversionWizardProcessPool
             return Failed(running, "Conversion worker not found in app bundle");
         }
 
-        var startInfo = new ProcessStartInfo(workerPath)
-        {
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            StandardInputEncoding = Utf8,
-            StandardOutputEncoding = Utf8,
-            StandardErrorEncoding = Utf8
-        };
-
+        var startInfo = WorkerStartInfo(workerPath, string.Empty);
         Process process;
         lock (_gate)
         {

@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Text;
 using System.Text.Json;
 using System.Threading;
 
@@ -16,7 +15,6 @@ namespace Convert2IDML.ConversionWizard;
 public sealed class ValidationWorkerSession : IDisposable
 {
     private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(20);
-    private static readonly UTF8Encoding Utf8 = new(encoderShouldEmitUTF8Identifier: false);
 
     private readonly object _gate = new object();
     private readonly object _requestGate = new object();
@@ -125,20 +123,10 @@ public sealed class ValidationWorkerSession : IDisposable
             return null;
         }
 
-        var startInfo = new ProcessStartInfo(workerPath, ValidationWorkerRequest.WorkerSwitch)
-        {
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            StandardInputEncoding = Utf8,
-            StandardOutputEncoding = Utf8
-        };
-
         try
         {
-            var process = Process.Start(startInfo);
+            var process = Process.Start(
+                ConversionWizardProcessPool.WorkerStartInfo(workerPath, ValidationWorkerRequest.WorkerSwitch));
             // Drained so a chatty reader cannot fill the pipe and stall the worker.
             process.ErrorDataReceived += (_, _) => { };
             process.BeginErrorReadLine();
