@@ -95,7 +95,9 @@ namespace Convert2IDML
             _loggingService.AddInformationEntry("Application Output Directories Configured");
             _statusWindowLeftOffset                = 2;
             _statusWindowTopOffset                 = 0;
-            _fileConversionTrackingDictionary      = new Dictionary<Guid, FileTracking>();
+            // FileConversion fills this queue and the status handlers index _fileTracking by its
+            // ids, so both names hold the one queue.
+            _fileConversionTrackingDictionary      = _fileTracking;
             _compatibleIdmlApplications            = new List<CompatibleApplications>();
             // The drive root of Program Files is recorded, for example "C:\" for "C:\Program
             // Files".
@@ -710,14 +712,14 @@ namespace Convert2IDML
         private void rbSystemDefaultApplication_Click(object sender, RoutedEventArgs e)
         {
             var settings                         = new FenleLioSettingsUtilities();
-            _applicationPreferences.OpenWithApplicationType = (int)FenleLioSeEnums.OpenInDesignApplicationType.ApplicationDefault;
+            _applicationPreferences.OpenWithApplicationType = (int)FenleLioSeEnums.PostConversionApplicationTypeToOpen.SystemDefaultApplication;
             settings.SaveSettingsToDisk(_applicationPreferences);
         }
 
         private void rbUserDefinedApplication_Click(object sender, RoutedEventArgs e)
         {
             var settings                         = new FenleLioSettingsUtilities();
-            _applicationPreferences.OpenWithApplicationType = (int)FenleLioSeEnums.OpenInDesignApplicationType.UserDefined;
+            _applicationPreferences.OpenWithApplicationType = (int)FenleLioSeEnums.PostConversionApplicationTypeToOpen.UserSpecifiedApplication;
             settings.SaveSettingsToDisk(_applicationPreferences);
         }
         
@@ -847,7 +849,7 @@ namespace Convert2IDML
                                 return;
 
                             FenleLioSettingsUtilities settings = new FenleLioSettingsUtilities();
-                            _applicationPreferences.OpenWithApplicationType = (int)FenleLioSeEnums.OpenInDesignApplicationType.ApplicationDefault;
+                            _applicationPreferences.OpenWithApplicationType = (int)FenleLioSeEnums.PostConversionApplicationTypeToOpen.SystemDefaultApplication;
                             settings.SaveSettingsToDisk(_applicationPreferences);
                             rbSystemDefaultApplication.IsChecked = true;
                         }
@@ -1230,11 +1232,11 @@ namespace Convert2IDML
             }
 
             if (_applicationPreferences.OpenWithApplicationType ==
-                (int)FenleLioSeEnums.OpenInDesignApplicationType.ApplicationDefault)
+                (int)FenleLioSeEnums.PostConversionApplicationTypeToOpen.SystemDefaultApplication)
                 rbSystemDefaultApplication.IsChecked = true;
 
             if (_applicationPreferences.OpenWithApplicationType ==
-                (int)FenleLioSeEnums.OpenInDesignApplicationType.UserDefined)
+                (int)FenleLioSeEnums.PostConversionApplicationTypeToOpen.UserSpecifiedApplication)
                 rbUserDefinedApplication.IsChecked = true;
         }
 
@@ -1327,7 +1329,7 @@ namespace Convert2IDML
                         "IDML Application Used to Open File is set to Default Application",MessageBoxButton.YesNo);
                     if (MessageBoxResult.No == result) return;
                     FenleLioSettingsUtilities settings = new FenleLioSettingsUtilities();
-                    _applicationPreferences.OpenWithApplicationType = (int)FenleLioSeEnums.OpenInDesignApplicationType.ApplicationDefault;
+                    _applicationPreferences.OpenWithApplicationType = (int)FenleLioSeEnums.PostConversionApplicationTypeToOpen.SystemDefaultApplication;
                     settings.SaveSettingsToDisk(_applicationPreferences);
                     rbSystemDefaultApplication.IsChecked = true;
                 }
@@ -1402,7 +1404,7 @@ namespace Convert2IDML
             // empty for this to count.
             if (_applicationPreferences.OpenIDMLUsingApplication  &&
                 _applicationPreferences.OpenWithApplicationType   ==
-                (int)FenleLioSeEnums.OpenInDesignApplicationType.UserDefined     &&
+                (int)FenleLioSeEnums.PostConversionApplicationTypeToOpen.UserSpecifiedApplication     &&
                 _applicationPreferences.UserSpecifiedApplication  == "")
                 isValid                                           = false;
 

@@ -97,9 +97,9 @@ public sealed class MainWindowConversionWorkerClient
             destinationPath: destination,
             format: "idml",
             licenseId: tracking.ApplicationLicenseId,
-            hostIdentifier: ConversionWizardHostIdentifier.CurrentHostIdentifier(),
-            lowResolutionSetting: tracking.LowResolutionSettingState,
-            linkLowResolutionImages: tracking.LinkLowResolutionImages == 1,
+            hostBundleIdentifier: ConversionWizardHostIdentifier.CurrentHostIdentifier(),
+            lowResolutionPreferences: tracking.LowResolutionSettingState,
+            linkToLowResolutionImages: tracking.LinkLowResolutionImages == 1,
             sourceDocumentType: sourceDocumentType);
         // No token is issued when the job could not be built; either one being null fails the
         // convert.

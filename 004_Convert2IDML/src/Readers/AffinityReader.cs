@@ -91,7 +91,7 @@ namespace Convert2IDML.Readers
 
                 // Linking to low-resolution images is forced off when none are to be created, so
                 // the engine never gets a link request without images.
-                if (createLowResolutionImagesMode == FenleLioSeEnums.LowResolutionPreferenceStates.DoNotCreate)
+                if (createLowResolutionImagesMode == FenleLioSeEnums.LowResolutionPreferenceStates.None)
                 {
                     linkLowResolutionImages = 0;
                 }
