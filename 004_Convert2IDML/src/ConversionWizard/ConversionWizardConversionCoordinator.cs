@@ -239,7 +239,7 @@ namespace Convert2IDML.ConversionWizard
                         sourcePath = item?.SourcePath;
                     }
 
-                    string resolved = ConversionFailureLogFormatter.ResolveErrorText(errorMessage, defaultModel: null);
+                    string resolved = ConversionFailureLogFormatter.ResolveErrorText(errorMessage, statusCode: null);
                     ViewModel.UpdateItemStatus(itemId, ConversionWizardFileItem.StatusKind.Errored, errorMessage: resolved);
                     LogConversionCenterFailure(
                         sourcePath,
@@ -343,7 +343,7 @@ namespace Convert2IDML.ConversionWizard
         /// </summary>
         private void MarkPreWorkerErrored(Guid itemId, ConversionWizardFileItem? item, string reason, string? destinationPath = null)
         {
-            string errorText = ConversionFailureLogFormatter.ResolveErrorText(reason, defaultModel: null);
+            string errorText = ConversionFailureLogFormatter.ResolveErrorText(reason, statusCode: null);
             ViewModel!.UpdateItemStatus(
                 itemId,
                 ConversionWizardFileItem.StatusKind.Errored,
@@ -370,11 +370,11 @@ namespace Convert2IDML.ConversionWizard
             string message = ConversionFailureLogFormatter.BuildMessage(
                 sourcePath,
                 errorText,
-                conversionId: itemId.ToString(),
+                correlationId: itemId.ToString(),
                 exportFormat: exportType,
                 destinationPath: destinationPath);
             string resolved = ConversionFailureLogFormatter.TruncateForLog(
-                ConversionFailureLogFormatter.ResolveErrorText(errorText, defaultModel: null));
+                ConversionFailureLogFormatter.ResolveErrorText(errorText, statusCode: null));
             ConversionFailureLogFormatter.TryAddErrorEntry(_logService, 0, message, resolved);
         }
 

@@ -1023,7 +1023,7 @@ public sealed class ConversionWizardViewModel : ViewModelBase
 
         if (status == ConversionWizardFileItem.StatusKind.Errored)
         {
-            item.LastErrorText = ConversionFailureLogFormatter.ResolveErrorText(errorText, exitCode: null);
+            item.LastErrorText = ConversionFailureLogFormatter.ResolveErrorText(errorText, statusCode: null);
             item.LastWarningText = null;
         }
         else if (status == ConversionWizardFileItem.StatusKind.Converted)
