@@ -25,6 +25,11 @@ namespace CydaRex
         public delegate void ProgressPercentCompleteCallback(int percentCompleteValue, string fileTrackingId);
         public delegate void ProgressMessageCallback(string conversionStatusMessage, string fileTrackingId);
 
+        // Held in static fields: a delegate passed only as a temporary can be collected while the
+        // library still calls it during the conversion.
+        private static readonly ProgressPercentCompleteCallback PercentCallback = PercentCompleteCallbacks;
+        private static readonly ProgressMessageCallback MessageCallback = StatusMessageCompleteCallbacks;
+
         public static void PercentCompleteCallbacks(int value, string fileTrackingId)
         {
         }
@@ -53,7 +58,7 @@ namespace CydaRex
                 IntPtr ptr3 = Marshal.StringToHGlobalAnsi(fileTrackingId);
                 // The callbacks must be registered before the conversion starts, so that progress
                 // during this call is reported with this tracking id.
-                SetProgressCallbacks(PercentCompleteCallbacks, StatusMessageCompleteCallbacks, ptr3);
+                SetProgressCallbacks(PercentCallback, MessageCallback, ptr3);
                 processed = ConvertInDesignFile(ptr1, ptr2);
             }
             catch (Exception)
