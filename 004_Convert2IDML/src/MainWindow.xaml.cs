@@ -377,7 +377,7 @@ namespace Convert2IDML
 	    public void CloseApplication()
 	    {
            var countly = new CountlyAnalytics(this);
-            countly.BeginSession();
+            countly.EndSession();
             Application.Current.Shutdown();
         }
 
@@ -600,7 +600,7 @@ namespace Convert2IDML
                 DisposeMainWindowFileValidator();
                 PersistWindowLayoutPreferences();
                 var countly = new CountlyAnalytics(this);
-                countly.BeginSession();
+                countly.EndSession();
                 Application.Current.Shutdown();
             }
             else
