@@ -1,0 +1,79 @@
+using System.Text;
+using Convert2IDML.Utilities;
+using SolvoZo.Convert;
+
+namespace SolvoZo.Tests;
+
+/// <summary>
+/// The native layer against the reader stand-ins (stubs/NativeStubs.targets puts them beside the
+/// tests). These call NativeConverters directly, below the licence check ConvertEngine makes.
+/// </summary>
+public class NativeConverterTests
+{
+    static NativeConverterTests() => NativePreloader.SetDllImportResolver();
+
+    /// <summary>A Quark stand-in file: "MMXPR" at offset 2, version 10, three layouts.</summary>
+    private static readonly byte[] QuarkWithThreeLayouts = [0, 0, .. "MMXPR"u8, 0x33, 10, 3];
+
+    [Theory]
+    [InlineData("report.pdf", "%PDF-1.7\n", "idml", 0, "report.idml")]
+    [InlineData("report.pdf", "%PDF-1.7\n", "mzjson", 0, "report.mzjson")]
+    [InlineData("report.pdf", "%PDF-1.7\n<< /Encrypt 5 0 R >>\n", "idml", NativeConverters.PasswordProtectedStatus, "")]
+    [InlineData("notes.txt", "plain text", "idml", -1000, "")]
+    [InlineData("report.mzjson", """{"document":{}}""", "idml", 0, "report.idml")]
+    [InlineData("report.mzjson", """{"document":{}}""", "mzjson", -1001, "")]
+    public void Converters_choose_the_reader_by_content(string name, string content, string format, int status, string output)
+    {
+        var folder = McpSession.TempDirectory();
+        var source = Path.Combine(folder, name);
+        File.WriteAllText(source, content);
+        var outputFolder = Directory.CreateDirectory(Path.Combine(folder, "out")).FullName;
+        var progress = new List<int>();
+
+        var result = format == "idml"
+            ? NativeConverters.ConvertToIdml(source, outputFolder, "", false, false, progress.Add)
+            : NativeConverters.ConvertToMzjson(source, outputFolder, "", false, false, progress.Add);
+
+        Assert.Equal(status, result);
+        Assert.Equal(
+            output.Length == 0 ? [] : [output],
+            Directory.GetFiles(outputFolder).Select(Path.GetFileName));
+        // PDF to mzjson runs in IndesignReader while its progress callbacks go to PdfReader.
+        if (status == 0 && format == "idml")
+            Assert.Equal(100, progress.Last());
+    }
+
+    [Theory]
+    [InlineData("idml", true, "q.idml,q[2].idml,q[3].idml")]
+    [InlineData("idml", false, "q.idml")]
+    [InlineData("mzjson", true, "q.mzjson,q[2].mzjson,q[3].mzjson")]
+    public void All_layouts_reaches_the_quark_reader_and_every_layout_file_is_collected(string format, bool allLayouts, string expected)
+    {
+        var folder = McpSession.TempDirectory();
+        var source = Path.Combine(folder, "q.qxp");
+        File.WriteAllBytes(source, QuarkWithThreeLayouts);
+        var outputFolder = Directory.CreateDirectory(Path.Combine(folder, "out")).FullName;
+        // An older output of another document stays out of the collected leaves.
+        File.WriteAllText(Path.Combine(outputFolder, "other." + format), "");
+
+        var result = format == "idml"
+            ? NativeConverters.ConvertToIdml(source, outputFolder, "", false, false, null, allLayouts)
+            : NativeConverters.ConvertToMzjson(source, outputFolder, "", false, false, null, allLayouts);
+
+        Assert.Equal(0, result);
+        Assert.Equal(expected, string.Join(",", ConvertEngine.CollectOutputLeaves(source, outputFolder, format).Select(Path.GetFileName)));
+    }
+
+    [Fact]
+    public void Output_collection_falls_back_to_the_newest_file_when_the_name_differs()
+    {
+        var folder = McpSession.TempDirectory();
+        File.WriteAllText(Path.Combine(folder, "old.idml"), "");
+        File.SetLastWriteTimeUtc(Path.Combine(folder, "old.idml"), DateTime.UtcNow.AddHours(-1));
+        File.WriteAllText(Path.Combine(folder, "staged_name.idml"), "");
+
+        Assert.Equal(
+            [Path.Combine(folder, "staged_name.idml")],
+            ConvertEngine.CollectOutputLeaves(Path.Combine(folder, "report.pdf"), folder, "idml"));
+    }
+}
