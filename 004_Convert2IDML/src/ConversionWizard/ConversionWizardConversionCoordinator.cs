@@ -223,7 +223,7 @@ namespace Convert2IDML.ConversionWizard
             {
                 if (succeeded)
                 {
-                    ViewModel.UpdateItemStatus(itemId, ConversionWizardFileItem.StatusKind.Converted, true, warningMessage: warningMessage);
+                    ViewModel.UpdateItemStatus(itemId, ConversionWizardFileItem.StatusKind.Converted, true, warningText: warningMessage);
                 }
                 else if (canceled)
                 {
@@ -240,7 +240,7 @@ namespace Convert2IDML.ConversionWizard
                     }
 
                     string resolved = ConversionFailureLogFormatter.ResolveErrorText(errorMessage, statusCode: null);
-                    ViewModel.UpdateItemStatus(itemId, ConversionWizardFileItem.StatusKind.Errored, errorMessage: resolved);
+                    ViewModel.UpdateItemStatus(itemId, ConversionWizardFileItem.StatusKind.Errored, errorText: resolved);
                     LogConversionCenterFailure(
                         sourcePath,
                         resolved,
@@ -347,7 +347,7 @@ namespace Convert2IDML.ConversionWizard
             ViewModel!.UpdateItemStatus(
                 itemId,
                 ConversionWizardFileItem.StatusKind.Errored,
-                errorMessage: errorText);
+                errorText: errorText);
             RecordBatchTerminalOutcome(itemId, ConversionWizardAnalytics.BatchTerminalOutcome.Errored);
             RecordPreWorkerFailure(item?.SourcePath);
             LogConversionCenterFailure(

@@ -626,7 +626,7 @@ public sealed class ConversionWizardSearchService
             return null;
 
         var isConverted = ConversionDestinationURL.IsConverted(sourcePath, outputLocation, "idml");
-        var status = isConverted ? ConversionWizardFileItem.StatusKind.AlreadyProcessed : ConversionWizardFileItem.StatusKind.NotProcessed;
+        var status = isConverted ? ConversionWizardFileItem.StatusKind.Converted : ConversionWizardFileItem.StatusKind.Ready;
         var lastModified = File.GetLastWriteTime(sourcePath);
         var versionText = validation.Version is { } v
             ? DocumentVersionDisplay.Format(documentType, v)

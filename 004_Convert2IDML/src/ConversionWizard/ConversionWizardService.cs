@@ -51,7 +51,7 @@ public sealed class ConversionWizardService
 
         // Settings are reloaded only in the Setup phase, so a search or conversion that is under
         // way keeps the values it started with.
-        if(_viewModel is { Phase: ConversionWizardPhase.Setup })
+        if(_viewModel is { Phase: ConversionWizardViewModel.PhaseKind.Setup })
         {
             _viewModel.ReloadOutputLocationFromSettings();
             _viewModel.ReloadLoResPreviewFromSettings();
@@ -103,7 +103,7 @@ public sealed class ConversionWizardService
         if (mw is null)
             return;
 
-        if (source == ConversionWizardOpenSource.MenuItem)
+        if (source == ConversionWizardOpenSource.Menu)
         {
             var chain = BuildSatelliteChain(mw, includeWizard: true, includeStatus: true);
             // The chain always holds the wizard, so this tests whether the status window is in it

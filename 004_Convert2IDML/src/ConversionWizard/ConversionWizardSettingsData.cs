@@ -13,6 +13,7 @@ internal sealed class ConversionWizardSettingsData
     /// <summary>
     /// Nullable fields stay null when a value was never saved, so defaults can be applied later.
     /// </summary>
+    public bool? ShowOnStartup { get; set; }
     public bool? ShowSearchCompleteSummary { get; set; }
     public bool? ShowLargeBatchWarning { get; set; }
     public List<string>? VisibleColumns { get; set; }

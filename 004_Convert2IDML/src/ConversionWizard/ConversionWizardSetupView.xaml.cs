@@ -211,7 +211,7 @@ namespace Convert2IDML.ConversionWizard
         {
             // Shared settings can change while the wizard is past Setup; refreshes are skipped
             // then and caught up when Phase returns to Setup.
-            if (_viewModel.Phase != ConversionWizardViewModel.WizardPhase.Setup)
+            if (_viewModel.Phase != ConversionWizardViewModel.PhaseKind.Setup)
                 return;
             RefreshOverwriteSummary();
         }
@@ -226,7 +226,7 @@ namespace Convert2IDML.ConversionWizard
 
         private void OnSharedLoResSettingsChanged()
         {
-            if (_viewModel.Phase != ConversionWizardViewModel.WizardPhase.Setup)
+            if (_viewModel.Phase != ConversionWizardViewModel.PhaseKind.Setup)
                 return;
             RefreshLoResSummary();
         }
@@ -241,7 +241,7 @@ namespace Convert2IDML.ConversionWizard
 
         private void OnSharedOutputLocationChanged()
         {
-            if (_viewModel.Phase != ConversionWizardViewModel.WizardPhase.Setup)
+            if (_viewModel.Phase != ConversionWizardViewModel.PhaseKind.Setup)
                 return;
             _viewModel.ReloadOutputLocationFromSettings();
             RefreshOutputLocationControls();
@@ -252,7 +252,7 @@ namespace Convert2IDML.ConversionWizard
             if (e.PropertyName == nameof(ConversionWizardViewModel.CanBeginSearch))
                 UpdateFindFilesEnabled();
             else if (e.PropertyName == nameof(ConversionWizardViewModel.Phase) &&
-                     _viewModel.Phase == ConversionWizardViewModel.WizardPhase.Setup)
+                     _viewModel.Phase == ConversionWizardViewModel.PhaseKind.Setup)
             {
                 RefreshOutputLocationControls();
                 RefreshLoResSummary();

@@ -293,12 +293,12 @@ public sealed class ConversionWizardViewModel : ViewModelBase
     public bool IsColumnVisible(ConversionWizardColumn column) => _visibleColumns.Contains(column);
 
     /// <summary>
-    /// The status icon column can never be hidden, and at least two columns always stay visible;
+    /// The checkbox column can never be hidden, and at least two columns always stay visible;
     /// every change is saved to preferences.
     /// </summary>
     public void ToggleColumn(ConversionWizardColumn column)
     {
-        if (column == ConversionWizardColumn.StatusIcon)
+        if (column == ConversionWizardColumn.Checkbox)
         {
             return;
         }
@@ -801,7 +801,7 @@ public sealed class ConversionWizardViewModel : ViewModelBase
                 ConversionWizardAnalytics.RecordLargeBatchWarning(
                     selectedCount,
                     ConversionWizardLargeBatchWarning.Outcome.Canceled,
-                    suppressedByUser: true);
+                    showAgain: true);
             }
 
             return;
@@ -812,7 +812,7 @@ public sealed class ConversionWizardViewModel : ViewModelBase
             ConversionWizardAnalytics.RecordLargeBatchWarning(
                 selectedCount,
                 ConversionWizardLargeBatchWarning.Outcome.Skipped,
-                suppressedByUser: false);
+                showAgain: false);
         }
 
         EnqueueSelectedBatch(itemIds);

@@ -85,9 +85,9 @@ public partial class ConversionWizardWindow
 
     private void OnFindFiles()
     {
-        // The entire-startup scope asks for confirmation first; cancelling leaves the wizard in
+        // The entire-system scope asks for confirmation first; cancelling leaves the wizard in
         // Setup without starting a search.
-        if (_viewModel.SearchScopeChoice == ConversionWizardViewModel.SearchScopeOption.EntireStartup &&
+        if (_viewModel.SearchScopeChoice == ConversionWizardSearchScope.EntireSystem &&
             !ConversionWizardService.Instance.ConfirmEntireSystemSearch())
         {
             return;

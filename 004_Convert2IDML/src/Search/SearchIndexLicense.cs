@@ -42,7 +42,7 @@ namespace Convert2IDML.Search
         {
             expiration = 0;
             check = "";
-            if (product == WindowsSearchProduct.Unknown)
+            if (product == WindowsSearchProduct.None)
             {
                 return false;
             }

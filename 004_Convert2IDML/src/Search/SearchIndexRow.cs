@@ -6,7 +6,7 @@ namespace Convert2IDML.Search
     public sealed class SearchIndexRow
     {
         public SearchIndexRow(string name, string[] extensions,
-            bool omniCaldenix, bool fenleLio, bool qxpCaldenix)
+            bool omniCaldenix = false, bool fenleLio = false, bool qxpCaldenix = false)
         {
             Name = name;
             // The array is stored as given, not copied, so later changes to it show through
@@ -35,7 +35,7 @@ namespace Convert2IDML.Search
         /// <summary>True when files of these extensions are indexed here.</summary>
         public bool Shows(WindowsSearchProduct product)
         {
-            // Unknown and any other value show nothing, so only the three per-product flags can
+            // None and any other value show nothing, so only the three per-product flags can
             // make a row show.
             switch (product)
             {

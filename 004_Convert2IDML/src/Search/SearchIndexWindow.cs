@@ -17,17 +17,17 @@ public static class SearchIndexRows
 {
     static readonly SearchIndexRow[] Catalog =
     {
-        new("Adobe Illustrator", ["ai"], adobe:true),
-        new("Adobe InDesign", ["indd"], adobe:true, indesign:true),
-        new("Adobe InDesign Template", ["indt"], indesign:true),
-        new("Adobe Photoshop", ["psd"], adobe:true),
-        new("Affinity", ["af", "afdesign"], adobe:true),
-        new("Affinity Publisher", ["afpub"], adobe:true),
-        new("IDML", ["idml"], indesign:true, adobe:true),
-        new("Microsoft Publisher", ["pub"], adobe:true),
-        new("MZJSON", ["mzjson"], adobe:true),
-        new("QuarkXPress", ["qxp", "qxd"], adobe:true, quark:true),
-        new("QuarkXPress Template", ["qxt", "qpt"], quark:true)
+        new("Adobe Illustrator", ["ai"], omniCaldenix:true),
+        new("Adobe InDesign", ["indd"], omniCaldenix:true, fenleLio:true),
+        new("Adobe InDesign Template", ["indt"], fenleLio:true),
+        new("Adobe Photoshop", ["psd"], omniCaldenix:true),
+        new("Affinity", ["af", "afdesign"], omniCaldenix:true),
+        new("Affinity Publisher", ["afpub"], omniCaldenix:true),
+        new("IDML", ["idml"], fenleLio:true, omniCaldenix:true),
+        new("Microsoft Publisher", ["pub"], omniCaldenix:true),
+        new("MZJSON", ["mzjson"], omniCaldenix:true),
+        new("QuarkXPress", ["qxp", "qxd"], omniCaldenix:true, qxpCaldenix:true),
+        new("QuarkXPress Template", ["qxt", "qpt"], qxpCaldenix:true)
     };
 
     public static WindowsSearchProduct ForBuild(string buildName)

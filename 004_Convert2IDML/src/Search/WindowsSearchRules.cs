@@ -164,7 +164,7 @@ public static class WindowsSearchRules
                 // line to the joined value.
                 var text = pieces[index].Text ?? "";
                 if (text.Length == 0) continue;
-                if (pieces[index].Kind == PieceKind.Trusted)
+                if (pieces[index].Kind == SearchTextKind.Story)
                 {
                     if (!trusted.Contains(text))
                     {
