@@ -1,6 +1,8 @@
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using SolvoZo.Convert;
+using SolvoZo.License;
 using SolvoZo.Paths;
 
 namespace SolvoZo.Tests;
@@ -126,6 +128,35 @@ public class HelperRuleTests
             Assert.StartsWith(errorCode, payload.GetProperty("errorCode").GetString());
         });
         Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(root, "out")));
+    }
+
+    [Fact]
+    public async Task A_token_the_app_classes_cannot_read_leaves_no_licence_and_refuses_convert()
+    {
+        // The token folder follows ApplicationData, which reads XDG_CONFIG_HOME here. The file is
+        // random bytes, not a token.
+        var config = McpSession.TempDirectory();
+        var saved = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        try
+        {
+            Directory.CreateDirectory(HeadlessLicenseGate.TokenDirectory());
+            File.WriteAllBytes(Path.Combine(HeadlessLicenseGate.TokenDirectory(), "licence.mztok"), RandomNumberGenerator.GetBytes(64));
+            var source = Path.Combine(config, "report.pdf");
+            File.WriteAllText(source, "%PDF-1.4");
+
+            var (status, _) = McpSession.ToolResult((await McpSession.Run(McpSession.Call(1, "license_status", new { }))).Single());
+            var (refusal, isError) = McpSession.ToolResult((await McpSession.Run(McpSession.Call(2, "convert_file", new { source, formats = "idml" }))).Single());
+
+            Assert.False(status.GetProperty("licensed").GetBoolean());
+            Assert.Equal("license_unavailable", status.GetProperty("licenseStatus").GetString());
+            Assert.True(isError);
+            Assert.Equal("license_unavailable", refusal.GetProperty("errorCode").GetString());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", saved);
+        }
     }
 
     private static void WithAllowedRoots(string? roots, Action action)

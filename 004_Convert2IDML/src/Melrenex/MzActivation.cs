@@ -378,11 +378,4 @@ namespace Convert2IDML.Melrenex
             return result;
         }
     }
-    public static class mzActivationId
-    {
-        public static string CurrentActivationVersionId()
-        {
-            return "5045820093";
-        }
-    }
 }

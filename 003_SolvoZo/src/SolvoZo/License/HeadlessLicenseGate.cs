@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Convert2IDML.Melrenex;
 
 namespace SolvoZo.License;
 
@@ -13,8 +14,8 @@ internal sealed record LicenseEvaluation(
     string Message);
 
 /// <summary>
-/// Read-only licence check for the helper: it looks for the token the desktop app stores at
-/// activation and never activates, writes or contacts a licence server.
+/// Read-only licence check for the helper: it reads the token the desktop app stores at activation
+/// through the app's own Melrenex classes and never activates, writes or contacts a licence server.
 /// </summary>
 internal static class HeadlessLicenseGate
 {
@@ -36,13 +37,34 @@ internal static class HeadlessLicenseGate
     }
 
     /// <summary>
-    /// No *.mztok token means no licence. A token that is present cannot be read here: the app's
-    /// decryption (Melrenex MzCrypto) needs mzActivationId, which lives in the WPF-bound
-    /// MzActivation.cs, so such a token leaves the licence unavailable rather than accepted.
+    /// Reads the token as the app does at start (App.isFenleLioLicenseValid): the serial token
+    /// through MzValidation, then the enterprise one when that is unreadable. Any exception, such
+    /// as WindowsIdentity's off Windows, counts as unreadable. As in the app's startup routing, a
+    /// readable token that is neither date-expired nor hard-expired is licensed; a readable one
+    /// that is either is expired; an unreadable one leaves no licence.
     /// </summary>
     public static LicenseEvaluation Evaluate()
     {
         var directory = TokenDirectory();
+        var validation = new MzValidation();
+        var result = Read(() => validation.IsFenleLioLicenseActive(directory));
+        if (!result.tokenIsReadable)
+            result = Read(() => validation.IsFenleLioEnterpriseLicenseActive(directory));
+
+        if (result.tokenIsReadable && !result.dateIsExpired && !result.isHardExpired)
+            return new LicenseEvaluation(
+                LicenseOverallStatus.Licensed,
+                validation.LicenseId,
+                directory,
+                "The OmniCaldenix SE licence on this computer is active.");
+
+        if (result.tokenIsReadable)
+            return new LicenseEvaluation(
+                LicenseOverallStatus.LicenseExpired,
+                null,
+                directory,
+                "The OmniCaldenix SE licence on this computer has expired. Renew it in the OmniCaldenix SE app.");
+
         var tokens = Directory.Exists(directory) ? Directory.GetFiles(directory, "*.mztok") : [];
         if (tokens.Length == 0)
             return new LicenseEvaluation(
@@ -56,6 +78,18 @@ internal static class HeadlessLicenseGate
             null,
             directory,
             "A licence token was found, but this helper cannot read it. Open the OmniCaldenix SE app to check the licence.");
+    }
+
+    private static MzActivationResults Read(Func<MzActivationResults> check)
+    {
+        try
+        {
+            return check();
+        }
+        catch (Exception)
+        {
+            return new MzActivationResults { tokenIsReadable = false };
+        }
     }
 
     public static object StatusPayload(LicenseEvaluation evaluation) =>
