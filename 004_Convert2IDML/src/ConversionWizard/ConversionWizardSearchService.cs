@@ -1,3 +1,4 @@
+using System.IO;
 using Convert2IDML.Utilities;
 using Serilog;
 

@@ -10,7 +10,6 @@ using System.Windows.Data;
 using System.Windows.Threading;
 using Convert2IDML.Entities;
 using Convert2IDML.Utilities;
-using Convert2IDML.Utilities.Models;
 using FenleLioSeEnums = Convert2IDML.Utilities.FenleLioSeEnums;
 using VistaFolderBrowserDialog = Microsoft.Win32.OpenFolderDialog;
 using VistaSaveFileDialog = Microsoft.Win32.SaveFileDialog;
