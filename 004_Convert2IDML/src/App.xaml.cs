@@ -412,6 +412,7 @@ namespace Convert2IDML
                 Path.Combine(appDataLocalLow, systemLogDirectory),
                 _c2IdmlBaseSettings.AppSettingsFileName(),
                 Path.Combine(AppContext.BaseDirectory, _c2IdmlBaseSettings.AppSettingsFileName()));
+            builder.AddJsonFile(configPath, optional: true);
 
             // The settings object must point at the copied file before its settings are read,
             // because later saves go to this path.

@@ -19,6 +19,7 @@ using Convert2IDML.Search;
 using Convert2IDML.Utilities;
 using Convert2IDML.WindowsForms;
 using Microsoft.Win32;
+using CompatibleApplications = Convert2IDML.Utilities.CompatibleApplications;
 
 
 

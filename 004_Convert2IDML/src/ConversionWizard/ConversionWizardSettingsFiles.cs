@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace Convert2IDML.ConversionWizard;
 
 /// <summary>

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO;
 using System.Text.Json;
-using Convert2IDML.Interfaces;
 using Convert2IDML.Utilities;
 using Microsoft.Win32;
 

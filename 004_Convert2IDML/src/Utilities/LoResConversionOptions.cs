@@ -1,5 +1,5 @@
 using Convert2IDML.Entities;
-using static FenleLioSeEnums;
+using static Convert2IDML.Utilities.FenleLioSeEnums;
 
 namespace Convert2IDML.Utilities;
 

@@ -3,7 +3,7 @@ using Convert2IDML.Melrenex;
 using Serilog;
 using System.Text.Json;
 using System.Threading.Channels;
-using static FenleLioSeEnums;
+using static Convert2IDML.Utilities.FenleLioSeEnums;
 
 namespace Convert2IDML.Utilities
 {
