@@ -12,7 +12,7 @@ namespace Convert2IDML.ConversionWizard
         public OmniCaldenixUpsellDialog(OmniCaldenixUpsellContext context)
         {
             InitializeComponent();
-            ApplyHostBranding();
+            WindowBranding.ApplyProductIcon(this);
 
             Title = "OmniCaldenix SE";
             BodyText.Text = BodyFor(context);
@@ -34,14 +34,6 @@ namespace Convert2IDML.ConversionWizard
 
             var typeTitle = context?.DocumentType is { } documentType ? documentType.Title() : "This document type";
             return typeTitle + " files can be found and converted with OmniCaldenix SE.";
-        }
-
-        private void ApplyHostBranding()
-        {
-            var hostApp = ConversionWizardBranding.TryGetHostApp();
-            if (hostApp == null)
-                return;
-            WindowBranding.ApplyProductIcon(this, hostApp);
         }
 
         private void CloseButton_Click(object sender, RoutedEventArgs e)
