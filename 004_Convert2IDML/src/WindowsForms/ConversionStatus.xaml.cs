@@ -35,7 +35,16 @@ namespace Convert2IDML.WindowsForms
                 _statusDispatcher.ResetFileConversionListEvent += OnFileConversionListReset;
             }
 
+            // Row colours are theme brushes read when a row is built, so a theme change rebuilds them.
+            ThemeManager.ThemeChanged += OnThemeChanged;
             ShowFileData(new List<FileData>());
+        }
+
+        private void OnThemeChanged(object sender, EventArgs e)
+        {
+            foreach (var file in _fileData)
+                (file.FontColor, file.FontWeight) = StyleFor(file.Status);
+            lvFileConversions.Items.Refresh();
         }
 
         private void OnFileConversionListChanged(object sender, Dictionary<Guid, FileTracking> fileTracking)
