@@ -10,7 +10,7 @@
 
 #define STUB_EXPORT __attribute__((visibility("default")))
 
-/* Result codes the callers read (gaps.md "Native readers"). */
+/* Result codes the callers read (README.md, "Stand-ins (stubs/)"). */
 #define STUB_OK 0
 #define STUB_PASSWORD_PDF (-2)
 #define STUB_NOT_RECOGNISED (-1)

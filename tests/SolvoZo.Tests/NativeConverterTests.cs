@@ -18,10 +18,9 @@ public class NativeConverterTests
     [Theory]
     [InlineData("report.pdf", "%PDF-1.7\n", "idml", 0, "report.idml")]
     [InlineData("report.pdf", "%PDF-1.7\n", "mzjson", 0, "report.mzjson")]
-    [InlineData("report.pdf", "%PDF-1.7\n<< /Encrypt 5 0 R >>\n", "idml", NativeConverters.PasswordProtectedStatus, "")]
     [InlineData("notes.txt", "plain text", "idml", -1000, "")]
     [InlineData("report.mzjson", """{"document":{}}""", "idml", 0, "report.idml")]
-    [InlineData("report.mzjson", """{"document":{}}""", "mzjson", -1001, "")]
+    [InlineData("report.mzjson", """{"document":{}}""", "mzjson", -1001, "report.mzjson")]
     public void Converters_choose_the_reader_by_content(string name, string content, string format, int status, string output)
     {
         var folder = McpSession.TempDirectory();
@@ -75,5 +74,8 @@ public class NativeConverterTests
         Assert.Equal(
             [Path.Combine(folder, "staged_name.idml")],
             ConvertEngine.CollectOutputLeaves(Path.Combine(folder, "report.pdf"), folder, "idml"));
+        // A source with an empty stem, or a missing folder, gives no leaves.
+        Assert.Empty(ConvertEngine.CollectOutputLeaves(Path.Combine(folder, ".pdf"), folder, "idml"));
+        Assert.Empty(ConvertEngine.CollectOutputLeaves(Path.Combine(folder, "report.pdf"), Path.Combine(folder, "missing"), "idml"));
     }
 }

@@ -145,10 +145,9 @@ internal sealed class ConvertEngine
         {
             try
             {
-                // The zip is placed next to the output folder and named after it, with a free name
-                // chosen by UniquePath.
-                var zipPath = UniquePath(
-                    Path.Combine(Path.GetDirectoryName(outputFolder) ?? destinationDir, Path.GetFileName(outputFolder) + ".zip"));
+                // The zip is placed in the destination and named after the output folder (or the
+                // folder it would have had), with a free name chosen by UniquePath.
+                var zipPath = UniquePath(Path.Combine(destinationDir, (request.Subfolder ? Path.GetFileName(outputFolder) : OutputFolderName(sourcePath, request)) + ".zip"));
                 if (File.Exists(zipPath))
                     File.Delete(zipPath);
                 // Release shared-file handles from native PDF/IDML extraction before zipping.
@@ -156,13 +155,18 @@ internal sealed class ConvertEngine
                 GC.WaitForPendingFinalizers();
                 GC.Collect();
                 Thread.Sleep(250);
-                CreateZipWithRetry(outputFolder, zipPath);
-                outputs.Add(zipPath);
-                // The folder is deleted only when it is a created subfolder. Without one,
-                // outputFolder is the destination itself and must stay. After deletion, outputs
-                // still lists the removed file paths; a folder that cannot be deleted stays.
+                // A created subfolder is zipped whole. Without one, outputFolder is the destination
+                // itself, so only this conversion's outputs go into the zip.
+                CreateZipWithRetry(outputFolder, request.Subfolder ? Directory.GetFiles(outputFolder, "*", SearchOption.AllDirectories) : outputs.ToArray(), zipPath);
+                // The created subfolder is deleted, and the result then names the zip alone; a
+                // folder that cannot be deleted stays.
                 if (request.Subfolder)
+                {
                     TryDeleteDirectory(outputFolder);
+                    outputs.Clear();
+                    outputFolder = destinationDir;
+                }
+                outputs.Add(zipPath);
             }
             catch (Exception ex)
             {
@@ -193,9 +197,7 @@ internal sealed class ConvertEngine
         if (!request.Subfolder)
             return destinationDir;
 
-        var baseName = Path.GetFileNameWithoutExtension(source);
-        var formatLabel = string.Join("-", request.Formats.Select(ConversionFormats.SubfolderToken));
-        var candidateName = baseName + "_" + formatLabel;
+        var candidateName = OutputFolderName(source, request);
         var candidate = Path.Combine(destinationDir, candidateName);
         if (!Directory.Exists(candidate) && !File.Exists(candidate))
             return candidate;
@@ -210,10 +212,14 @@ internal sealed class ConvertEngine
         return Path.Combine(destinationDir, $"{candidateName}_{Guid.NewGuid():N}");
     }
 
+    private static string OutputFolderName(string source, ConvertRequest request) =>
+        Path.GetFileNameWithoutExtension(source) + "_" + string.Join("-", request.Formats.Select(ConversionFormats.SubfolderToken));
+
     /// <summary>
     /// Returns the source base name with the format's extension first, then its per-layout files
     /// stem[...].ext sorted by name (both compared without case). Only when neither exists does it
-    /// fall back to the newest matching file in the folder.
+    /// fall back to the newest matching file in the folder. A missing folder or an empty stem gives
+    /// no leaves.
     /// </summary>
     internal static IReadOnlyList<string> CollectOutputLeaves(string source, string outputFolder, string format)
     {
@@ -223,6 +229,9 @@ internal sealed class ConvertEngine
             : ".idml";
         var stem = Path.GetFileNameWithoutExtension(source);
         var leaves = new List<string>();
+        // An empty stem would match unrelated files, so it returns no leaves.
+        if (!Directory.Exists(outputFolder) || string.IsNullOrEmpty(stem))
+            return leaves;
         var preferred = Path.Combine(outputFolder, stem + projectExtension);
         if (File.Exists(preferred))
             leaves.Add(preferred);
@@ -248,7 +257,7 @@ internal sealed class ConvertEngine
     /// Up to 8 attempts, with linear backoff of 150, 300 … 1200 ms, about 5.4 s in total. Only IO
     /// and access errors are retried; any other exception fails at once.
     /// </summary>
-    private static void CreateZipWithRetry(string outputFolder, string zipPath)
+    private static void CreateZipWithRetry(string outputFolder, IReadOnlyList<string> files, string zipPath)
     {
         Exception? lastError = null;
         for (var attempt = 0; attempt < 8; attempt++)
@@ -257,7 +266,7 @@ internal sealed class ConvertEngine
             {
                 if (File.Exists(zipPath))
                     File.Delete(zipPath);
-                CreateZipSharingReads(outputFolder, zipPath);
+                CreateZipSharingReads(outputFolder, files, zipPath);
                 return;
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -274,11 +283,11 @@ internal sealed class ConvertEngine
     /// Entry names are relative to the folder with forward slashes. Files are opened with
     /// ReadWrite | Delete sharing, so a file another handle still holds open can be read.
     /// </summary>
-    private static void CreateZipSharingReads(string outputFolder, string zipPath)
+    private static void CreateZipSharingReads(string outputFolder, IReadOnlyList<string> files, string zipPath)
     {
         var prefix = Path.TrimEndingDirectorySeparator(Path.GetFullPath(outputFolder)) + Path.DirectorySeparatorChar;
         using var archive = ZipFile.Open(zipPath, ZipArchiveMode.Create);
-        foreach (var file in Directory.EnumerateFiles(outputFolder, "*", SearchOption.AllDirectories))
+        foreach (var file in files)
         {
             var fullPath = Path.GetFullPath(file);
             // Skips any enumerated path that does not resolve under the root.

@@ -118,10 +118,15 @@ internal static class NativeConverters
         using var staging = NativeConversionSourceStaging.Create(sourcePath, outputDirectory);
         var input = staging.PathForNative;
 
-        // An .mzjson source is already in the target form, so no native call is made and the
-        // CompletedWithMessages status is returned.
+        // An .mzjson source is already in the target form, so no native call is made: the source
+        // is copied where the outputs go and the CompletedWithMessages status is returned.
         if (IsMzjsonPath(sourcePath))
+        {
+            var copyPath = Path.Combine(outputDirectory, Path.GetFileNameWithoutExtension(sourcePath) + ".mzjson");
+            if (!string.Equals(Path.GetFullPath(copyPath), Path.GetFullPath(sourcePath), StringComparison.OrdinalIgnoreCase))
+                File.Copy(sourcePath, copyPath, overwrite: true);
             return (int)FenleLioSeEnums.ConversionStatusStates.CompletedWithMessages;
+        }
 
         if (IsValidInDesign(input) || IsValidInDesign(sourcePath))
             return InvokeWithProgress(input, outputDirectory, licenseId, lowRes, link, progress, ConvertInDesignFileToMzjson, NativeConverters.IndesignNative.SetProgressCallbacks);
