@@ -476,10 +476,9 @@ namespace Convert2IDML
 
 	    void _fileStatusUpdateDispatcher_FileStatusUpdateEvent(object sender, Dictionary<Guid, FileTracking> e)
 	    {
-		    var fileData = new FileConversionData();
-		    // New drops are refused while earlier files are still being cancelled. The normal
+		    // New drops are refused while tracked files are still being cancelled. The normal
 		    // prompt returns once that is over.
-		    if (fileData.IsCancellationInProcess(_theFileData))
+		    if (_fileTracking.Values.Any(file => file.Status == FenleLioSeEnums.ConversionStatusStates.CancellationRequested))
 		    {
 			    dropZone.AllowDrop                   = false;
 			    txtFileDropMessage.Text              = "Files cannot be submitted until previously submitted files are being cancelled";
@@ -495,10 +494,10 @@ namespace Convert2IDML
 
         void _fileStatusUpdateDispatcher_FileConversionCancelAllFiles(object sender, EventArgs e)
         {
-            // Cancel all marks every file. A file still converting only moves to
-            // CancellationRequested so it can stop, while every other file, finished ones
-            // included, becomes Cancelled at once.
-            foreach (var file in _fileTracking)
+            // Cancel all marks every file not yet finished. A file still converting only moves to
+            // CancellationRequested so it can stop, while a file still waiting becomes Cancelled
+            // at once.
+            foreach (var file in _fileTracking.Where(file => file.Value.Status is FenleLioSeEnums.ConversionStatusStates.Unsubmitted or FenleLioSeEnums.ConversionStatusStates.WaitingForStart or FenleLioSeEnums.ConversionStatusStates.InConversion))
             {
                 file.Value.IsCancelled = true;
                 if(file.Value.Status == FenleLioSeEnums.ConversionStatusStates.InConversion)
@@ -539,21 +538,17 @@ namespace Convert2IDML
                 return;
 
             var menuItem     = sender as MenuItem;
-            var menuHeader   = menuItem.Header;
+            var file         = (string)menuItem.Tag;
             var validator    = EnsureMainWindowFileValidator();
             var buildName    = _c2IdmlApplication.ApplicationBuildName();
 
-            // A ToArray copy is walked. Of the paths whose text contains the clicked name and are
-            // valid for this build, the oldest one is converted, and only that one.
-            foreach (var file in _recentFileList.ToArray())
+            // The item's Tag holds the full path it stands for; that file alone is converted when
+            // it is valid for this build.
+            if (validator.IsValidForBuild(file, buildName))
             {
-                if (file.Contains(menuHeader.ToString()) && validator.IsValidForBuild(file, buildName))
-                {
-                    var convertOneFile = new List<string>();
-                    convertOneFile.Add(file);
-                    ConvertFiles(convertOneFile);
-                    return;
-                }
+                var convertOneFile = new List<string>();
+                convertOneFile.Add(file);
+                ConvertFiles(convertOneFile);
             }
         }
 
@@ -811,8 +806,11 @@ namespace Convert2IDML
                 if (MessageBoxResult.No == result)
                     return;
 
-                // This branch only ticks the radio button. The Click handler that saves the choice
-                // does not fire when IsChecked is set from code.
+                // The choice is saved here, since the Click handler that saves it does not fire
+                // when IsChecked is set from code.
+                FenleLioSettingsUtilities settings = new FenleLioSettingsUtilities();
+                _applicationPreferences.OpenWithApplicationType = (int)FenleLioSeEnums.PostConversionApplicationTypeToOpen.SystemDefaultApplication;
+                settings.SaveSettingsToDisk(_applicationPreferences);
                 rbSystemDefaultApplication.IsChecked = true;
             }
             
@@ -1103,9 +1101,9 @@ namespace Convert2IDML
 	            {
 		            var eachFile = new MenuItem();
 		            var file                         = new FileInfo(curFile);
-		            // Only the file name is shown. The click handler must find the full path again
-		            // from that name.
+		            // Only the file name is shown; the Tag carries the full path for the click.
 		            eachFile.Header                  = file.Name;
+		            eachFile.Tag                     = curFile;
 		            eachFile.HorizontalAlignment     = HorizontalAlignment.Center;
 		            eachFile.HorizontalContentAlignment
 			                                         = HorizontalAlignment.Stretch;
@@ -1358,6 +1356,9 @@ namespace Convert2IDML
                             if (MessageBoxResult.No == result)
                                 return;
 
+                            FenleLioSettingsUtilities settings = new FenleLioSettingsUtilities();
+                            _applicationPreferences.OpenWithApplicationType = (int)FenleLioSeEnums.PostConversionApplicationTypeToOpen.SystemDefaultApplication;
+                            settings.SaveSettingsToDisk(_applicationPreferences);
                             rbSystemDefaultApplication.IsChecked = true;
                         }
                         ConvertFiles(otherFiles);
@@ -1494,10 +1495,10 @@ namespace Convert2IDML
 
             if (fileOpenDialog.ShowDialog() == true)
             {
-                // The product name from the executable's version info becomes the display name.
-                // Only the file name, not the folder, is stored as the executable.
+                // The product name from the executable's version info becomes the display name,
+                // and the full path is stored as the executable.
                 var idApplication                 = System.Diagnostics.FileVersionInfo.GetVersionInfo(fileOpenDialog.FileName).ProductName;
-                var idApplicationFile             = Path.GetFileName(fileOpenDialog.FileName);
+                var idApplicationFile             = fileOpenDialog.FileName;
                 txtOpenIdmlAppPathName.Text       = idApplication;
                 var settings                      = new FenleLioSettingsUtilities();
                 _applicationPreferences.UserSpecifiedApplication = idApplication;

@@ -118,6 +118,9 @@ namespace Convert2IDML.ConversionWizard
                 case nameof(ConversionWizardViewModel.ShowPreviewBanner):
                     RefreshPreviewPresentation();
                     break;
+                case nameof(ConversionWizardViewModel.OutputLocationSummary):
+                    UpdateHeaderControls();
+                    break;
                 case nameof(ConversionWizardViewModel.Phase):
                     UpdateHeaderControls();
                     UpdateSearchControls();
@@ -260,6 +263,7 @@ namespace Convert2IDML.ConversionWizard
         {
             bool searching = _viewModel!.Phase == ConversionWizardViewModel.PhaseKind.Searching;
             NewSearchButton.Visibility = searching ? Visibility.Collapsed : Visibility.Visible;
+            MiddleTruncateTextBlockBehavior.Apply(OutputLocationValueText, _viewModel.OutputLocationSummary, MiddleTruncateMode.OutputLocationSummary);
         }
 
         private void UpdatePreviewBanner()

@@ -492,10 +492,9 @@ namespace Convert2IDML.ConversionWizard
                 if (_syncingOutputLocation)
                     return;
                 var settings = OutputLocationSettings.GetSettings();
-                // Choosing Other with no stored folder while the saved mode is already
-                // user-specified opens the folder picker instead of saving an empty destination.
-                if (settings.DirectoryDestination == FenleLioSeEnums.DirectoryOutputType.UserSpecifiedLocation &&
-                    string.IsNullOrEmpty(settings.UserSpecifiedDirectoryDestination))
+                // Choosing Other with no stored folder opens the folder picker instead of saving an
+                // empty destination.
+                if (string.IsNullOrEmpty(settings.UserSpecifiedDirectoryDestination))
                 {
                     _viewModel.ChooseOutputFolder();
                 }

@@ -140,6 +140,7 @@ public sealed class ConversionWizardViewModel : ViewModelBase
             if (SetProperty(ref _searchScopeChoice, value))
             {
                 ConversionWizardPreferences.SaveSearchScopeMode(value);
+                OnPropertyChanged(nameof(CanBeginSearch));
             }
         }
     }

@@ -26,7 +26,6 @@ namespace Convert2IDML.FileConversionSE
     {
 
         //Fields
-        private bool _isFileProcessing;
         private int _numberConcurrentFileConversions = 1;
         private ILogService _loggingService;
         private xxCaldenixSE _applicationPreferences;
@@ -121,7 +120,7 @@ namespace Convert2IDML.FileConversionSE
                     fileTracking.FileVersion = GetInDesignFileVersion(fileTracking.TargetFileNameWithPath);
                     fileTracking.ApplicationVersion = _applicationPreferences.ApplicationVersion;
                     fileTracking.LowResolutionSettingState = lowRes.Mode;
-                    fileTracking.ApplicationLicenseId = _applicationPreferences.ApplicationLic;
+                    fileTracking.ApplicationLicenseId = Application.Current.Properties["licenseID"] as string;
                     fileTracking.ApplicationNameVersion = "FenleLio SE V1.2.5";
 
                     _fileConversionTrackingDictionary.Add(fileGuid, fileTracking);
@@ -228,7 +227,7 @@ namespace Convert2IDML.FileConversionSE
 
             CountlyAnalytics countlyAnalytics = new CountlyAnalytics(_mainWindow);
 
-            _isFileProcessing = true;
+            _mainWindow.IsFileProcessing = true;
 
             _fileStatusUpdateDispatcher.BroadcastFileConversionsStarted();
 
@@ -317,7 +316,7 @@ namespace Convert2IDML.FileConversionSE
                 }
             }); // Task.Run
 
-            _isFileProcessing = false;
+            _mainWindow.IsFileProcessing = false;
 
             return conversionResults;
         }
@@ -398,7 +397,9 @@ namespace Convert2IDML.FileConversionSE
                 ShowStatusWindow();
                 _fileStatusUpdateDispatcher.BroadcastFileConversionList(_fileConversionTrackingDictionary);
             }
-            else if (aFileConverionResult.StatusCode == -2)
+            // A file the user cancelled also ends with -2; it goes to the cancellation branch below.
+            else if (aFileConverionResult.StatusCode == -2
+                     && _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].Status != FenleLioSeEnums.ConversionStatusStates.CancellationRequested)
             {
                 _loggingService.AddInformationEntry("This PDF document is password protected: " + _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].TargetFileName);
                 _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].Status = FenleLioSeEnums.ConversionStatusStates.PDFLocked;

@@ -98,9 +98,10 @@ namespace Convert2IDML.WindowsForms
 				this.Close();
 				MessageBox.Show("Your registration information has been successfully submitted to Talvevia.");
 
-				// This unboxing throws if "initialActivation" was never set. When it is true, the
-				// main window is shown only on this first successful registration.
-				if ((bool)Application.Current.Properties["initialActivation"])
+				// "initialActivation" is set only on an unlicensed start; a missing value counts as
+				// false. When it is true, the main window is shown only on this first successful
+				// registration.
+				if (Application.Current.Properties["initialActivation"] is true)
 				{
 					Application.Current.Properties["initialActivation"] = false;
 					this._mainForm.Show();
@@ -138,8 +139,7 @@ namespace Convert2IDML.WindowsForms
 			registrationHeaderData.Add("mzFirstName", txtFirstName.Text);
 			registrationHeaderData.Add("mzLastName", txtLastName.Text);
 			registrationHeaderData.Add("mzCompany", txtCompanyName.Text);
-			// Job title is always sent as empty, even though SetJobTitle can read the selection.
-			registrationHeaderData.Add("mzJobTitle", "");
+			registrationHeaderData.Add("mzJobTitle", SetJobTitle());
 			registrationHeaderData.Add("mzAddress", txtAddress.Text);
 			registrationHeaderData.Add("mzCity", txtCity.Text);
 			registrationHeaderData.Add("mzState", SetStateProvince());

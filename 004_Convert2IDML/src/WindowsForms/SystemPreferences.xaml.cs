@@ -26,9 +26,6 @@ namespace Convert2IDML.WindowsForms
             LoadInDesignVersions();
             SetDefaultVersionFromApplicationPreferences();
             SetAppearanceFromApplicationPreferences();
-            // The tab is hidden and RefreshMcpUi is not called from here, so the status and path
-            // text stays empty until an install or remove action refreshes it.
-            tabMcp.Visibility = Visibility.Collapsed;
         }
 
         private void ApplyProductIcon()
@@ -38,6 +35,7 @@ namespace Convert2IDML.WindowsForms
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
+            RefreshMcpUi();
         }
 
         private void McpHostExpander_Expanded(object sender, RoutedEventArgs e)
