@@ -806,11 +806,9 @@ namespace Convert2IDML
                 if (MessageBoxResult.No == result)
                     return;
 
-                // The choice is saved here, since the Click handler that saves it does not fire
-                // when IsChecked is set from code.
-                FenleLioSettingsUtilities settings = new FenleLioSettingsUtilities();
-                _applicationPreferences.OpenWithApplicationType = (int)FenleLioSeEnums.PostConversionApplicationTypeToOpen.SystemDefaultApplication;
-                settings.SaveSettingsToDisk(_applicationPreferences);
+                // The Click handler that saves the choice does not fire when IsChecked is set from
+                // code, so it is called here.
+                rbSystemDefaultApplication_Click(rbSystemDefaultApplication, null);
                 rbSystemDefaultApplication.IsChecked = true;
             }
             
@@ -847,9 +845,7 @@ namespace Convert2IDML
                             if (MessageBoxResult.No == result)
                                 return;
 
-                            FenleLioSettingsUtilities settings = new FenleLioSettingsUtilities();
-                            _applicationPreferences.OpenWithApplicationType = (int)FenleLioSeEnums.PostConversionApplicationTypeToOpen.SystemDefaultApplication;
-                            settings.SaveSettingsToDisk(_applicationPreferences);
+                            rbSystemDefaultApplication_Click(rbSystemDefaultApplication, null);
                             rbSystemDefaultApplication.IsChecked = true;
                         }
                         if (!ApplicationLicenseHelper.RequireLicenseOrShowActivation("drop"))
@@ -1356,9 +1352,7 @@ namespace Convert2IDML
                             if (MessageBoxResult.No == result)
                                 return;
 
-                            FenleLioSettingsUtilities settings = new FenleLioSettingsUtilities();
-                            _applicationPreferences.OpenWithApplicationType = (int)FenleLioSeEnums.PostConversionApplicationTypeToOpen.SystemDefaultApplication;
-                            settings.SaveSettingsToDisk(_applicationPreferences);
+                            rbSystemDefaultApplication_Click(rbSystemDefaultApplication, null);
                             rbSystemDefaultApplication.IsChecked = true;
                         }
                         ConvertFiles(otherFiles);
