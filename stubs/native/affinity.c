@@ -18,9 +18,7 @@ STUB_EXPORT int IsValidAffinityFile(const u16char *inputPathFile)
 STUB_EXPORT void SetProgressCallbacks(stub_percent_cb percent, stub_message_cb message,
                                       const u16char *theId)
 {
-    char *id = stub_utf8(theId);
-    stub_set_callbacks((void *)percent, (void *)message, id, 0);
-    free(id);
+    stub_set_callbacks16((void *)percent, (void *)message, theId, 0);
 }
 
 STUB_EXPORT int ConvertAffinityFile(const u16char *in, const u16char *outDir,

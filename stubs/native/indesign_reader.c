@@ -25,9 +25,7 @@ STUB_EXPORT int IsValidMzjsonFile(const u16char *inputPathFile)
 STUB_EXPORT void SetProgressCallbacks(stub_percent_cb percent, stub_message_cb message,
                                       const u16char *theId)
 {
-    char *id = stub_utf8(theId);
-    stub_set_callbacks((void *)percent, (void *)message, id, 0);
-    free(id);
+    stub_set_callbacks16((void *)percent, (void *)message, theId, 0);
 }
 
 STUB_EXPORT int ConvertInDesignFile(const u16char *in, const u16char *outDir,
@@ -56,14 +54,7 @@ STUB_EXPORT int ConvertPdfFileToMzjson(const u16char *in, const u16char *outDir,
                                        const u16char *licenseId, const u16char *appNameVersion,
                                        int loResMode, int linkLoRes)
 {
-    char *p = stub_utf8(in);
-    int locked = p && stub_check_pdf(p) && stub_pdf_encrypted(p);
-    free(p);
-    if (locked) {
-        stub_progress(100, "This PDF document is password protected");
-        return STUB_PASSWORD_PDF;
-    }
-    return stub_convert16(in, outDir, stub_check_pdf, "pdf", ".mzjson", 1);
+    return stub_convert_pdf16(in, outDir, ".mzjson");
 }
 
 STUB_EXPORT int ConvertQuarkFileToMzjson(const u16char *in, const u16char *outDir,
@@ -71,10 +62,7 @@ STUB_EXPORT int ConvertQuarkFileToMzjson(const u16char *in, const u16char *outDi
                                          const u16char *appNameVersion, int loResMode,
                                          int linkLoRes, int allLayouts)
 {
-    char *p = stub_utf8(in);
-    int layouts = (p && allLayouts) ? stub_quark_layouts(p) : 1;
-    free(p);
-    return stub_convert16(in, outDir, stub_check_quark, "qxp", ".mzjson", layouts > 0 ? layouts : 1);
+    return stub_convert_quark16(in, outDir, ".mzjson", allLayouts);
 }
 
 STUB_EXPORT int ConvertMsPublisherFileToMzjson(const u16char *in, const u16char *outDir,

@@ -17,20 +17,11 @@ STUB_EXPORT int IsValidPdfFile(const u16char *inputPathFile)
 STUB_EXPORT void SetProgressCallbacks(stub_percent_cb percent, stub_message_cb message,
                                       const u16char *theId)
 {
-    char *id = stub_utf8(theId);
-    stub_set_callbacks((void *)percent, (void *)message, id, 0);
-    free(id);
+    stub_set_callbacks16((void *)percent, (void *)message, theId, 0);
 }
 
 STUB_EXPORT int ConvertPdfFile(const u16char *in, const u16char *outDir, const u16char *licenseId,
                                const u16char *appNameVersion, int loResMode, int linkLoRes)
 {
-    char *p = stub_utf8(in);
-    int locked = p && stub_check_pdf(p) && stub_pdf_encrypted(p);
-    free(p);
-    if (locked) {
-        stub_progress(100, "This PDF document is password protected");
-        return STUB_PASSWORD_PDF;
-    }
-    return stub_convert16(in, outDir, stub_check_pdf, "pdf", ".idml", 1);
+    return stub_convert_pdf16(in, outDir, ".idml");
 }

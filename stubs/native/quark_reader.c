@@ -26,17 +26,12 @@ STUB_EXPORT double FileVersion(const u16char *inputPathFile)
 STUB_EXPORT void SetProgressCallbacks(stub_percent_cb16 percent, stub_message_cb16 message,
                                       const u16char *theId)
 {
-    char *id = stub_utf8(theId);
-    stub_set_callbacks((void *)percent, (void *)message, id, 1);
-    free(id);
+    stub_set_callbacks16((void *)percent, (void *)message, theId, 1);
 }
 
 STUB_EXPORT int ConvertQuarkFile(const u16char *in, const u16char *outDir,
                                  const u16char *licenseId, const u16char *appNameVersion,
                                  int loResMode, int linkLoRes, int allLayouts)
 {
-    char *p = stub_utf8(in);
-    int layouts = (p && allLayouts) ? stub_quark_layouts(p) : 1;
-    free(p);
-    return stub_convert16(in, outDir, stub_check_quark, "qxp", ".idml", layouts > 0 ? layouts : 1);
+    return stub_convert_quark16(in, outDir, ".idml", allLayouts);
 }

@@ -94,6 +94,13 @@ void stub_set_callbacks(void *percent, void *message, const char *id, int wideSt
     g_id16 = g_id ? utf16_of(g_id) : NULL;
 }
 
+void stub_set_callbacks16(void *percent, void *message, const u16char *id, int wideStrings)
+{
+    char *id8 = stub_utf8(id);
+    stub_set_callbacks(percent, message, id8, wideStrings);
+    free(id8);
+}
+
 void stub_progress(int percent, const char *message)
 {
     if (g_wide) {
@@ -394,4 +401,25 @@ int stub_convert16(const u16char *in, const u16char *outDir, stub_check check,
     free(a);
     free(b);
     return rc;
+}
+
+int stub_convert_pdf16(const u16char *in, const u16char *outDir, const char *ext)
+{
+    char *p = stub_utf8(in);
+    int locked = p && stub_check_pdf(p) && stub_pdf_encrypted(p);
+    free(p);
+    if (locked) {
+        stub_progress(100, "This PDF document is password protected");
+        return STUB_PASSWORD_PDF;
+    }
+    return stub_convert16(in, outDir, stub_check_pdf, "pdf", ext, 1);
+}
+
+int stub_convert_quark16(const u16char *in, const u16char *outDir, const char *ext,
+                         int allLayouts)
+{
+    char *p = stub_utf8(in);
+    int layouts = (p && allLayouts) ? stub_quark_layouts(p) : 1;
+    free(p);
+    return stub_convert16(in, outDir, stub_check_quark, "qxp", ext, layouts > 0 ? layouts : 1);
 }

@@ -26,6 +26,8 @@ typedef void (*stub_message_cb16)(const u16char *statusMessage, const u16char *f
 
 /* The id is copied, so the caller may free its buffer after registering. */
 void stub_set_callbacks(void *percent, void *message, const char *id, int wideStrings);
+/* The same, for an id that arrives as UTF-16. */
+void stub_set_callbacks16(void *percent, void *message, const u16char *id, int wideStrings);
 void stub_progress(int percent, const char *message);
 
 /* UTF-16 to a malloc'd UTF-8 string (NULL for NULL). */
@@ -53,6 +55,12 @@ int stub_convert(const char *in, const char *outDir, stub_check check, const cha
                  const char *ext, int layouts);
 int stub_convert16(const u16char *in, const u16char *outDir, stub_check check,
                    const char *sourceFormat, const char *ext, int layouts);
+
+/* PDF: an encrypted file is refused with STUB_PASSWORD_PDF. Quark: with allLayouts != 0 every
+ * layout the file holds is written, else only the first. */
+int stub_convert_pdf16(const u16char *in, const u16char *outDir, const char *ext);
+int stub_convert_quark16(const u16char *in, const u16char *outDir, const char *ext,
+                         int allLayouts);
 
 /* Adapters so the version checks fit stub_check. */
 int stub_check_indesign(const char *path);
