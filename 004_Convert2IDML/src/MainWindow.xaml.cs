@@ -497,7 +497,7 @@ namespace Convert2IDML
             // Cancel all marks every file not yet finished. A file still converting only moves to
             // CancellationRequested so it can stop, while a file still waiting becomes Cancelled
             // at once.
-            foreach (var file in _fileTracking.Where(file => file.Value.Status is FenleLioSeEnums.ConversionStatusStates.Unsubmitted or FenleLioSeEnums.ConversionStatusStates.WaitingForStart or FenleLioSeEnums.ConversionStatusStates.InConversion))
+            foreach (var file in _fileTracking.Where(file => ConversionStatus.IsCancellable(file.Value.Status)))
             {
                 file.Value.IsCancelled = true;
                 if(file.Value.Status == FenleLioSeEnums.ConversionStatusStates.InConversion)

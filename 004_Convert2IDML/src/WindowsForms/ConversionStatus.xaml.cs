@@ -123,12 +123,15 @@ namespace Convert2IDML.WindowsForms
             _ => (ConversionStatusStatesFontColor.WaitingForStart, ConversionStatusStatesFontWeight.WaitingForStart)
         };
 
-        private static bool IsPending(FileData file) =>
-            file.Status == FenleLioSeEnums.ConversionStatusStates.Unsubmitted ||
-            file.Status == FenleLioSeEnums.ConversionStatusStates.WaitingForStart;
+        private static bool IsPending(FenleLioSeEnums.ConversionStatusStates status) =>
+            status == FenleLioSeEnums.ConversionStatusStates.Unsubmitted ||
+            status == FenleLioSeEnums.ConversionStatusStates.WaitingForStart;
 
-        private static bool IsCancellable(FileData file) =>
-            IsPending(file) || file.Status == FenleLioSeEnums.ConversionStatusStates.InConversion;
+        /// <summary>A file not yet finished: queued or converting. Cancel All acts on these.</summary>
+        internal static bool IsCancellable(FenleLioSeEnums.ConversionStatusStates status) =>
+            IsPending(status) || status == FenleLioSeEnums.ConversionStatusStates.InConversion;
+
+        private static bool IsCancellable(FileData file) => IsCancellable(file.Status);
 
         /// <summary>
         /// Cancelling needs a file that has not finished; the list can only be cleared once nothing
@@ -157,7 +160,7 @@ namespace Convert2IDML.WindowsForms
             foreach (var file in selected)
             {
                 _loggingService.AddInformationEntry("Status window: cancel requested for " + file.FileNameWithPath);
-                if (IsPending(file))
+                if (IsPending(file.Status))
                     _statusDispatcher?.CancelFutureFileConversion(file.FileTrackingId);
                 else
                     _statusDispatcher?.RequestFileConversionCancellation(file.FileTrackingId);
