@@ -1323,9 +1323,7 @@ namespace Convert2IDML
                     var result                   = MessageBox.Show("The application preferences after conversion have been set to open the IDML in a specific application but an application was not selected.  If you proceed by clicking Yes the System Default Application will be used instead.  Click Yes to proceed using the System Default.  Clicking No will stop the conversion of this file(s).",
                         "IDML Application Used to Open File is set to Default Application",MessageBoxButton.YesNo);
                     if (MessageBoxResult.No == result) return;
-                    FenleLioSettingsUtilities settings = new FenleLioSettingsUtilities();
-                    _applicationPreferences.OpenWithApplicationType = (int)FenleLioSeEnums.PostConversionApplicationTypeToOpen.SystemDefaultApplication;
-                    settings.SaveSettingsToDisk(_applicationPreferences);
+                    rbSystemDefaultApplication_Click(rbSystemDefaultApplication, null);
                     rbSystemDefaultApplication.IsChecked = true;
                 }
                 ConvertFiles(otherFiles);
