@@ -12,6 +12,10 @@ public sealed class WorkerProcessTests : IDisposable
     private static readonly JsonSerializerOptions Wire = new(JsonSerializerDefaults.Web);
     private readonly string _folder = Directory.CreateTempSubdirectory("worker-tests-").FullName;
 
+    // The tests play the host: their signing secret reaches the workers they start through the environment.
+    static WorkerProcessTests() => Environment.SetEnvironmentVariable(ConversionJobTokenSigner.SecretVariable,
+        Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)));
+
     public void Dispose() => Directory.Delete(_folder, recursive: true);
 
     [Fact]
@@ -34,6 +38,7 @@ public sealed class WorkerProcessTests : IDisposable
     [InlineData("tampered", "DigestMismatch")]
     [InlineData("expired", "Expired")]
     [InlineData("reused", "Reused")]
+    [InlineData("other host run", "InvalidSignature")]
     public void Refuses_a_token_that_does_not_hold_with_exit_2(string kind, string reason)
     {
         // The source does not exist, so a job that got past the token would fail with exit 1.
@@ -64,10 +69,22 @@ public sealed class WorkerProcessTests : IDisposable
                 break;
         }
 
-        var (exitCode, stdout) = RunWorker(input);
+        // A worker started without this host's secret cannot verify what it signed.
+        var (exitCode, stdout) = kind == "other host run" ? RunWorker(input, hostSecret: false) : RunWorker(input);
 
         Assert.Equal(2, exitCode);
         Assert.Contains(reason, (string)JsonNode.Parse(stdout)!["error"]!);
+    }
+
+    [Fact]
+    public void A_token_marked_consumed_by_the_host_is_refused()
+    {
+        var job = MakeJob(Path.Combine(_folder, "a.indd"), Path.Combine(_folder, "a_idml", "a.idml"));
+        var token = ConversionJobTokenIssuer.Issue(job);
+
+        ConversionJobTokenIssuer.MarkConsumed(token.Claims.Jti);
+
+        Assert.Equal(ConversionJobTokenValidationError.Reused, ConversionJobTokenValidator.Validate(token, job));
     }
 
     [Theory]
@@ -99,7 +116,7 @@ public sealed class WorkerProcessTests : IDisposable
             new ValidationWorkerRequest { Path = path, DocumentType = WizardDocumentType.Pdf },
             ValidationWorkerRequest.WireOptions);
 
-        var (exitCode, stdout) = RunWorker(Request(pdf) + "\n" + Request(text) + "\n", ValidationWorkerRequest.WorkerSwitch);
+        var (exitCode, stdout) = RunWorker(Request(pdf) + "\n" + Request(text) + "\n", true, ValidationWorkerRequest.WorkerSwitch);
 
         Assert.Equal(0, exitCode);
         var answers = stdout.Split('\n', StringSplitOptions.RemoveEmptyEntries)
@@ -125,7 +142,7 @@ public sealed class WorkerProcessTests : IDisposable
     private static string InputJson(ConversionJobSpec job) =>
         JsonSerializer.Serialize(new ConversionWorkerInput { Job = job, Token = ConversionJobTokenIssuer.Issue(job) }, Wire);
 
-    private static (int ExitCode, string Stdout) RunWorker(string stdin, params string[] args)
+    private static (int ExitCode, string Stdout) RunWorker(string stdin, bool hostSecret = true, params string[] args)
     {
         var startInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "ConversionWorker.exe" : "ConversionWorker"))
         {
@@ -135,6 +152,8 @@ public sealed class WorkerProcessTests : IDisposable
         };
         foreach (var arg in args)
             startInfo.ArgumentList.Add(arg);
+        if (!hostSecret)
+            startInfo.Environment.Remove(ConversionJobTokenSigner.SecretVariable);
 
         using var process = Process.Start(startInfo)!;
         process.StandardInput.Write(stdin);

@@ -21,6 +21,17 @@ namespace Convert2IDML.Tests
         }
 
         [Fact]
+        public void A_token_the_host_marked_consumed_is_refused()
+        {
+            var job = Job();
+            var token = ConversionJobTokenIssuer.Issue(job);
+
+            ConversionJobTokenIssuer.MarkConsumed(token.Claims.Jti);
+
+            Assert.Equal(ConversionJobTokenValidationError.Reused, ConversionJobTokenValidator.Validate(token, job));
+        }
+
+        [Fact]
         public void Tampered_mismatched_and_expired_tokens_are_refused()
         {
             var job = Job();

@@ -40,12 +40,6 @@ public static class ConversionJobTokenIssuer
         return token;
     }
 
-    /// <summary>Idempotently mark a jti as consumed on the issuing side. Safe against double-calls.</summary>
-    public static void MarkConsumed(string jti)
-    {
-        lock (Lock)
-        {
-            ConsumedJtis.Add(jti);
-        }
-    }
+    /// <summary>Idempotently mark a jti as consumed in the validator's replay set. Safe against double-calls.</summary>
+    public static void MarkConsumed(string jti) => ConversionJobTokenValidator.MarkConsumed(jti);
 }

@@ -9,13 +9,19 @@ namespace Convert2IDML.ConversionWizard;
 /// The signature is hex-encoded, and Verify uses
 /// <see cref="CryptographicOperations.FixedTimeEquals"/> (no ==) so the result
 /// is resistant to timing side channels. The signing key is derived from the host bundle
-/// identifier plus static key material.
+/// identifier plus a random secret of this run, which the worker gets in its environment.
 /// </summary>
 public static class ConversionJobTokenSigner
 {
-    // Shared key-derivation material.
-    private const string TeamIdentifier = "TEAM_ID_PLACEHOLDER";
-    private const string StaticSalt = "STATIC_SALT_PLACEHOLDER";
+    /// <summary>The environment variable through which the host hands its signing secret to the worker it starts.</summary>
+    public const string SecretVariable = "CONVERSION_JOB_TOKEN_SECRET";
+
+    // A random secret per host run; a worker reads the one its host put in its environment.
+    private static readonly byte[] Secret =
+        TryDataFromHex(Environment.GetEnvironmentVariable(SecretVariable), out var secret) ? secret : RandomNumberGenerator.GetBytes(32);
+
+    /// <summary>The secret as the worker's environment carries it.</summary>
+    internal static string SecretHex => Convert.ToHexString(Secret);
 
     /// <summary>Canonical digest of a job, hex-encoded. Exposed so the broker can compare
     /// against an incoming token's JobDigest without re-signing.</summary>
@@ -64,8 +70,7 @@ public static class ConversionJobTokenSigner
     /// means a token signed by one host id can never be verified under another's derived key.</summary>
     private static byte[] SigningKey(string hostBundleIdentifier)
     {
-        string material = hostBundleIdentifier + TeamIdentifier + StaticSalt;
-        return SHA256.HashData(Encoding.UTF8.GetBytes(material));
+        return SHA256.HashData([.. Encoding.UTF8.GetBytes(hostBundleIdentifier), .. Secret]);
     }
 
     private static bool TryDataFromHex(string hex, out byte[] data)

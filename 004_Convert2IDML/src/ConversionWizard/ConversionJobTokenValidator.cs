@@ -39,6 +39,12 @@ public static class ConversionJobTokenValidator
         return null;
     }
 
+    /// <summary>Adds a jti to the replay set, so the token is refused as reused.</summary>
+    internal static void MarkConsumed(string jti)
+    {
+        lock (Lock) { ConsumedJtis.Add(jti); }
+    }
+
     public static void ResetForTesting()
     {
         lock (Lock) { ConsumedJtis.Clear(); }

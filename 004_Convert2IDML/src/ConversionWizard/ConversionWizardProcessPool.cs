@@ -52,7 +52,8 @@ public sealed class ConversionWizardProcessPool
             .FirstOrDefault(File.Exists);
     }
 
-    /// <summary>A hidden worker with its standard streams redirected as UTF-8 without a BOM.</summary>
+    /// <summary>A hidden worker with its standard streams redirected as UTF-8 without a BOM, and this run's
+    /// token signing secret in its environment.</summary>
     internal static ProcessStartInfo WorkerStartInfo(string workerPath, string arguments) =>
         new ProcessStartInfo(workerPath, arguments)
         {
@@ -63,7 +64,8 @@ public sealed class ConversionWizardProcessPool
             RedirectStandardError = true,
             StandardInputEncoding = Utf8,
             StandardOutputEncoding = Utf8,
-            StandardErrorEncoding = Utf8
+            StandardErrorEncoding = Utf8,
+            Environment = { [ConversionJobTokenSigner.SecretVariable] = ConversionJobTokenSigner.SecretHex }
         };
 
     public void StartJob(Guid itemId, ConversionJobSpec job, ConversionJobToken token)

@@ -189,8 +189,12 @@ public sealed class ConversionJobToken
 /// </summary>
 public static class ConversionJobTokenSigner
 {
-	private const string TeamIdentifier = "TEAM_ID_PLACEHOLDER";
-	private const string StaticSalt = "STATIC_SALT_PLACEHOLDER";
+	/// <summary>The environment variable through which the host hands its signing secret to the worker it starts.</summary>
+	public const string SecretVariable = "CONVERSION_JOB_TOKEN_SECRET";
+
+	// A random secret per host run; a worker reads the one its host put in its environment.
+	private static readonly byte[] Secret =
+		TryDataFromHex(Environment.GetEnvironmentVariable(SecretVariable), out var secret) ? secret : RandomNumberGenerator.GetBytes(32);
 
 	public static string Digest(ConversionJobSpec job)
 	{
@@ -237,8 +241,7 @@ public static class ConversionJobTokenSigner
 
 	private static byte[] SigningKey(string hostBundleIdentifier)
 	{
-		var input = hostBundleIdentifier + TeamIdentifier + StaticSalt;
-		return SHA256.HashData(Encoding.UTF8.GetBytes(input));
+		return SHA256.HashData([.. Encoding.UTF8.GetBytes(hostBundleIdentifier), .. Secret]);
 	}
 
 	private static bool TryDataFromHex(string hex, out byte[] data)
@@ -262,7 +265,7 @@ public static class ConversionJobTokenSigner
 }
 
 /// <summary>
-/// Issuer holding a per-process replay set so the host can pre-register tokens.
+/// Issuer holding a per-process set of the tokens it issued; MarkConsumed revokes one in the validator's replay set.
 /// </summary>
 public static class ConversionJobTokenIssuer
 {
@@ -299,13 +302,7 @@ public static class ConversionJobTokenIssuer
 		};
 	}
 
-	public static void MarkConsumed(string jti)
-	{
-		lock (Lock)
-		{
-			ConsumedJtis.Add(jti);
-		}
-	}
+	public static void MarkConsumed(string jti) => ConversionJobTokenValidator.MarkConsumed(jti);
 }
 
 public static class ConversionJobTokenValidator
@@ -354,6 +351,17 @@ public static class ConversionJobTokenValidator
 		}
 
 		return null;
+	}
+
+	/// <summary>
+	/// Adds a jti to the replay set, so the token is refused as reused.
+	/// </summary>
+	internal static void MarkConsumed(string jti)
+	{
+		lock (Lock)
+		{
+			ConsumedJtis.Add(jti);
+		}
 	}
 
 	/// <summary>
