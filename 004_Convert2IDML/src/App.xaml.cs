@@ -144,7 +144,8 @@ namespace Convert2IDML
 
                 Host.CreateDefaultBuilder()
                     .UseSerilog()
-                    .Build();
+                    .Build()
+                    .Dispose();
 
                 var services = new ServiceCollection();
                 ConfigureServices(services, configuration, Log.Logger);
@@ -231,12 +232,9 @@ namespace Convert2IDML
                         MessageBoxImage.Error);
                 }
 
-                // Shutdown is called only when explicit shutdown mode was already set; before that
-                // point the default mode still applies.
-                if (Current.ShutdownMode == ShutdownMode.OnExplicitShutdown)
-                {
-                    Current.Shutdown();
-                }
+                // No window is left to end the application, so it is shut down in either
+                // shutdown mode and the single-instance mutex is released.
+                Current.Shutdown();
             }
         }
 

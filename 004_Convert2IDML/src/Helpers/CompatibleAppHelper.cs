@@ -184,7 +184,11 @@ namespace Convert2IDML.Helpers
 
                         foreach (var subName in uninstallRoot.GetSubKeyNames())
                         {
-                            using var sub = uninstallRoot.OpenSubKey(subName);
+                            // An entry that cannot be opened is skipped; the rest of the hive is still scanned.
+                            RegistryKey openedSub;
+                            try { openedSub = uninstallRoot.OpenSubKey(subName); }
+                            catch { continue; }
+                            using var sub = openedSub;
                             var displayName = sub?.GetValue("DisplayName") as string;
                             var displayVersion = sub?.GetValue("DisplayVersion") as string;
                             var displayIcon = sub?.GetValue("DisplayIcon") as string;
@@ -348,7 +352,7 @@ namespace Convert2IDML.Helpers
         }
         /// <summary>
         /// Returns stdout, or an empty string if the process cannot start or throws. Stderr is
-        /// redirected but never read.
+        /// drained and dropped.
         /// </summary>
         private static string RunPs(string cmd)
         {
@@ -364,6 +368,8 @@ namespace Convert2IDML.Helpers
 
                 using var p = Process.Start(psi);
                 if (p == null) return string.Empty;
+                // stderr is drained alongside, so a full error pipe cannot stall PowerShell.
+                _ = p.StandardError.ReadToEndAsync();
                 // Reading to the end blocks until PowerShell closes stdout, so the 10-second wait
                 // below only limits the time after output has finished.
                 var output = p.StandardOutput.ReadToEnd();

@@ -236,6 +236,8 @@ namespace Convert2IDML.Helpers
             };
 
             using var p = Process.Start(psi);
+            // stderr is drained alongside, so a full error pipe cannot stall PowerShell.
+            _ = p.StandardError.ReadToEndAsync();
             string output = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
             return output;

@@ -67,9 +67,9 @@ namespace Convert2IDML.WindowsForms
             // rather than a negative width.
             const double headerPadding = 40.0;
             double targetWidth = Math.Max(0, expander.ActualWidth - headerPadding);
-            // Only widths that differ by more than half a pixel are reassigned, so rounding noise
-            // does not keep setting the width and starting further layout passes.
-            if (Math.Abs(header.Width - targetWidth) > 0.5)
+            // Only an unset width or one that differs by more than half a pixel is reassigned, so
+            // rounding noise does not keep setting the width and starting further layout passes.
+            if (double.IsNaN(header.Width) || Math.Abs(header.Width - targetWidth) > 0.5)
                 header.Width = targetWidth;
         }
 
