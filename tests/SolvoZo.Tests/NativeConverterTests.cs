@@ -15,6 +15,13 @@ public class NativeConverterTests
     /// <summary>A Quark stand-in file: "MMXPR" at offset 2, version 10, three layouts.</summary>
     private static readonly byte[] QuarkWithThreeLayouts = [0, 0, .. "MMXPR"u8, 0x33, 10, 3];
 
+    /// <summary>An InDesign stand-in file: the document GUID followed by "DOCUMENT".</summary>
+    private static readonly byte[] InDesignHeader =
+    [
+        0x06, 0x06, 0xED, 0xF5, 0xD8, 0x1D, 0x46, 0xE5, 0xBD, 0x31, 0xEF, 0xE7, 0xFE, 0x74, 0xB7, 0x1D,
+        .. "DOCUMENT"u8,
+    ];
+
     [Theory]
     [InlineData("report.pdf", "%PDF-1.7\n", "idml", 0, "report.idml")]
     [InlineData("report.pdf", "%PDF-1.7\n", "mzjson", 0, "report.mzjson")]
@@ -40,6 +47,26 @@ public class NativeConverterTests
         // PDF to mzjson runs in IndesignReader while its progress callbacks go to PdfReader.
         if (status == 0 && format == "idml")
             Assert.Equal(100, progress.Last());
+    }
+
+    [Fact]
+    public void Progress_callbacks_a_reader_still_holds_survive_a_garbage_collection()
+    {
+        var folder = McpSession.TempDirectory();
+        var indesign = Path.Combine(folder, "brochure.indd");
+        File.WriteAllBytes(indesign, InDesignHeader);
+        var pdf = Path.Combine(folder, "report.pdf");
+        File.WriteAllText(pdf, "%PDF-1.7\n");
+        var progress = new List<int>();
+
+        Assert.Equal(0, NativeConverters.ConvertToIdml(indesign, folder, "", false, false, progress.Add));
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        GC.Collect();
+        // IndesignReader writes the PDF's mzjson and reports progress through the callbacks it was
+        // given for the InDesign file.
+        Assert.Equal(0, NativeConverters.ConvertToMzjson(pdf, folder, "", false, false, progress.Add));
+        Assert.True(File.Exists(Path.Combine(folder, "report.mzjson")));
     }
 
     [Theory]

@@ -74,9 +74,15 @@ internal sealed class ConvertRequest
         if (arguments.TryGetProperty("resolution", out var resolutionElement) &&
             resolutionElement.ValueKind == JsonValueKind.Number)
         {
-            // GetInt32 throws on a fraction or a value outside the int range, such as 1.5 or
-            // 3000000000, instead of returning an error payload.
-            resolution = resolutionElement.GetInt32();
+            // A fraction or a value outside the int range, such as 1.5 or 3000000000, is an
+            // argument error.
+            if (!resolutionElement.TryGetInt32(out var resolutionValue))
+            {
+                error = ArgError("resolution must be an integer.");
+                return false;
+            }
+
+            resolution = resolutionValue;
         }
 
         request = new ConvertRequest

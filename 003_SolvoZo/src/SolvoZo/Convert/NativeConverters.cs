@@ -142,6 +142,14 @@ internal static class NativeConverters
         return -1000;
     }
 
+    // Held in static fields: a library keeps the callbacks it was given and calls them again in a
+    // later conversion (IndesignReader also writes the other readers' mzjson), so a delegate passed
+    // only as a temporary can be collected while native code still calls it. The percent callback
+    // reports to the progress of the conversion under way; ConvertService runs one at a time.
+    private static readonly ProgressCb PercentCallback = (value, _) => _currentProgress?.Invoke(value);
+    private static readonly ProgressCb MessageCallback = (_, _) => { };
+    private static Action<int>? _currentProgress;
+
     /// <summary>
     /// Registers progress callbacks with the chosen library, then runs the conversion; every
     /// unmanaged string is freed in finally whatever the outcome.
@@ -165,13 +173,10 @@ internal static class NativeConverters
         try
         {
             theIdPtr = Marshal.StringToHGlobalUni(Guid.NewGuid().ToString());
-            // The delegates must stay alive while native code can call them; here they are only
-            // referenced until this method returns.
-            ProgressCb percent = (value, _) => progress?.Invoke(value);
-            ProgressCb message = (_, _) => { };
+            _currentProgress = progress;
             // Callbacks are registered before the conversion starts, so progress from the start of
             // the run reaches the caller.
-            setProgress(percent, message, theIdPtr);
+            setProgress(PercentCallback, MessageCallback, theIdPtr);
 
             sourcePtr = Marshal.StringToHGlobalUni(source);
             // A single trailing backslash is removed before the directory is passed to native

@@ -418,7 +418,9 @@ internal sealed class McpJsonRpcServer
         var rest = span.Slice(newlineIndex + 1).ToArray();
         pending.Clear();
         pending.Write(rest);
-        return message.Length > 0;
+        // An empty line is returned too, and dropped by HandleMessage as unparseable, so the
+        // messages after it are still extracted from this read.
+        return true;
     }
 
     private static bool StartsWithAscii(ReadOnlySpan<byte> span, string ascii)
