@@ -9,9 +9,11 @@ public class FileConversionData
 {
     public List<FileData> UpdateFileStatusInConversion(Guid desiredFileTrackingId, List<FileData> fileData)
     {
-        // FindConversionIndex returns 0 when the id is absent, so an unknown id updates the first
-        // entry; an empty list throws ArgumentOutOfRangeException.
+        // An id that is not in the list (for example a file removed during conversion) changes
+        // nothing.
         var foundAtIndex = FindConversionIndex(desiredFileTrackingId, fileData);
+        if (foundAtIndex < 0)
+            return fileData;
 
         fileData[foundAtIndex].Status = FenleLioSeEnums.ConversionStatusStates.InConversion;
         fileData[foundAtIndex].FileConversionStatusDisplayText = "Converting";
@@ -22,6 +24,8 @@ public class FileConversionData
     public List<FileData> UpdateFileStatusToCompletedSuccessfully(Guid desiredFileTrackingId, List<FileData> fileData)
     {
         var foundAtIndex = FindConversionIndex(desiredFileTrackingId, fileData);
+        if (foundAtIndex < 0)
+            return fileData;
         
         fileData[foundAtIndex].Status = FenleLioSeEnums.ConversionStatusStates.CompletedSuccessfully;
         fileData[foundAtIndex].FileConversionStatusDisplayText = "Conversion Completed";
@@ -32,6 +36,8 @@ public class FileConversionData
     public List<FileData> UpdateFileStatusToErrorStatus(Guid desiredFileTrackingId, List<FileData> fileData)
     {
         var foundAtIndex = FindConversionIndex(desiredFileTrackingId, fileData);
+        if (foundAtIndex < 0)
+            return fileData;
         
         fileData[foundAtIndex].Status = FenleLioSeEnums.ConversionStatusStates.AbortedWithError;
         fileData[foundAtIndex].FileConversionStatusDisplayText = "Error Encountered";
@@ -42,6 +48,8 @@ public class FileConversionData
     public List<FileData> UpdateFileStatusToCancelled(Guid desiredFileTrackingId, List<FileData> fileData)
     {
         var foundAtIndex = FindConversionIndex(desiredFileTrackingId, fileData);
+        if (foundAtIndex < 0)
+            return fileData;
         
         fileData[foundAtIndex].Status = FenleLioSeEnums.ConversionStatusStates.Cancelled;
         fileData[foundAtIndex].FileConversionStatusDisplayText = "Cancelled";
@@ -52,6 +60,8 @@ public class FileConversionData
     public List<FileData> UpdateFileStatusToCancellationRequested(Guid desiredFileTrackingId, List<FileData> fileData)
     {
         var foundAtIndex = FindConversionIndex(desiredFileTrackingId, fileData);
+        if (foundAtIndex < 0)
+            return fileData;
         
         fileData[foundAtIndex].Status = FenleLioSeEnums.ConversionStatusStates.CancellationRequested;
         fileData[foundAtIndex].FileConversionStatusDisplayText = "Cancelling";
@@ -66,6 +76,8 @@ public class FileConversionData
     public List<FileData> UpdatePendingConversionToCancelled(Guid desiredFileTrackingId, List<FileData> fileData)
     {
         var foundAtIndex = FindConversionIndex(desiredFileTrackingId, fileData);
+        if (foundAtIndex < 0)
+            return fileData;
         
         fileData[foundAtIndex].Status = FenleLioSeEnums.ConversionStatusStates.Cancelled;
         fileData[foundAtIndex].IsCancelled = true;
@@ -92,12 +104,11 @@ public class FileConversionData
             return foundCancellation;
     }
     /// <summary>
-    /// Returns the first matching index, or 0 if none matches, which is indistinguishable from a
-    /// match at index 0.
+    /// Returns the first matching index, or -1 if none matches.
     /// </summary>
     public int FindConversionIndex(Guid desiredFileTrackingId, List<FileData> fileData)
     {
-        var foundAtIndex = 0;
+        var foundAtIndex = -1;
         for (var i = 0; i < fileData.Count; i++)
         {
             if (fileData[i].FileTrackingId == desiredFileTrackingId)

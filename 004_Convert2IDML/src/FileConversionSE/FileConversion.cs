@@ -77,7 +77,7 @@ namespace Convert2IDML.FileConversionSE
         /// The main method for file conversion operations - converts InDesign, PDF, or QuarkXpress files to IDML
         /// </summary>
         /// <param name="submittedFileList"></param>
-        public void ConvertFiles(List<string> submittedFileList)
+        public async void ConvertFiles(List<string> submittedFileList)
         {
             try
             {
@@ -137,27 +137,30 @@ namespace Convert2IDML.FileConversionSE
                 // Launch conversion
                 if(_c2IdmlApplication.ApplicationBuildName() == "FENLELIOSE")
                 {
-                    ConvertInDesignFileToIDML();
+                    await ConvertInDesignFileToIDML();
                 }
 
                 if(_c2IdmlApplication.ApplicationBuildName() == "QXPMARKZSE")
                 {
-                    ConvertQuarkExpressFileToIDML();
+                    await ConvertQuarkExpressFileToIDML();
                 }
 
                 if (_c2IdmlApplication.ApplicationBuildName() == "PDFMARKZSE")
                 {
-                    ConvertPdfFileToIDML();
+                    await ConvertPdfFileToIDML();
                 }
 
                 if (_c2IdmlApplication.ApplicationBuildName() == "OMNIMARKZSE")
                 {
-                    ConvertUnknownToIDML();
+                    await ConvertUnknownToIDML();
                 }
 
             }
-            catch (Exception)
+            catch (Exception error)
             {
+                LogBatchPreconversionHalt(submittedFileList, error.Message);
+                if (_displayMessages)
+                    MessageBox.Show(error.Message, "FenleLioSE File Conversion Information", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
 
@@ -231,13 +234,16 @@ namespace Convert2IDML.FileConversionSE
 
             _fileStatusUpdateDispatcher.BroadcastFileConversionsStarted();
 
+            // Taken here on the UI thread, which adds the files of a later batch to the shared
+            // dictionary while this one runs.
+            var trackedFiles = new List<KeyValuePair<Guid, FileTracking>>(_fileConversionTrackingDictionary);
 
             await Task.Run(() =>
             {
                 try
                 {
                     Parallel.ForEach(
-                        _fileConversionTrackingDictionary,
+                        trackedFiles,
                         new ParallelOptions { MaxDegreeOfParallelism = this._numberConcurrentFileConversions },
                         (element, state) =>
                         {
@@ -249,12 +255,12 @@ namespace Convert2IDML.FileConversionSE
                                 return;
                             }
 
-                            bool isCancelled = _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].IsCancelled;
+                            bool isCancelled = aFileConversion.IsCancelled;
 
                             if (aFileConversion.Status == FenleLioSeEnums.ConversionStatusStates.Unsubmitted && !isCancelled)
                             {
 
-                                _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].Status = FenleLioSeEnums.ConversionStatusStates.WaitingForStart;
+                                aFileConversion.Status = FenleLioSeEnums.ConversionStatusStates.WaitingForStart;
 
 
                                 Task.Factory.StartNew(() =>
@@ -287,8 +293,21 @@ namespace Convert2IDML.FileConversionSE
                                 }
                                 else
                                 {
-                                    aFileConverionResult =
-                                        _workerClient.Convert(aFileConversion, sourceType);
+                                    try
+                                    {
+                                        aFileConverionResult =
+                                            _workerClient.Convert(aFileConversion, sourceType);
+                                    }
+                                    catch (Exception error)
+                                    {
+                                        // A failed worker call ends this file with an error, not the batch.
+                                        aFileConverionResult = new FileConversionResults
+                                        {
+                                            StatusCode = -1,
+                                            ErrorDetail = error.Message,
+                                            TimeConversionFinished = DateTime.Now
+                                        };
+                                    }
                                 }
 
 
@@ -419,7 +438,7 @@ namespace Convert2IDML.FileConversionSE
                 _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].FileConversionStatusText = "This PDF document is password protected";
                 _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].ConversionStatusStatesDisplayText = "Password Protected";
 
-                countlyAnalytics.SubmitSuccessfulInDesignConversion(
+                countlyAnalytics.SubmitFailedInDesignConversion(
                    this._c2IdmlApplication,
                    _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].TargetFileNameWithPath,
                    null);
@@ -540,8 +559,8 @@ namespace Convert2IDML.FileConversionSE
             try
             {
                 result = this.CopyFile(originalFile, newFile);
-                File.Delete(originalFile);
-                File.Move(newFile, originalFile);
+                // Replacing in one step keeps the original in place if the move fails.
+                File.Move(newFile, originalFile, true);
             }
             catch (Exception)
             {

@@ -17,8 +17,8 @@ namespace Convert2IDML.Utilities
         /// </summary>
         private xxCaldenixSE _applicationSettings;
         /// <summary>
-        /// Never cleared, so each call to GetIdmlCompatibleApplicationList appends to the results
-        /// of earlier calls.
+        /// Replaced by each call to GetIdmlCompatibleApplicationList, so a later call does not
+        /// repeat the results of earlier calls.
         /// </summary>
         private List<ApplicationUsedToOpen> _listOfIdmlCompatibleApplications = new List<ApplicationUsedToOpen>();
 
@@ -37,6 +37,7 @@ namespace Convert2IDML.Utilities
         /// </summary>
         public List<ApplicationUsedToOpen> GetIdmlCompatibleApplicationList() 
         {
+            _listOfIdmlCompatibleApplications = new List<ApplicationUsedToOpen>();
             foreach (var compatibleApplication in _applicationSettings.CompatibleApplications)
             {
                 List<ApplicationUsedToOpen> idmlApp = new List<ApplicationUsedToOpen>();

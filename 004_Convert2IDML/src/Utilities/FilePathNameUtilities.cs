@@ -6,7 +6,7 @@ namespace Convert2IDML.Utilities
     public static class FilePathNameUtilities
     {
         /// <summary>
-        /// Names of up to 40 characters come back unchanged. Longer ones keep the first 30
+        /// Names of up to 40 characters come back unchanged. Longer ones keep at most the first 30
         /// characters of the name without extension, then "...", then the extension.
         /// </summary>
         public static string FileNameTrimMiddle(string originalFileName)
@@ -25,9 +25,10 @@ namespace Convert2IDML.Utilities
             else
             {
                string extension = Path.GetExtension(originalFileName);
-               // This assumes the name without extension has at least 30 characters; a long
-               // extension with a short stem makes Substring throw.
-               trimmedFileName = Path.GetFileNameWithoutExtension(originalFileName).Substring(0,30) + "..." + extension;
+               // A name without extension shorter than 30 characters, as in a full path or with a
+               // long extension, is kept whole.
+               string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(originalFileName);
+               trimmedFileName = fileNameWithoutExtension.Substring(0, Math.Min(30, fileNameWithoutExtension.Length)) + "..." + extension;
             }
 
            

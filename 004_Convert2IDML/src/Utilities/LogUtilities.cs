@@ -47,6 +47,8 @@ namespace Convert2IDML.Utilities
 
                 if (!OpenLogFile(logPathFileName))
                 {
+                    _tmpLogSw.Close();
+                    File.Delete(_tempLogFile);
                     return;
                 }
 
@@ -67,15 +69,17 @@ namespace Convert2IDML.Utilities
             {
 
                 string line = "";
+                var keepLine = true;
                 while ((line = _sourceLogSw.ReadLine()) != null)
                 {
-                    // Each line has to start with a 10-character date. A shorter line or one that
-                    // cannot be parsed ends the copy through the catch, and true is still
-                    // returned.
-                    var logLineDate = DateTime.Parse(line.Substring(0, 10));
-                    var daysDifference = (DateTime.Now - logLineDate).TotalDays;
+                    // A line that does not start with a 10-character date, such as a blank line or
+                    // a stack trace line, is kept or dropped with the dated line above it.
+                    if (line.Length >= 10 && DateTime.TryParse(line.Substring(0, 10), out var logLineDate))
+                    {
+                        keepLine = (DateTime.Now - logLineDate).TotalDays <= 7;
+                    }
 
-                    if (daysDifference <= 7)
+                    if (keepLine)
                     {
                          _tmpLogSw.WriteLine(line);
                     }
@@ -94,10 +98,9 @@ namespace Convert2IDML.Utilities
         {
             try
             {
-                // The source is deleted before the move, so a failed move leaves no log file at
-                // all.
-                File.Delete(_sourceLogFile);
-                File.Move(_tempLogFile, _sourceLogFile);
+                // The move replaces the source in one step, so a failed move leaves the log as it
+                // was.
+                File.Move(_tempLogFile, _sourceLogFile, true);
                 // After a successful move the temp path no longer exists, so this delete does
                 // nothing.
                 File.Delete(_tempLogFile);

@@ -54,8 +54,11 @@ namespace Convert2IDML.Utilities
 
                 // OnLoad decodes the whole image now, so the frame stays usable after the resource
                 // stream is released.
-                return BitmapFrame.Create(resourceInfo.Stream, BitmapCreateOptions.None,
-                    BitmapCacheOption.OnLoad);
+                using (var resourceStream = resourceInfo.Stream)
+                {
+                    return BitmapFrame.Create(resourceStream, BitmapCreateOptions.None,
+                        BitmapCacheOption.OnLoad);
+                }
             }
             catch (Exception)
             {
