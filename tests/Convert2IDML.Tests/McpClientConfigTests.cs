@@ -80,6 +80,20 @@ namespace Convert2IDML.Tests
         }
 
         [Fact]
+        public void Codex_removal_stops_at_an_array_of_tables_after_the_server_table()
+        {
+            var config = Path.Combine(_folder, ".codex", McpCodexConfig.ConfigFileName);
+            Directory.CreateDirectory(Path.GetDirectoryName(config));
+            const string profiles = "[[profiles]]\nname = \"work\"";
+            File.WriteAllText(config, McpCodexConfig.ServerTableToml(_helper) + "\n\n" + profiles + "\n");
+
+            Assert.Equal(McpServersConfigFile.InstallOutcome.Updated, McpCodexConfig.Install(_helper, config));
+            Assert.Equal(profiles + "\n\n" + McpCodexConfig.ServerTableToml(_helper) + "\n", File.ReadAllText(config));
+            Assert.Equal(McpServersConfigFile.RemoveOutcome.Removed, McpCodexConfig.Remove(config));
+            Assert.Equal(profiles, File.ReadAllText(config));
+        }
+
+        [Fact]
         public void Unusable_configs_are_refused_and_left_as_they_were()
         {
             var json = Path.Combine(_folder, "bad.json");

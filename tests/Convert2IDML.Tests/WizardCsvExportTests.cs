@@ -37,6 +37,20 @@ namespace Convert2IDML.Tests
             }, lines);
         }
 
+        [Fact]
+        public void Starts_with_a_single_byte_order_mark()
+        {
+            var csv = Path.Combine(_folder, "results.csv");
+
+            ConversionWizardCSVExporter.Write(
+                new[] { Item("Annual.indd", ConversionWizardFileItem.StatusKind.Ready, selected: true) },
+                new HashSet<ConversionWizardColumn> { ConversionWizardColumn.FileName },
+                ConversionDestinationURL.OutputLocation.AlongsideSource,
+                csv);
+
+            Assert.Equal("\uFEFFFile Name,", System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(csv)[..13]));
+        }
+
         private ConversionWizardFileItem Item(string name, ConversionWizardFileItem.StatusKind status, bool selected) => new()
         {
             Id = Guid.NewGuid(),

@@ -57,9 +57,9 @@ namespace Convert2IDML.ConversionWizard
             // Rows are joined with a bare LF; Escaped quotes fields containing '\n' to match, but
             // a lone '\r' in a value is not quoted.
             string content = string.Join("\n", lines);
-            // Encoding.UTF8 writes no preamble through WriteAllText with a string, so the BOM is
-            // prepended explicitly as U+FEFF.
-            File.WriteAllText(destinationFilePath, "\uFEFF" + content, System.Text.Encoding.UTF8);
+            // The encoding is built to write no preamble of its own, so the BOM prepended
+            // explicitly as U+FEFF is the file's only one.
+            File.WriteAllText(destinationFilePath, "\uFEFF" + content, new System.Text.UTF8Encoding(false));
         }
 
         private static List<ExportColumn> OrderedExportColumns(HashSet<ConversionWizardColumn> visibleColumns)

@@ -67,7 +67,7 @@ public sealed class ConversionWizardSearchService
 
         _cts?.Cancel();
         // Disposes the session now instead of waiting for the worker to finish. The worker's own
-        // dispose call then finds null and does nothing.
+        // dispose call then disposes it again, which does nothing.
         DisposeValidationSession();
     }
     public void Pause()
@@ -161,18 +161,20 @@ public sealed class ConversionWizardSearchService
                 progress.CouldntValidateCount = validationSession.CouldntValidateCount;
                 LogSkipCounters(skipCounters, validationSession.CouldntValidateCount);
                 // Runs on every exit, including a cancel and an exception thrown from a callback.
-                DisposeValidationSession();
+                // Only this worker's own session is disposed, never that of a search started since.
+                DisposeValidationSession(validationSession);
             }
         }, token);
     }
 
-    private void DisposeValidationSession()
+    private void DisposeValidationSession(ValidationWorkerSession? own = null)
     {
         ValidationWorkerSession? session;
         lock(_lock)
         {
-            session = _validationSession;
-            _validationSession = null;
+            session = own ?? _validationSession;
+            if(_validationSession == session)
+                _validationSession = null;
         }
 
         session?.Dispose();
@@ -252,7 +254,8 @@ public sealed class ConversionWizardSearchService
         }
 
         // One set per root. A directory reached twice within a root, such as through a junction
-        // that loops back, is counted as a reparse skip.
+        // that loops back, is counted as a reparse skip; a junction or link is keyed by the
+        // directory it leads to, so the loop is seen the first time round.
         var visitedDirectories = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // Uses an explicit stack so that deep trees don't grow the thread's call stack. The
         // subdirectory pushed last is listed first.
@@ -271,9 +274,11 @@ public sealed class ConversionWizardSearchService
 
             var dir = stack.Pop();
             string fullDir;
+            string targetDir;
             try
             {
                 fullDir = Path.GetFullPath(dir);
+                targetDir = Directory.ResolveLinkTarget(fullDir, returnFinalTarget: true)?.FullName ?? fullDir;
             }
             catch (Exception ex)
             {
@@ -281,7 +286,7 @@ public sealed class ConversionWizardSearchService
                 continue;
             }
 
-            if(!visitedDirectories.Add(fullDir))
+            if(!visitedDirectories.Add(targetDir))
             {
                 counters.ReparseSkipped++;
                 continue;

@@ -230,7 +230,13 @@ public sealed class ConversionWizardViewModel : ViewModelBase
     public bool IsSearchPaused
     {
         get => _isSearchPaused;
-        private set => SetProperty(ref _isSearchPaused, value);
+        private set
+        {
+            if (SetProperty(ref _isSearchPaused, value))
+            {
+                OnPropertyChanged(nameof(ShowsConversionControls));
+            }
+        }
     }
 
     public bool ShowPreviewBanner => ConversionWizardLicenseHelper.IsFormatLocked();

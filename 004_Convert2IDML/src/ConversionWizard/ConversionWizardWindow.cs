@@ -9,8 +9,7 @@ public partial class ConversionWizardWindow
     private readonly ConversionWizardViewModel _viewModel;
 
     /// <summary>
-    /// Subscribes to view-model and theme events here; the Closed handler below removes all of them
-    /// except PropertyChanged.
+    /// Subscribes to view-model and theme events here; the Closed handler below removes all of them.
     /// </summary>
     public ConversionWizardWindow(ConversionWizardViewModel viewModel)
     {
@@ -39,6 +38,7 @@ public partial class ConversionWizardWindow
     private void OnWindowClosed(object? sender, System.EventArgs e)
     {
         ThemeManager.ThemeChanged -= OnThemeChanged;
+        _viewModel.PropertyChanged -= ViewModelOnPropertyChanged;
         _viewModel.SearchCompleted -= OnSearchCompleted;
         _viewModel.LargeBatchWarningRequested -= OnLargeBatchWarningRequested;
         Closed -= OnWindowClosed;

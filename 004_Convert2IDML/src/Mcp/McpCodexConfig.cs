@@ -371,12 +371,13 @@ public static class McpCodexConfig
     private static string? TableHeader(string line)
     {
         var trimmed = line.Trim();
-        // Array-of-tables headers ("[[...]]") count as body lines, not as boundaries, so a removal
-        // run passes over them.
-        if (!trimmed.StartsWith('[') || !trimmed.EndsWith(']') || trimmed.StartsWith("[[", StringComparison.Ordinal))
+        // Array-of-tables headers ("[[...]]") are boundaries too, named by what their double
+        // brackets hold, so a removal run stops at one that is not the server's.
+        if (!trimmed.StartsWith('[') || !trimmed.EndsWith(']'))
             return null;
 
-        var inner = trimmed[1..^1].Trim();
+        var isArray = trimmed.Length >= 4 && trimmed.StartsWith("[[", StringComparison.Ordinal) && trimmed.EndsWith("]]", StringComparison.Ordinal);
+        var inner = (isArray ? trimmed[2..^2] : trimmed[1..^1]).Trim();
         return inner.Length > 0 ? inner : null;
     }
 

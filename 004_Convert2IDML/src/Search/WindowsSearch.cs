@@ -70,9 +70,10 @@ public static class WindowsSearchCatalog
 
         try
         {
-        // Walks the whole profile tree. An exception from the enumeration ends the walk early and
-        // is swallowed by the outer catch.
-        foreach (var path in Directory.EnumerateFiles(root, "*.*", SearchOption.AllDirectories))
+        // Walks the whole profile tree, passing over folders and junctions that cannot be listed.
+        // Any other exception from the enumeration ends the walk early and is swallowed by the
+        // outer catch.
+        foreach (var path in Directory.EnumerateFiles(root, "*.*", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0, MatchType = MatchType.Win32 }))
         {
             var ext = WindowsSearchRules.NormalizeExtension(path);
             if (!wanted.Contains(ext))
