@@ -50,12 +50,13 @@ namespace CydaRex
         public int ConvertInDesignFile(string inputDirectoryFile, string outputDirectory, string fileTrackingId)
         {
             int processed = -1000;
+            IntPtr ptr1 = IntPtr.Zero, ptr2 = IntPtr.Zero, ptr3 = IntPtr.Zero;
 
             try
             {
-                IntPtr ptr1 = Marshal.StringToHGlobalAnsi(inputDirectoryFile);
-                IntPtr ptr2 = Marshal.StringToHGlobalAnsi(outputDirectory);
-                IntPtr ptr3 = Marshal.StringToHGlobalAnsi(fileTrackingId);
+                ptr1 = Marshal.StringToHGlobalAnsi(inputDirectoryFile);
+                ptr2 = Marshal.StringToHGlobalAnsi(outputDirectory);
+                ptr3 = Marshal.StringToHGlobalAnsi(fileTrackingId);
                 // The callbacks must be registered before the conversion starts, so that progress
                 // during this call is reported with this tracking id.
                 SetProgressCallbacks(PercentCallback, MessageCallback, ptr3);
@@ -64,6 +65,13 @@ namespace CydaRex
             catch (Exception)
             {
                 processed = -999;
+            }
+            finally
+            {
+                // Released once the conversion has returned; FreeHGlobal ignores IntPtr.Zero.
+                Marshal.FreeHGlobal(ptr1);
+                Marshal.FreeHGlobal(ptr2);
+                Marshal.FreeHGlobal(ptr3);
             }
             return processed;
         }

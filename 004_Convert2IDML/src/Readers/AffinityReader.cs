@@ -8,6 +8,10 @@ namespace Convert2IDML.Readers
     public class AffinityReader
     {
         ILogService _loggingService;
+        // Held in fields so the delegates stay reachable while the engine may still call them; a
+        // delegate passed only as a temporary can be collected during the conversion.
+        ProgressPercentCompleteCallback _percentCallback;
+        ProgressMessageCallback _messageCallback;
 
         public AffinityReader(ILogService loggingService)
         {
@@ -82,6 +86,11 @@ namespace Convert2IDML.Readers
             string applicationNameVersion, FenleLioSeEnums.LowResolutionPreferenceStates createLowResolutionImagesMode, int linkLowResolutionImages)
         {
             int returnedStatusCode = -1000;
+            IntPtr inputDirectoryPointer = IntPtr.Zero;
+            IntPtr outputDirectoryPointer = IntPtr.Zero;
+            IntPtr applicationNameVersionPointer = IntPtr.Zero;
+            IntPtr applicationLicenseIdPointer = IntPtr.Zero;
+            IntPtr fileTrackingIdPointer = IntPtr.Zero;
 
             try
             {
@@ -113,15 +122,17 @@ namespace Convert2IDML.Readers
                 }
 
                 // Conversions ///////////////////////////////////
-                IntPtr inputDirectoryPointer = Marshal.StringToHGlobalUni(inputDirectoryFile);
-                IntPtr outputDirectoryPointer = Marshal.StringToHGlobalUni(outputDirecoryCorrected);
-                IntPtr applicationNameVersionPointer = Marshal.StringToHGlobalUni(applicationNameVersion);
-                IntPtr applicationLicenseIdPointer = Marshal.StringToHGlobalUni(applicationLicenseId);
-                IntPtr fileTrackingIdPointer = Marshal.StringToHGlobalUni(fileTrackingId);
+                inputDirectoryPointer = Marshal.StringToHGlobalUni(inputDirectoryFile);
+                outputDirectoryPointer = Marshal.StringToHGlobalUni(outputDirecoryCorrected);
+                applicationNameVersionPointer = Marshal.StringToHGlobalUni(applicationNameVersion);
+                applicationLicenseIdPointer = Marshal.StringToHGlobalUni(applicationLicenseId);
+                fileTrackingIdPointer = Marshal.StringToHGlobalUni(fileTrackingId);
 
                 // Callbacks are registered before the conversion call so progress from the very
                 // start of the run reaches this instance.
-                SetProgressCallbacks(PercentCompleteCallbacks, StatusMessageCompleteCallbacks, fileTrackingIdPointer);
+                _percentCallback = PercentCompleteCallbacks;
+                _messageCallback = StatusMessageCompleteCallbacks;
+                SetProgressCallbacks(_percentCallback, _messageCallback, fileTrackingIdPointer);
 
                 returnedStatusCode = ConvertAffinityFile(inputDirectoryPointer,
                                                   outputDirectoryPointer,
@@ -129,12 +140,24 @@ namespace Convert2IDML.Readers
                                                   applicationNameVersionPointer,
                                                   createLowResolutionImagesMode,
                                                   linkLowResolutionImages);
+                // Keeps this reader, and so the delegates in its fields, alive until the engine
+                // has returned and calls them no more.
+                GC.KeepAlive(this);
             }
             catch (Exception)
             {
                 // -999 marks a managed exception, distinct from the -1000 start value and from
                 // codes the engine returns.
                 returnedStatusCode = -999;
+            }
+            finally
+            {
+                // Released once the engine has returned; FreeHGlobal ignores IntPtr.Zero.
+                Marshal.FreeHGlobal(inputDirectoryPointer);
+                Marshal.FreeHGlobal(outputDirectoryPointer);
+                Marshal.FreeHGlobal(applicationNameVersionPointer);
+                Marshal.FreeHGlobal(applicationLicenseIdPointer);
+                Marshal.FreeHGlobal(fileTrackingIdPointer);
             }
             return returnedStatusCode;
         }

@@ -110,6 +110,11 @@ namespace Convert2IDML.Readers
         public int ConvertPdfFile(string inputDirectoryFile, string outputDirectory, string fileTrackingId, string applicationLicenseId, string applicationNameVersion, FenleLioSeEnums.LowResolutionPreferenceStates createLowResolutionImagesMode, int linkLowResolutionImages)
         {
             int result = -1000;
+            IntPtr unmanagedInputDirectoryFile = IntPtr.Zero;
+            IntPtr unmanagedOutDirectory = IntPtr.Zero;
+            IntPtr unmanagedApplicationVersion = IntPtr.Zero;
+            IntPtr unmanagedApplicationLicense = IntPtr.Zero;
+            IntPtr unmanagedFileTrackingId = IntPtr.Zero;
             try
             {
                 _loggingService.AddInformationEntry($"Entered ConvertQuarkXPressFile()");
@@ -140,13 +145,13 @@ namespace Convert2IDML.Readers
                     newOutputDirectory = outputDirectory;
                 }
 
-                var unmanagedInputDirectoryFile = Marshal.StringToHGlobalUni(inputDirectoryFile);
-                var unmanagedOutDirectory = Marshal.StringToHGlobalUni(newOutputDirectory);
-                var unmanagedApplicationVersion = Marshal.StringToHGlobalUni(applicationNameVersion);
-                var unmanagedApplicationLicense = Marshal.StringToHGlobalUni(applicationLicenseId);
+                unmanagedInputDirectoryFile = Marshal.StringToHGlobalUni(inputDirectoryFile);
+                unmanagedOutDirectory = Marshal.StringToHGlobalUni(newOutputDirectory);
+                unmanagedApplicationVersion = Marshal.StringToHGlobalUni(applicationNameVersion);
+                unmanagedApplicationLicense = Marshal.StringToHGlobalUni(applicationLicenseId);
                 // The tracking id must stay allocated for as long as the library can still report
                 // progress with it.
-                var unmanagedFileTrackingId = Marshal.StringToHGlobalUni(fileTrackingId);
+                unmanagedFileTrackingId = Marshal.StringToHGlobalUni(fileTrackingId);
 
 
                 _percentCallback = PercentCompleteCallbacks;
@@ -155,11 +160,22 @@ namespace Convert2IDML.Readers
                 // reports have nowhere to go.
                 SetProgressCallbacks(_percentCallback, _messageCallback, unmanagedFileTrackingId);
                 result = ConvertPdfFile(unmanagedInputDirectoryFile, unmanagedOutDirectory, unmanagedApplicationLicense, unmanagedApplicationVersion, (FenleLioSeEnums.LowResolutionPreferenceStates)createLowResolutionImagesMode, linkLowResolutionImages);
-                
+                // Keeps this reader, and so the delegates in its fields, alive until the library
+                // has returned and calls them no more.
+                GC.KeepAlive(this);
             }
             catch (Exception )
             {
                 result = -999;
+            }
+            finally
+            {
+                // Released once the library has returned; FreeHGlobal ignores IntPtr.Zero.
+                Marshal.FreeHGlobal(unmanagedInputDirectoryFile);
+                Marshal.FreeHGlobal(unmanagedOutDirectory);
+                Marshal.FreeHGlobal(unmanagedApplicationVersion);
+                Marshal.FreeHGlobal(unmanagedApplicationLicense);
+                Marshal.FreeHGlobal(unmanagedFileTrackingId);
             }
 
             return result;

@@ -5,8 +5,7 @@ using Convert2IDML.Utilities;
 namespace Convert2IDML.Readers
 {
     /// <summary>
-    /// Wraps QuarkReader.dll; it mirrors PdfReader but frees its unmanaged strings when done, and
-    /// passes an extra all-layouts flag.
+    /// Wraps QuarkReader.dll; it mirrors PdfReader but passes an extra all-layouts flag.
     /// </summary>
     public class QuarkXPressReader
     {
@@ -153,6 +152,9 @@ namespace Convert2IDML.Readers
                 SetProgressCallbacks(_percentCallback, _messageCallback, unmanagedFileTrackingId);
 
                 result = ConvertQuarkFile(unmanagedInputDirectoryFile, unmanagedOutDirectory, unmanagedApplicationLicense, unmanagedApplicationVersion, (FenleLioSeEnums.LowResolutionPreferenceStates)createLowResolutionImagesMode, linkLowResolutionImages, allLayouts);
+                // Keeps this reader, and so the delegates in its fields, alive until the library
+                // has returned and calls them no more.
+                GC.KeepAlive(this);
             }
             catch (System.Exception)
             {

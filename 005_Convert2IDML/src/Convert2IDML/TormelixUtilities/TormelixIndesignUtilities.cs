@@ -49,8 +49,9 @@ namespace Convert2IDML.TormelixUtilities
 
 		public bool IsMzjsonFileValid (string inputPathFileName)
 		{
+			var inputPathFileName2 = IntPtr.Zero;
 			try {	
-				var inputPathFileName2 = Marshal.StringToHGlobalUni(inputPathFileName);
+				inputPathFileName2 = Marshal.StringToHGlobalUni(inputPathFileName);
 				var result = IsValidMzjsonFile (inputPathFileName2);
 
 				if (result == 1) {
@@ -58,6 +59,8 @@ namespace Convert2IDML.TormelixUtilities
 				}
 			} catch (Exception) {
 				return false;
+			} finally {
+				Marshal.FreeHGlobal (inputPathFileName2);
 			}
 			
 			return false;
@@ -71,8 +74,9 @@ namespace Convert2IDML.TormelixUtilities
 		public bool IsPdfFileValid (string inputPathFileName)
 		{
 			var result = false;
+			var inputPathFileName2 = IntPtr.Zero;
 			try {	
-				var inputPathFileName2 = Marshal.StringToHGlobalUni(inputPathFileName);
+				inputPathFileName2 = Marshal.StringToHGlobalUni(inputPathFileName);
 				var PdfFileResult = IsValidPdfFile (inputPathFileName2);
 
 				if (PdfFileResult > 0) {
@@ -80,6 +84,8 @@ namespace Convert2IDML.TormelixUtilities
 				}
 			} catch (Exception) {
 				result = false;
+			} finally {
+				Marshal.FreeHGlobal (inputPathFileName2);
 			}
 			
 			return result;
@@ -88,8 +94,9 @@ namespace Convert2IDML.TormelixUtilities
 		public bool IsInDesignFileValid (string inputPathFileName)
 		{
 			var result = false;
+			var inputPathFileName2 = IntPtr.Zero;
 			try {	
-				var inputPathFileName2 = Marshal.StringToHGlobalUni(inputPathFileName);
+				inputPathFileName2 = Marshal.StringToHGlobalUni(inputPathFileName);
 				var InDesignFileResult = IsValidInDesignFile (inputPathFileName2);
 
 				if (InDesignFileResult >= 1) {
@@ -97,6 +104,8 @@ namespace Convert2IDML.TormelixUtilities
 				}
 			} catch (Exception) {
 				result = false;
+			} finally {
+				Marshal.FreeHGlobal (inputPathFileName2);
 			}
 			
 			return result;
@@ -105,8 +114,9 @@ namespace Convert2IDML.TormelixUtilities
 		public bool IsQuarkXPressFileValid (string inputPathFileName)
 		{
 			var result = false;
+			var inputPathFileName2 = IntPtr.Zero;
 			try {	
-				var inputPathFileName2 = Marshal.StringToHGlobalUni(inputPathFileName);
+				inputPathFileName2 = Marshal.StringToHGlobalUni(inputPathFileName);
 				var QuarkFileResult = IsValidQuarkFile (inputPathFileName2);
 
 				if (QuarkFileResult >= 1) {
@@ -114,6 +124,8 @@ namespace Convert2IDML.TormelixUtilities
 				}
 			} catch (Exception) {
 				result = false;
+			} finally {
+				Marshal.FreeHGlobal (inputPathFileName2);
 			}
 			
 			return result;
@@ -122,8 +134,9 @@ namespace Convert2IDML.TormelixUtilities
 		public bool IsValidAffinityFile (string inputPathFileName)
 		{
 			var result = false;
+			var inputPathFileName2 = IntPtr.Zero;
 			try {	
-				var inputPathFileName2 = Marshal.StringToHGlobalUni(inputPathFileName);
+				inputPathFileName2 = Marshal.StringToHGlobalUni(inputPathFileName);
 				var AffinityFileResult = IsValidAffinityFile (inputPathFileName2);
 
 				if (AffinityFileResult >= 0) {
@@ -131,6 +144,8 @@ namespace Convert2IDML.TormelixUtilities
 				}
 			} catch (Exception) {
 				result = false;
+			} finally {
+				Marshal.FreeHGlobal (inputPathFileName2);
 			}
 			
 			return result;
@@ -139,8 +154,9 @@ namespace Convert2IDML.TormelixUtilities
 		public bool IsValidPublisherFile (string inputPathFileName)
 		{
 			var result = false;
+			var inputPathFileName2 = IntPtr.Zero;
 			try {	
-				var inputPathFileName2 = Marshal.StringToHGlobalUni(inputPathFileName);
+				inputPathFileName2 = Marshal.StringToHGlobalUni(inputPathFileName);
 				var MsFileResult = IsValidMsPublisherFile (inputPathFileName2);
 
 				if (MsFileResult >= 0) {
@@ -148,6 +164,8 @@ namespace Convert2IDML.TormelixUtilities
 				}
 			} catch (Exception) {
 				result = false;
+			} finally {
+				Marshal.FreeHGlobal (inputPathFileName2);
 			}
 			
 			return result;
@@ -156,11 +174,14 @@ namespace Convert2IDML.TormelixUtilities
 		public double FileVersion (string inputPathFileName)
 		{
 			double result;
+			var inputPathFileName2 = IntPtr.Zero;
 			try {			
-				var inputPathFileName2 = Marshal.StringToHGlobalUni(inputPathFileName);
+				inputPathFileName2 = Marshal.StringToHGlobalUni(inputPathFileName);
 				result = FileVersion (inputPathFileName2);
 			} catch (Exception) {
 				result = 0.0;
+			} finally {
+				Marshal.FreeHGlobal (inputPathFileName2);
 			}
 
 			return result;

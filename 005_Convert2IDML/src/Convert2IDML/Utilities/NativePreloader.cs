@@ -10,6 +10,7 @@ namespace Convert2IDML.Utilities
     public static class NativePreloader
     {
         private static readonly ConcurrentDictionary<string, IntPtr> _handles = new(StringComparer.OrdinalIgnoreCase);
+        private static readonly object _loadLock = new();
         private static readonly string[] _nativeLibraries = new[]
         {
             "QuarkReader.dll",
@@ -72,17 +73,25 @@ namespace Convert2IDML.Utilities
         
         private static IntPtr LoadOrGetHandle(string path)
         {
-            return _handles.GetOrAdd(path, p =>
+            // One load at a time, so the preload and a first native call load a library once; a
+            // failed load is not kept, so a later resolve tries again.
+            lock (_loadLock)
             {
-                try
+                var handle = _handles.GetOrAdd(path, p =>
                 {
-                    return NativeLibrary.Load(p);
-                }
-                catch
-                {
-                    return IntPtr.Zero;
-                }
-            });
+                    try
+                    {
+                        return NativeLibrary.Load(p);
+                    }
+                    catch
+                    {
+                        return IntPtr.Zero;
+                    }
+                });
+                if (handle == IntPtr.Zero)
+                    _handles.TryRemove(path, out _);
+                return handle;
+            }
         }
         
         public static void PreloadAll()
