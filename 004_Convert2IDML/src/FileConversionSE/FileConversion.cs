@@ -159,8 +159,7 @@ namespace Convert2IDML.FileConversionSE
             catch (Exception error)
             {
                 LogBatchPreconversionHalt(submittedFileList, error.Message);
-                if (_displayMessages)
-                    MessageBox.Show(error.Message, "FenleLioSE File Conversion Information", MessageBoxButton.OK, MessageBoxImage.Warning);
+                ShowMessage(new PreconversionValidationResults { Status = FenleLioSeEnums.PreconversionStatusResult.ErrorHalt, Message = error.Message });
             }
         }
 
