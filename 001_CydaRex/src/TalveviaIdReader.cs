@@ -49,31 +49,31 @@ namespace CydaRex
         /// </summary>
         public int ConvertInDesignFile(string inputDirectoryFile, string outputDirectory, string fileTrackingId)
         {
-            int processed = -1000;
-            IntPtr ptr1 = IntPtr.Zero, ptr2 = IntPtr.Zero, ptr3 = IntPtr.Zero;
+            int resultCode = -1000;
+            IntPtr inputPathPtr = IntPtr.Zero, outputDirectoryPtr = IntPtr.Zero, fileTrackingIdPtr = IntPtr.Zero;
 
             try
             {
-                ptr1 = Marshal.StringToHGlobalAnsi(inputDirectoryFile);
-                ptr2 = Marshal.StringToHGlobalAnsi(outputDirectory);
-                ptr3 = Marshal.StringToHGlobalAnsi(fileTrackingId);
+                inputPathPtr = Marshal.StringToHGlobalAnsi(inputDirectoryFile);
+                outputDirectoryPtr = Marshal.StringToHGlobalAnsi(outputDirectory);
+                fileTrackingIdPtr = Marshal.StringToHGlobalAnsi(fileTrackingId);
                 // The callbacks must be registered before the conversion starts, so that progress
                 // during this call is reported with this tracking id.
-                SetProgressCallbacks(PercentCallback, MessageCallback, ptr3);
-                processed = ConvertInDesignFile(ptr1, ptr2);
+                SetProgressCallbacks(PercentCallback, MessageCallback, fileTrackingIdPtr);
+                resultCode = ConvertInDesignFile(inputPathPtr, outputDirectoryPtr);
             }
             catch (Exception)
             {
-                processed = -999;
+                resultCode = -999;
             }
             finally
             {
                 // Released once the conversion has returned; FreeHGlobal ignores IntPtr.Zero.
-                Marshal.FreeHGlobal(ptr1);
-                Marshal.FreeHGlobal(ptr2);
-                Marshal.FreeHGlobal(ptr3);
+                Marshal.FreeHGlobal(inputPathPtr);
+                Marshal.FreeHGlobal(outputDirectoryPtr);
+                Marshal.FreeHGlobal(fileTrackingIdPtr);
             }
-            return processed;
+            return resultCode;
         }
     }
 }
