@@ -5,10 +5,10 @@ namespace SolvoZo.Convert;
 
 internal sealed class ConvertService
 {
-    private readonly ConvertBusyGate _busy = new();
+    private readonly ConvertBusyGate _busyGate = new();
     private readonly ConvertEngine _engine = new();
 
-    public void Cancel(object? requestId) => _busy.CancelIfMatches(requestId);
+    public void Cancel(object? requestId) => _busyGate.CancelIfMatches(requestId);
 
     /// <summary>
     /// Runs one conversion at a time; a second call while one is running gets the busy error
@@ -20,7 +20,7 @@ internal sealed class ConvertService
         object? progressToken,
         Action<object> sendNotification)
     {
-        if (!_busy.TryEnter(requestId, out var cancellationToken, out var busyError))
+        if (!_busyGate.TryEnter(requestId, out var cancellationToken, out var busyError))
         {
             return ToolResultBuilder.Error(busyError!);
         }
@@ -35,7 +35,7 @@ internal sealed class ConvertService
             }
 
             double lastProgress = -1;
-            var payload = _engine.Run(request!, cancellationToken, (progress, message) =>
+            var payload = _engine.Run(request, cancellationToken, (progress, message) =>
             {
                 // Without a progress token the client gets no progress notifications, but the
                 // engine still runs.
@@ -67,12 +67,12 @@ internal sealed class ConvertService
             });
 
             return ToolResultBuilder.IsErrorPayload(payload)
-                ? ToolResultBuilder.Error(payload)!
+                ? ToolResultBuilder.Error(payload)
                 : ToolResultBuilder.Success(payload);
         }
         finally
         {
-            _busy.Exit();
+            _busyGate.Exit();
         }
     }
 }

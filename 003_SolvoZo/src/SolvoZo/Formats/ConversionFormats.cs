@@ -44,10 +44,10 @@ internal static class ConversionFormats
         if (string.IsNullOrWhiteSpace(raw))
             return false;
 
-        var t = raw.Trim().ToLowerInvariant();
+        var normalized = raw.Trim().ToLowerInvariant();
         foreach (var detail in Details)
         {
-            if (detail.Id == t || detail.Aliases.Contains(t, StringComparer.Ordinal))
+            if (detail.Id == normalized || detail.Aliases.Contains(normalized, StringComparer.Ordinal))
             {
                 canonical = detail.Id;
                 featureCode = detail.FeatureCode;

@@ -110,9 +110,9 @@ internal sealed class McpJsonRpcServer
             // request id matches.
             if (method == "notifications/cancelled")
             {
-                if (root.TryGetProperty("params", out var cp)
-                    && cp.TryGetProperty("requestId", out var rid))
-                    _convert.Cancel(CaptureId(rid));
+                if (root.TryGetProperty("params", out var cancelParams)
+                    && cancelParams.TryGetProperty("requestId", out var requestIdEl))
+                    _convert.Cancel(CaptureId(requestIdEl));
                 return;
             }
 
@@ -185,27 +185,24 @@ internal sealed class McpJsonRpcServer
         var argsJson = param.TryGetProperty("arguments", out var argsEl) ? argsEl.GetRawText() : "{}";
 
         object? progressToken = null;
-        if (param.TryGetProperty("_meta", out var meta) && meta.TryGetProperty("progressToken", out var pt))
-            progressToken = CaptureId(pt);
+        if (param.TryGetProperty("_meta", out var meta) && meta.TryGetProperty("progressToken", out var progressTokenEl))
+            progressToken = CaptureId(progressTokenEl);
 
         if (toolName == "convert_file")
         {
-            var capturedId = id;
-            var capturedProgress = progressToken;
-            var capturedArgs = argsJson;
             // The convert runs off the reader loop so stdin keeps being read. This is what lets a
             // notifications/cancelled message arrive while the conversion is running.
             var inflightTask = Task.Run(() =>
             {
                 try
                 {
-                    using var doc = JsonDocument.Parse(capturedArgs);
-                    var payload = _convert.Call(doc.RootElement, capturedId, capturedProgress, WriteNotification);
-                    WriteResult(capturedId, payload);
+                    using var doc = JsonDocument.Parse(argsJson);
+                    var payload = _convert.Call(doc.RootElement, id, progressToken, WriteNotification);
+                    WriteResult(id, payload);
                 }
                 catch (Exception ex)
                 {
-                    WriteResult(capturedId, ToolResultBuilder.Error(new
+                    WriteResult(id, ToolResultBuilder.Error(new
                     {
                         ok = false,
                         status = "error",
