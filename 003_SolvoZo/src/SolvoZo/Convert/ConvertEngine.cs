@@ -116,7 +116,7 @@ internal sealed class ConvertEngine
             }
             // Status -2 is read as a password failure only for .pdf sources. For any other source
             // it falls through to the generic failure.
-            if (status == -2 && sourcePath.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase))
+            if (status == NativeConverters.PasswordProtectedStatus && sourcePath.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase))
                 return PartialFail("password_unsupported", "Password-protected PDFs are unsupported in v1.", sourcePath, outputFolder, request.Formats, outputs);
             // The token is not passed to the native call, so cancellation is only seen between
             // these checks.

@@ -80,19 +80,19 @@ internal static class NativeConverters
 
         // An .mzjson source is picked by extension alone, before any content check.
         if (IsMzjsonPath(sourcePath))
-            return InvokeWithProgress(input, outputDirectory, licenseId, lowRes, link, progress, ConvertMzjsonFile, NativeConverters.IndesignNative.SetProgressCallbacks);
+            return InvokeWithProgress(input, outputDirectory, licenseId, lowRes, link, progress, ConvertMzjsonFile, IndesignNative.SetProgressCallbacks);
         // Readers are tried in a fixed order and the first match wins; each check tries the staged
         // path first, then the original path.
         if (IsValidInDesign(input) || IsValidInDesign(sourcePath))
-            return InvokeWithProgress(input, outputDirectory, licenseId, lowRes, link, progress, ConvertInDesignFile, NativeConverters.IndesignNative.SetProgressCallbacks);
+            return InvokeWithProgress(input, outputDirectory, licenseId, lowRes, link, progress, ConvertInDesignFile, IndesignNative.SetProgressCallbacks);
         if (IsValidPdf(input) || IsValidPdf(sourcePath))
-            return InvokeWithProgress(input, outputDirectory, licenseId, lowRes, link, progress, ConvertPdfFile, NativeConverters.PdfNative.SetProgressCallbacks);
+            return InvokeWithProgress(input, outputDirectory, licenseId, lowRes, link, progress, ConvertPdfFile, PdfNative.SetProgressCallbacks);
         if (IsValidQuark(input) || IsValidQuark(sourcePath))
-            return InvokeWithProgress(input, outputDirectory, licenseId, lowRes, link, progress, (i, o, l, a, r, k) => ConvertQuarkFile(i, o, l, a, r, k, allLayouts ? 1 : 0), NativeConverters.QuarkNative.SetProgressCallbacks);
+            return InvokeWithProgress(input, outputDirectory, licenseId, lowRes, link, progress, (i, o, l, a, r, k) => ConvertQuarkFile(i, o, l, a, r, k, allLayouts ? 1 : 0), QuarkNative.SetProgressCallbacks);
         if (IsValidPublisher(input) || IsValidPublisher(sourcePath))
-            return InvokeWithProgress(input, outputDirectory, licenseId, lowRes, link, progress, ConvertMsPublisherFile, NativeConverters.PublisherNative.SetProgressCallbacks);
+            return InvokeWithProgress(input, outputDirectory, licenseId, lowRes, link, progress, ConvertMsPublisherFile, PublisherNative.SetProgressCallbacks);
         if (IsValidAffinity(input) || IsValidAffinity(sourcePath))
-            return InvokeWithProgress(input, outputDirectory, licenseId, lowRes, link, progress, ConvertAffinityFile, NativeConverters.AffinityNative.SetProgressCallbacks);
+            return InvokeWithProgress(input, outputDirectory, licenseId, lowRes, link, progress, ConvertAffinityFile, AffinityNative.SetProgressCallbacks);
 
         return -1000;
     }
@@ -129,15 +129,15 @@ internal static class NativeConverters
         }
 
         if (IsValidInDesign(input) || IsValidInDesign(sourcePath))
-            return InvokeWithProgress(input, outputDirectory, licenseId, lowRes, link, progress, ConvertInDesignFileToMzjson, NativeConverters.IndesignNative.SetProgressCallbacks);
+            return InvokeWithProgress(input, outputDirectory, licenseId, lowRes, link, progress, ConvertInDesignFileToMzjson, IndesignNative.SetProgressCallbacks);
         if (IsValidPdf(input) || IsValidPdf(sourcePath))
-            return InvokeWithProgress(input, outputDirectory, licenseId, lowRes, link, progress, ConvertPdfFileToMzjson, NativeConverters.PdfNative.SetProgressCallbacks);
+            return InvokeWithProgress(input, outputDirectory, licenseId, lowRes, link, progress, ConvertPdfFileToMzjson, PdfNative.SetProgressCallbacks);
         if (IsValidQuark(input) || IsValidQuark(sourcePath))
-            return InvokeWithProgress(input, outputDirectory, licenseId, lowRes, link, progress, (i, o, l, a, r, k) => ConvertQuarkFileToMzjson(i, o, l, a, r, k, allLayouts ? 1 : 0), NativeConverters.QuarkNative.SetProgressCallbacks);
+            return InvokeWithProgress(input, outputDirectory, licenseId, lowRes, link, progress, (i, o, l, a, r, k) => ConvertQuarkFileToMzjson(i, o, l, a, r, k, allLayouts ? 1 : 0), QuarkNative.SetProgressCallbacks);
         if (IsValidPublisher(input) || IsValidPublisher(sourcePath))
-            return InvokeWithProgress(input, outputDirectory, licenseId, lowRes, link, progress, ConvertMsPublisherFileToMzjson, NativeConverters.PublisherNative.SetProgressCallbacks);
+            return InvokeWithProgress(input, outputDirectory, licenseId, lowRes, link, progress, ConvertMsPublisherFileToMzjson, PublisherNative.SetProgressCallbacks);
         if (IsValidAffinity(input) || IsValidAffinity(sourcePath))
-            return InvokeWithProgress(input, outputDirectory, licenseId, lowRes, link, progress, ConvertAffinityFileToMzjson, NativeConverters.AffinityNative.SetProgressCallbacks);
+            return InvokeWithProgress(input, outputDirectory, licenseId, lowRes, link, progress, ConvertAffinityFileToMzjson, AffinityNative.SetProgressCallbacks);
 
         return -1000;
     }
