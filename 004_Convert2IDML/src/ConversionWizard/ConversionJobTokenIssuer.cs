@@ -11,7 +11,7 @@ public static class ConversionJobTokenIssuer
     /// an accidentally-logged token loses its replay window in minutes.</summary>
     private const int TokenLifetimeSeconds = 90;
 
-    private static readonly HashSet<string> ConsumedJtis = new HashSet<string>();
+    private static readonly HashSet<string> IssuedJtis = new HashSet<string>();
     private static readonly object Lock = new object();
 
     public static ConversionJobToken Issue(ConversionJobSpec job)
@@ -33,7 +33,7 @@ public static class ConversionJobTokenIssuer
 
         lock (Lock)
         {
-            ConsumedJtis.Add(jti);
+            IssuedJtis.Add(jti);
         }
 
         var token = new ConversionJobToken { Claims = claims, Signature = signature };

@@ -22,7 +22,7 @@ namespace ConversionWorker;
 [SuppressMessage(
     "Interoperability",
     "SYSLIB1054:Use LibraryImportAttribute instead of DllImportAttribute",
-    Justification = "Busy-path native entry points; LibraryImport pilot deferred")]
+    Justification = "Busy-path native entry points")]
 internal sealed class WorkerConversionEngine
 {
     /// <summary>
@@ -52,8 +52,8 @@ internal sealed class WorkerConversionEngine
         string sourceExtension = SourceFileExtension(_job.SourcePath);
         // GetDirectoryName gives null for a root path and an empty string for a bare file name
         // such as "out.idml". Both are rejected here.
-        string? correctedOutputDirectoryInput = Path.GetDirectoryName(_job.DestinationPath);
-        if (string.IsNullOrEmpty(correctedOutputDirectoryInput))
+        string? destinationDirectory = Path.GetDirectoryName(_job.DestinationPath);
+        if (string.IsNullOrEmpty(destinationDirectory))
         {
             return Failure("Invalid destination path");
         }
@@ -62,7 +62,7 @@ internal sealed class WorkerConversionEngine
         {
             // This does nothing if the directory already exists. Failures such as access denied
             // become a result, not an exception.
-            Directory.CreateDirectory(correctedOutputDirectoryInput);
+            Directory.CreateDirectory(destinationDirectory);
         }
         catch (Exception ex)
         {
@@ -71,7 +71,7 @@ internal sealed class WorkerConversionEngine
 
         // The native readers take the output directory, not the output file. For example,
         // "C:\out\" becomes "C:\out".
-        string correctedOutputDirectory = StripTrailingBackslash(correctedOutputDirectoryInput);
+        string correctedOutputDirectory = StripTrailingBackslash(destinationDirectory);
 
         // A null licence becomes an empty string. StringToHGlobalUni returns IntPtr.Zero for null,
         // so this keeps the reader from ever getting a null pointer.

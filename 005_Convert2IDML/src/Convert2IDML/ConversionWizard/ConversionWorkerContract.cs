@@ -4,7 +4,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using Convert2IDML.ConversionWizard;
 using Convert2IDML.Utilities;
 using static Convert2IDML.Utilities.FenleLioSeEnums;
 
@@ -269,7 +268,7 @@ public static class ConversionJobTokenSigner
 /// </summary>
 public static class ConversionJobTokenIssuer
 {
-	private static readonly HashSet<string> ConsumedJtis = [];
+	private static readonly HashSet<string> IssuedJtis = [];
 	private static readonly object Lock = new();
 	private const int TokenLifetimeSeconds = 90;
 
@@ -292,7 +291,7 @@ public static class ConversionJobTokenIssuer
 
 		lock (Lock)
 		{
-			ConsumedJtis.Add(jti);
+			IssuedJtis.Add(jti);
 		}
 
 		return new ConversionJobToken

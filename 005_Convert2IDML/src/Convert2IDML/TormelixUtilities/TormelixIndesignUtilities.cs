@@ -49,10 +49,10 @@ namespace Convert2IDML.TormelixUtilities
 
 		public bool IsMzjsonFileValid (string inputPathFileName)
 		{
-			var inputPathFileName2 = IntPtr.Zero;
+			var inputPathPtr = IntPtr.Zero;
 			try {	
-				inputPathFileName2 = Marshal.StringToHGlobalUni(inputPathFileName);
-				var result = IsValidMzjsonFile (inputPathFileName2);
+				inputPathPtr = Marshal.StringToHGlobalUni(inputPathFileName);
+				var result = IsValidMzjsonFile (inputPathPtr);
 
 				if (result == 1) {
 					return true;
@@ -60,7 +60,7 @@ namespace Convert2IDML.TormelixUtilities
 			} catch (Exception) {
 				return false;
 			} finally {
-				Marshal.FreeHGlobal (inputPathFileName2);
+				Marshal.FreeHGlobal (inputPathPtr);
 			}
 			
 			return false;
@@ -74,18 +74,18 @@ namespace Convert2IDML.TormelixUtilities
 		public bool IsPdfFileValid (string inputPathFileName)
 		{
 			var result = false;
-			var inputPathFileName2 = IntPtr.Zero;
+			var inputPathPtr = IntPtr.Zero;
 			try {	
-				inputPathFileName2 = Marshal.StringToHGlobalUni(inputPathFileName);
-				var PdfFileResult = IsValidPdfFile (inputPathFileName2);
+				inputPathPtr = Marshal.StringToHGlobalUni(inputPathFileName);
+				var pdfFileResult = IsValidPdfFile (inputPathPtr);
 
-				if (PdfFileResult > 0) {
+				if (pdfFileResult > 0) {
 					result = true;
 				}
 			} catch (Exception) {
 				result = false;
 			} finally {
-				Marshal.FreeHGlobal (inputPathFileName2);
+				Marshal.FreeHGlobal (inputPathPtr);
 			}
 			
 			return result;
@@ -94,18 +94,18 @@ namespace Convert2IDML.TormelixUtilities
 		public bool IsInDesignFileValid (string inputPathFileName)
 		{
 			var result = false;
-			var inputPathFileName2 = IntPtr.Zero;
+			var inputPathPtr = IntPtr.Zero;
 			try {	
-				inputPathFileName2 = Marshal.StringToHGlobalUni(inputPathFileName);
-				var InDesignFileResult = IsValidInDesignFile (inputPathFileName2);
+				inputPathPtr = Marshal.StringToHGlobalUni(inputPathFileName);
+				var inDesignFileResult = IsValidInDesignFile (inputPathPtr);
 
-				if (InDesignFileResult >= 1) {
+				if (inDesignFileResult >= 1) {
 					result = true;
 				}
 			} catch (Exception) {
 				result = false;
 			} finally {
-				Marshal.FreeHGlobal (inputPathFileName2);
+				Marshal.FreeHGlobal (inputPathPtr);
 			}
 			
 			return result;
@@ -114,18 +114,18 @@ namespace Convert2IDML.TormelixUtilities
 		public bool IsQuarkXPressFileValid (string inputPathFileName)
 		{
 			var result = false;
-			var inputPathFileName2 = IntPtr.Zero;
+			var inputPathPtr = IntPtr.Zero;
 			try {	
-				inputPathFileName2 = Marshal.StringToHGlobalUni(inputPathFileName);
-				var QuarkFileResult = IsValidQuarkFile (inputPathFileName2);
+				inputPathPtr = Marshal.StringToHGlobalUni(inputPathFileName);
+				var quarkFileResult = IsValidQuarkFile (inputPathPtr);
 
-				if (QuarkFileResult >= 1) {
+				if (quarkFileResult >= 1) {
 					result = true;
 				}
 			} catch (Exception) {
 				result = false;
 			} finally {
-				Marshal.FreeHGlobal (inputPathFileName2);
+				Marshal.FreeHGlobal (inputPathPtr);
 			}
 			
 			return result;
@@ -134,18 +134,18 @@ namespace Convert2IDML.TormelixUtilities
 		public bool IsValidAffinityFile (string inputPathFileName)
 		{
 			var result = false;
-			var inputPathFileName2 = IntPtr.Zero;
+			var inputPathPtr = IntPtr.Zero;
 			try {	
-				inputPathFileName2 = Marshal.StringToHGlobalUni(inputPathFileName);
-				var AffinityFileResult = IsValidAffinityFile (inputPathFileName2);
+				inputPathPtr = Marshal.StringToHGlobalUni(inputPathFileName);
+				var affinityFileResult = IsValidAffinityFile (inputPathPtr);
 
-				if (AffinityFileResult >= 0) {
+				if (affinityFileResult >= 0) {
 					result = true;
 				}
 			} catch (Exception) {
 				result = false;
 			} finally {
-				Marshal.FreeHGlobal (inputPathFileName2);
+				Marshal.FreeHGlobal (inputPathPtr);
 			}
 			
 			return result;
@@ -154,18 +154,18 @@ namespace Convert2IDML.TormelixUtilities
 		public bool IsValidPublisherFile (string inputPathFileName)
 		{
 			var result = false;
-			var inputPathFileName2 = IntPtr.Zero;
+			var inputPathPtr = IntPtr.Zero;
 			try {	
-				inputPathFileName2 = Marshal.StringToHGlobalUni(inputPathFileName);
-				var MsFileResult = IsValidMsPublisherFile (inputPathFileName2);
+				inputPathPtr = Marshal.StringToHGlobalUni(inputPathFileName);
+				var msFileResult = IsValidMsPublisherFile (inputPathPtr);
 
-				if (MsFileResult >= 0) {
+				if (msFileResult >= 0) {
 					result = true;
 				}
 			} catch (Exception) {
 				result = false;
 			} finally {
-				Marshal.FreeHGlobal (inputPathFileName2);
+				Marshal.FreeHGlobal (inputPathPtr);
 			}
 			
 			return result;
@@ -174,14 +174,14 @@ namespace Convert2IDML.TormelixUtilities
 		public double FileVersion (string inputPathFileName)
 		{
 			double result;
-			var inputPathFileName2 = IntPtr.Zero;
+			var inputPathPtr = IntPtr.Zero;
 			try {			
-				inputPathFileName2 = Marshal.StringToHGlobalUni(inputPathFileName);
-				result = FileVersion (inputPathFileName2);
+				inputPathPtr = Marshal.StringToHGlobalUni(inputPathFileName);
+				result = FileVersion (inputPathPtr);
 			} catch (Exception) {
 				result = 0.0;
 			} finally {
-				Marshal.FreeHGlobal (inputPathFileName2);
+				Marshal.FreeHGlobal (inputPathPtr);
 			}
 
 			return result;
