@@ -40,7 +40,6 @@ namespace Convert2IDML.Utilities
                 if (!Path.IsPathRooted(candidate))
                     candidate = Path.Combine(baseDir, candidate);
 
-                string dllPath;
                 if (!Path.HasExtension(candidate))
                 {
                     // No extension - try adding .dll
@@ -57,7 +56,7 @@ namespace Convert2IDML.Utilities
                 }
 
                 // Try just the filename with .dll in baseDir
-                dllPath = Path.Combine(baseDir, libraryName + ".dll");
+                var dllPath = Path.Combine(baseDir, libraryName + ".dll");
                 if (File.Exists(dllPath))
                 {
                     return LoadOrGetHandle(dllPath);
