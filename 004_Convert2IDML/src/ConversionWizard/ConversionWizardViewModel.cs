@@ -8,11 +8,9 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Threading;
+using Microsoft.Win32;
 using Convert2IDML.Entities;
 using Convert2IDML.Utilities;
-using FenleLioSeEnums = Convert2IDML.Utilities.FenleLioSeEnums;
-using VistaFolderBrowserDialog = Microsoft.Win32.OpenFolderDialog;
-using VistaSaveFileDialog = Microsoft.Win32.SaveFileDialog;
 
 namespace Convert2IDML.ConversionWizard;
 
@@ -509,7 +507,7 @@ public sealed class ConversionWizardViewModel : ViewModelBase
     /// </summary>
     public void AddSearchFolders()
     {
-        var dialog = new VistaFolderBrowserDialog
+        var dialog = new OpenFolderDialog
         {
             Multiselect = true
         };
@@ -612,7 +610,7 @@ public sealed class ConversionWizardViewModel : ViewModelBase
             return;
         }
 
-        var dialog = new VistaFolderBrowserDialog();
+        var dialog = new OpenFolderDialog();
         if (dialog.ShowDialog() != true)
         {
             return;
@@ -892,7 +890,7 @@ public sealed class ConversionWizardViewModel : ViewModelBase
             return;
         }
 
-        var dialog = new VistaSaveFileDialog
+        var dialog = new SaveFileDialog
         {
             FileName = "Conversion Wizard Results.csv",
             Filter = "CSV files (*.csv)|*.csv"
