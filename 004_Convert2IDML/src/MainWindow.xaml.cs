@@ -94,8 +94,8 @@ namespace Convert2IDML
             _loggingService.AddInformationEntry("Preferences Initialized");
             SetupTalveviaFenleLioOutputDirectory();
             _loggingService.AddInformationEntry("Application Output Directories Configured");
-            _statusWindowLeftOffset                = 2;
-            _statusWindowTopOffset                 = 0;
+            _statusWindowLeftOffset                = FenleLioSeConstants.STATUS_WINDOW_LEFT_OFFSET;
+            _statusWindowTopOffset                 = FenleLioSeConstants.STATUS_WINDOW_TOP_OFFSET;
             // FileConversion fills this queue and the status handlers index _fileTracking by its
             // ids, so both names hold the one queue.
             _fileConversionTrackingDictionary      = _fileTracking;

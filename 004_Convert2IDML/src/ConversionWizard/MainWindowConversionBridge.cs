@@ -90,7 +90,7 @@ public sealed class MainWindowConversionWorkerClient
 
         // Delay mode adds a fixed 5-second pause before each job.
         if (Utilities.ApplicationConfigurationPreferences.DelayMode)
-            Thread.Sleep(5000);
+            Thread.Sleep(Utilities.FenleLioSeConstants.SECONDS_DELAY_WHEN_CONVERTING_FILES_FOR_TESTING_IN_MILLISECONDS);
 
         var job = ConversionJobSpec.Make(
             sourcePath: tracking.TargetFileNameWithPath,

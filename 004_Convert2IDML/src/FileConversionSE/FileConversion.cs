@@ -378,7 +378,7 @@ namespace Convert2IDML.FileConversionSE
                     _fileStatusUpdateDispatcher.BroadcastFileConversionList(_fileConversionTrackingDictionary);
                 }
             }
-            else if (aFileConverionResult.StatusCode == -1001)
+            else if (aFileConverionResult.StatusCode == ConversionNativeWarningStatuses.GlyphNotPresent)
             {
                 _loggingService.AddInformationEntry("File Conversion process completed succesfully but glyphs not converted for file: " + _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].TargetFileName);
 
@@ -397,7 +397,7 @@ namespace Convert2IDML.FileConversionSE
                 ShowStatusWindow();
                 _fileStatusUpdateDispatcher.BroadcastFileConversionList(_fileConversionTrackingDictionary);
             }
-            else if (aFileConverionResult.StatusCode == -1002)
+            else if (aFileConverionResult.StatusCode == ConversionNativeWarningStatuses.DocumentHasNoText)
             {
                 _loggingService.AddInformationEntry("This PDF document contains no text: " + _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].TargetFileName);
                 _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].Status = FenleLioSeEnums.ConversionStatusStates.CompletedWithMessages;
