@@ -39,7 +39,6 @@ namespace Convert2IDML
 
         public App()
         {
-            String envTesting = System.Runtime.InteropServices.RuntimeInformation.FrameworkDescription;
             SetC2IdmlApplicationType();
 
             try

@@ -411,7 +411,6 @@ namespace Convert2IDML
 
 	    void _fileStatusUpdateDispatcher_FileStatusSetToPostConversionFailedEvent(object sender, Guid e)
 	    {
-		    var fileData = new FileConversionData();
 		    // These status handlers assume the Guid is already tracked. For an unknown Guid, the
 		    // dictionary indexer throws KeyNotFoundException.
 		    _fileTracking[e].Status = FenleLioSeEnums.ConversionStatusStates.PostConversionFailedOpeningIdml;
@@ -431,7 +430,6 @@ namespace Convert2IDML
 
         void _fileStatusUpdateDispatcher_FileStatusSetToPostConversionCompletedEvent(object sender, Guid e)
 	    {
-		    var fileData = new FileConversionData();
 		    _fileTracking[e].Status = FenleLioSeEnums.ConversionStatusStates.PostConversionCompleted;
 		    _fileTracking[e].ConversionStatusStatesDisplayText = "Completed";
 		    _fileStatusUpdateDispatcher.BroadcastFileConversionList(_fileTracking);
@@ -442,9 +440,8 @@ namespace Convert2IDML
 	    void _applicationSettingsDispatcher_ApplicationSettingsUpdateEvent(object sender, xxCaldenixSE e)
 	    {
 		    var utils = new FenleLioSettingsUtilities();
-		    var _settings = e;
-		    utils.SaveSettingsToDisk(_settings);
-		    _applicationPreferences = _settings;
+		    utils.SaveSettingsToDisk(e);
+		    _applicationPreferences = e;
 		    _loggingService.AddInformationEntry("Event Called: ApplicationSettingsUpdateEvent");
 	    }
 
@@ -748,7 +745,6 @@ namespace Convert2IDML
 
         private void _fileStatusUpdateDispatcher_FileConversionRequestFileCancellation(object sender, Guid e)
         {
-            var fileData = new FileConversionData();
             _fileTracking[e].Status = FenleLioSeEnums.ConversionStatusStates.CancellationRequested;
             _fileTracking[e].ConversionStatusStatesDisplayText = "Cancelling...";
             _fileStatusUpdateDispatcher.BroadcastFileConversionList(_fileTracking);
@@ -757,7 +753,6 @@ namespace Convert2IDML
 
         private void _fileStatusUpdateDispatcher_FileConversionCancelPendingFile(object sender, Guid e)
         {
-            var fileData = new FileConversionData();
             _fileTracking[e].Status = FenleLioSeEnums.ConversionStatusStates.Cancelled;
             _fileTracking[e].ConversionStatusStatesDisplayText = "Cancelled";
             _fileStatusUpdateDispatcher.BroadcastFileConversionList(_fileTracking);

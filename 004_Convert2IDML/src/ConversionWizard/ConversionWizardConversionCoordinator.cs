@@ -174,7 +174,7 @@ namespace Convert2IDML.ConversionWizard
                 _pendingOverwriteFlags.Remove(itemId);
                 // Only rows still showing Queued go back to Ready, so a status set elsewhere in
                 // the meantime is not overwritten.
-                if (ViewModel?.FindItem(itemId) is { Status: ConversionWizardFileItem.StatusKind.Queued } queuedItem)
+                if (ViewModel?.FindItem(itemId) is { Status: ConversionWizardFileItem.StatusKind.Queued })
                 {
                     ViewModel.UpdateItemStatus(itemId, ConversionWizardFileItem.StatusKind.Ready);
                 }

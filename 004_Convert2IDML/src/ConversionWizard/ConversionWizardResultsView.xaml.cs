@@ -170,15 +170,14 @@ namespace Convert2IDML.ConversionWizard
 
             foreach (ConversionWizardViewModel.StatusFilterKind filter in Enum.GetValues(typeof(ConversionWizardViewModel.StatusFilterKind)))
             {
-                var filterCopy = filter;
                 var item = new MenuItem
                 {
-                    Header = ConversionWizardStatusFilterTitles.Title(filterCopy),
+                    Header = ConversionWizardStatusFilterTitles.Title(filter),
                     IsCheckable = true,
-                    IsChecked = _viewModel!.StatusFilter == filterCopy,
-                    Tag = filterCopy
+                    IsChecked = _viewModel!.StatusFilter == filter,
+                    Tag = filter
                 };
-                item.Click += (_, _) => _viewModel.StatusFilter = filterCopy;
+                item.Click += (_, _) => _viewModel.StatusFilter = filter;
                 menu.Items.Add(item);
             }
 
@@ -217,17 +216,16 @@ namespace Convert2IDML.ConversionWizard
                     continue;
                 }
 
-                var columnCopy = column;
                 var item = new MenuItem
                 {
-                    Header = ConversionWizardColumnPreferences.Title(columnCopy),
+                    Header = ConversionWizardColumnPreferences.Title(column),
                     IsCheckable = true,
-                    IsChecked = _viewModel!.IsColumnVisible(columnCopy)
+                    IsChecked = _viewModel!.IsColumnVisible(column)
                 };
                 item.Click += (_, _) =>
                 {
-                    _viewModel.ToggleColumn(columnCopy);
-                    item.IsChecked = _viewModel.IsColumnVisible(columnCopy);
+                    _viewModel.ToggleColumn(column);
+                    item.IsChecked = _viewModel.IsColumnVisible(column);
                     UpdateColumnVisibility();
                 };
                 menu.Items.Add(item);
@@ -638,20 +636,18 @@ namespace Convert2IDML.ConversionWizard
             bool showPreviewLocks = _viewModel!.ShowPreviewBanner;
 
             bool convertVisible = hasRow && ConversionWizardFileItem.ShowsConvertThisFileAction(item!.Status);
-            bool convertEnabled = convertVisible;
             ConvertThisFileMenuItem.Visibility = convertVisible ? Visibility.Visible : Visibility.Collapsed;
-            ConvertThisFileMenuItem.IsEnabled = convertEnabled;
+            ConvertThisFileMenuItem.IsEnabled = convertVisible;
             ConvertThisFileMenuItem.Header = showPreviewLocks
                 ? ConversionWizardLockIcon.CreateLabelWithLock("Convert This File")
-                : (object)"Convert This File";
+                : "Convert This File";
 
             bool reconvertVisible = hasRow && ConversionWizardFileItem.ShowsReconvertAction(item!.Status);
-            bool reconvertEnabled = reconvertVisible;
             ReconvertMenuItem.Visibility = reconvertVisible ? Visibility.Visible : Visibility.Collapsed;
-            ReconvertMenuItem.IsEnabled = reconvertEnabled;
+            ReconvertMenuItem.IsEnabled = reconvertVisible;
             ReconvertMenuItem.Header = showPreviewLocks
                 ? ConversionWizardLockIcon.CreateLabelWithLock("Reconvert")
-                : (object)"Reconvert";
+                : "Reconvert";
 
             bool hasDestination = hasRow &&
                                    !string.IsNullOrEmpty(_viewModel.ExistingDestinationPath(item));

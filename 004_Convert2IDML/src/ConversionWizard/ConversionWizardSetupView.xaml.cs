@@ -8,7 +8,6 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using Brushes = System.Windows.Media.Brushes;
 
 namespace Convert2IDML.ConversionWizard
 {

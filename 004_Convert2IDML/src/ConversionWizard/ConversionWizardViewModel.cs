@@ -283,7 +283,7 @@ public sealed class ConversionWizardViewModel : ViewModelBase
 
     public bool HasVisibleResults => !_resultsView.IsEmpty;
 
-    public string OutputFormatSummary => "idml".ToUpperInvariant();
+    public string OutputFormatSummary => "IDML";
 
     public string StatusFilterTitle => ConversionWizardStatusFilterTitles.Title(_statusFilter);
 

@@ -1,7 +1,3 @@
-using Convert2IDML.ConversionStatusUtilities;
-using Convert2IDML.FileConversionSE;
-using Newtonsoft.Json;
-
 namespace Convert2IDML.ConversionWizard;
 
 /// <summary>Payload sent from the Wizard host to the conversion worker per job.</summary>

@@ -1,6 +1,4 @@
 using System;
-using System.IO.Pipes;
-using Serilog;
 
 namespace Convert2IDML.ConversionWizard;
 

@@ -160,8 +160,7 @@ public sealed class MainWindowFileValidator : IDisposable
 
         // Read after the exchange, so a concurrent call may already have replaced it; the
         // generation check covers that case.
-        var myCts = _dragOverCts;
-        var token = myCts.Token;
+        var token = _dragOverCts.Token;
         // Copied so later changes to the caller's array cannot affect the background probe.
         var pathSnapshot = (string[])paths.Clone();
 

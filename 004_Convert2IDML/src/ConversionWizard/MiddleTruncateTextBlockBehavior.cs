@@ -40,17 +40,16 @@ public static class MiddleTruncateTextBlockBehavior
         if (textBlock.GetValue(StateProperty) is not TruncationState state)
         {
             state = new TruncationState();
-            var attached = state;
-            attached.LayoutUpdated = (_, _) => Update(textBlock, attached);
-            textBlock.SetValue(StateProperty, attached);
+            state.LayoutUpdated = (_, _) => Update(textBlock, state);
+            textBlock.SetValue(StateProperty, state);
             textBlock.Loaded += (_, _) =>
             {
-                textBlock.LayoutUpdated -= attached.LayoutUpdated;
-                textBlock.LayoutUpdated += attached.LayoutUpdated;
+                textBlock.LayoutUpdated -= state.LayoutUpdated;
+                textBlock.LayoutUpdated += state.LayoutUpdated;
             };
-            textBlock.Unloaded += (_, _) => textBlock.LayoutUpdated -= attached.LayoutUpdated;
+            textBlock.Unloaded += (_, _) => textBlock.LayoutUpdated -= state.LayoutUpdated;
             if (textBlock.IsLoaded)
-                textBlock.LayoutUpdated += attached.LayoutUpdated;
+                textBlock.LayoutUpdated += state.LayoutUpdated;
         }
 
         state.FullText = text ?? string.Empty;

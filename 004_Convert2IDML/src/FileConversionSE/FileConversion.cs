@@ -653,9 +653,7 @@ namespace Convert2IDML.FileConversionSE
         private PreconversionValidationResults PreconversionValidation(List<string> submittedFileList)
         {
             PreconversionValidation preconversionValidation = new PreconversionValidation();
-            var validationResults = preconversionValidation.PreconversionValidateFileList(submittedFileList);
-
-            return validationResults;
+            return preconversionValidation.PreconversionValidateFileList(submittedFileList);
         }
 
         /// <summary>

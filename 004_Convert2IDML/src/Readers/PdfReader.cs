@@ -117,7 +117,7 @@ namespace Convert2IDML.Readers
             IntPtr unmanagedFileTrackingId = IntPtr.Zero;
             try
             {
-                _loggingService.AddInformationEntry($"Entered ConvertQuarkXPressFile()");
+                _loggingService.AddInformationEntry("Entered ConvertQuarkXPressFile()");
 
                 // Throws on an empty outputDirectory, because Length - 1 is then -1; the catch
                 // below turns that into -999.
@@ -159,7 +159,7 @@ namespace Convert2IDML.Readers
                 // Callbacks must be registered before the conversion starts, or early progress
                 // reports have nowhere to go.
                 SetProgressCallbacks(_percentCallback, _messageCallback, unmanagedFileTrackingId);
-                result = ConvertPdfFile(unmanagedInputDirectoryFile, unmanagedOutDirectory, unmanagedApplicationLicense, unmanagedApplicationVersion, (FenleLioSeEnums.LowResolutionPreferenceStates)createLowResolutionImagesMode, linkLowResolutionImages);
+                result = ConvertPdfFile(unmanagedInputDirectoryFile, unmanagedOutDirectory, unmanagedApplicationLicense, unmanagedApplicationVersion, createLowResolutionImagesMode, linkLowResolutionImages);
                 // Keeps this reader, and so the delegates in its fields, alive until the library
                 // has returned and calls them no more.
                 GC.KeepAlive(this);

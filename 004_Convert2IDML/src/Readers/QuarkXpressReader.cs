@@ -113,7 +113,7 @@ namespace Convert2IDML.Readers
 
             try
             {
-                _loggingService.AddInformationEntry($"Entered ConvertQuarkXPressFile()");
+                _loggingService.AddInformationEntry("Entered ConvertQuarkXPressFile()");
 
                 // An empty outputDirectory throws here, before any allocation, and yields -999.
                 var charac = outputDirectory.Substring(outputDirectory.Length - 1, 1);
@@ -151,7 +151,7 @@ namespace Convert2IDML.Readers
                 // start of the run is delivered.
                 SetProgressCallbacks(_percentCallback, _messageCallback, unmanagedFileTrackingId);
 
-                result = ConvertQuarkFile(unmanagedInputDirectoryFile, unmanagedOutDirectory, unmanagedApplicationLicense, unmanagedApplicationVersion, (FenleLioSeEnums.LowResolutionPreferenceStates)createLowResolutionImagesMode, linkLowResolutionImages, allLayouts);
+                result = ConvertQuarkFile(unmanagedInputDirectoryFile, unmanagedOutDirectory, unmanagedApplicationLicense, unmanagedApplicationVersion, createLowResolutionImagesMode, linkLowResolutionImages, allLayouts);
                 // Keeps this reader, and so the delegates in its fields, alive until the library
                 // has returned and calls them no more.
                 GC.KeepAlive(this);

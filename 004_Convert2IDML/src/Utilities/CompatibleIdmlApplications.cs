@@ -40,9 +40,7 @@ namespace Convert2IDML.Utilities
             _listOfIdmlCompatibleApplications = new List<ApplicationUsedToOpen>();
             foreach (var compatibleApplication in _applicationSettings.CompatibleApplications)
             {
-                List<ApplicationUsedToOpen> idmlApp = new List<ApplicationUsedToOpen>();
-
-                idmlApp = IdmlCompatibleApplicationsAvailable(compatibleApplication);
+                var idmlApp = IdmlCompatibleApplicationsAvailable(compatibleApplication);
                 _listOfIdmlCompatibleApplications.AddRange(idmlApp);
             }
 
@@ -70,7 +68,7 @@ namespace Convert2IDML.Utilities
                 adobeInDesignApp.ApplicationProductName = "Adobe InDesign 2021";
                 adobeInDesignApp.ApplicationExeFileName = applicationExeName;
                 adobeInDesignApp.ApplicationPathFileName = compatibleApp;
-                adobeInDesignApp.IsAvailable = (compatibleApp != null) ? true : false;
+                adobeInDesignApp.IsAvailable = compatibleApp != null;
                 idmlCompatibleImageApps.Add(adobeInDesignApp);
             }
 
@@ -83,7 +81,7 @@ namespace Convert2IDML.Utilities
                 publisherApp.ApplicationProductName = "Affinity Publisher";
                 publisherApp.ApplicationExeFileName = applicationExeName;
                 publisherApp.ApplicationPathFileName = compatibleApp;
-                publisherApp.IsAvailable = (compatibleApp != null) ? true : false;
+                publisherApp.IsAvailable = compatibleApp != null;
                 idmlCompatibleImageApps.Add(publisherApp);
             }
 
@@ -96,7 +94,7 @@ namespace Convert2IDML.Utilities
                 quarkXPressApp.ApplicationProductName = "QuarkXPress 2020";
                 quarkXPressApp.ApplicationExeFileName = applicationExeName;
                 quarkXPressApp.ApplicationPathFileName = compatibleApp;
-                quarkXPressApp.IsAvailable = (compatibleApp != null) ? true : false;
+                quarkXPressApp.IsAvailable = compatibleApp != null;
                 idmlCompatibleImageApps.Add(quarkXPressApp);
             }
 
@@ -109,16 +107,13 @@ namespace Convert2IDML.Utilities
         /// </summary>
         private string FindFullPathFileNameForExecutable(string applicationExeName)
         {
-            string fileName;
-
             using (RegistryKey key = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, RegistryView.Registry64))
             {
                 using (RegistryKey subkey = key.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\" + applicationExeName))
                 {
                     // The empty name selects the key's default value, which holds the full path of
                     // the executable.
-                    fileName = (string)subkey?.GetValue("");
-                    return fileName;
+                    return (string)subkey?.GetValue("");
                 }
             }
         }
