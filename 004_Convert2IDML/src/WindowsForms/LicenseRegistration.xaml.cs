@@ -48,9 +48,9 @@ namespace Convert2IDML.WindowsForms
             string appVersion = System.Reflection.Assembly.GetEntryAssembly()!.GetName().Version!.ToString();
 
             //getting major minor revision and build
-            string[] d = appVersion.Split(".");
-            string appBuild = d[3];
-            string result = $"Version {d[0]}.{d[1]}.{d[2]} ({appBuild})";
+            string[] versionParts = appVersion.Split(".");
+            string appBuild = versionParts[3];
+            string result = $"Version {versionParts[0]}.{versionParts[1]}.{versionParts[2]} ({appBuild})";
             txtVersionBuild.Text = result;
         }
 
@@ -317,16 +317,12 @@ namespace Convert2IDML.WindowsForms
             return returnValue;
         }
 
-        /// <summary>
-        /// Despite the name, this is wired to the email box's SelectionChanged, so the button state
-        /// is rechecked whenever the caret moves.
-        /// </summary>
-        private void txtLicenseId_SelectionChanged(object sender, RoutedEventArgs e)
+        private void txtEmailAddress_SelectionChanged(object sender, RoutedEventArgs e)
         {
             btnActivateLicense.IsEnabled = validateDataEntryReady();
         }
 
-        private void txtActivationCode_SelectionChanged(object sender, RoutedEventArgs e)
+        private void txtLicenseId_SelectionChanged(object sender, RoutedEventArgs e)
         {
             btnActivateLicense.IsEnabled = validateDataEntryReady();
         }

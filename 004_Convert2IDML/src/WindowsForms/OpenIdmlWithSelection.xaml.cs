@@ -12,10 +12,10 @@ namespace Convert2IDML.WindowsForms
         {
             InitializeComponent();
             InitializeCompatibleApplicationList();
-            lvCompatibleAppliations.ItemsSource = _compatibleApplicationList;
+            lvCompatibleApplications.ItemsSource = _compatibleApplicationList;
         }
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void btnCancel_Click(object sender, RoutedEventArgs e)
         {
             this.Close();
         }
@@ -24,7 +24,7 @@ namespace Convert2IDML.WindowsForms
         /// Browsing only reports the chosen .exe path in a message box. The choice is not stored or
         /// added to the list.
         /// </summary>
-        private void Button_Click_1(object sender, RoutedEventArgs e)
+        private void btnBrowse_Click(object sender, RoutedEventArgs e)
         {
             var fileOpenDialog = new OpenFileDialog
             {

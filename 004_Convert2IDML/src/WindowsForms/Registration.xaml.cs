@@ -139,13 +139,13 @@ namespace Convert2IDML.WindowsForms
 			registrationHeaderData.Add("mzFirstName", txtFirstName.Text);
 			registrationHeaderData.Add("mzLastName", txtLastName.Text);
 			registrationHeaderData.Add("mzCompany", txtCompanyName.Text);
-			registrationHeaderData.Add("mzJobTitle", SetJobTitle());
+			registrationHeaderData.Add("mzJobTitle", GetJobTitle());
 			registrationHeaderData.Add("mzAddress", txtAddress.Text);
 			registrationHeaderData.Add("mzCity", txtCity.Text);
-			registrationHeaderData.Add("mzState", SetStateProvince());
+			registrationHeaderData.Add("mzState", GetStateProvince());
 			registrationHeaderData.Add("mzZip", txtZipCode.Text);
 			registrationHeaderData.Add("mzPhone", txtPhone.Text);
-			registrationHeaderData.Add("mzCountry", SetCountry());
+			registrationHeaderData.Add("mzCountry", GetCountry());
 			registrationHeaderData.Add("mzTags", "");
 			registrationHeaderData.Add("mzLocale", "");
 			// The license type is fixed. The server sees the same value for every install.
@@ -156,7 +156,7 @@ namespace Convert2IDML.WindowsForms
 			return registrationHeaderData;
 		}
 
-		public string SetCountry()
+		public string GetCountry()
 		{
 			string country = "";
 			// Index 0 is the "Select ..." prompt, so a prompt or no selection (-1) yields an empty
@@ -166,7 +166,7 @@ namespace Convert2IDML.WindowsForms
 			return country;
 		}
 
-		public string SetJobTitle()
+		public string GetJobTitle()
 		{
 			string jobTitle = "";
 			if (cboJobTitle.SelectedIndex <= 0) return jobTitle;
@@ -174,7 +174,7 @@ namespace Convert2IDML.WindowsForms
 			return jobTitle;
 		}
 
-		public string SetStateProvince()
+		public string GetStateProvince()
 		{
 			string stateProvince = "";
 			if (cboStateProvince.SelectedIndex <= 0) return stateProvince;
@@ -256,10 +256,10 @@ namespace Convert2IDML.WindowsForms
 
 		private void PrepCountryProvince()
 		{
-			string message = this.ReadCountryProvince();
+			string countryProvinceJson = this.ReadCountryProvince();
 			// If the file could not be read, the text is empty and this yields null, so
 			// LoadCountries throws.
-			this._countryProvince = JsonConvert.DeserializeObject<Locations>(value: message);
+			this._countryProvince = JsonConvert.DeserializeObject<Locations>(value: countryProvinceJson);
 			this.LoadCountries(countryProvince: this._countryProvince);
 		}
 
