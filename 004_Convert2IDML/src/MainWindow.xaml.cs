@@ -277,7 +277,7 @@ namespace Convert2IDML
             if (!ApplicationLicenseHelper.RequireLicenseOrShowActivation("startup_args"))
                 return;
 
-            var unacceptedExtensions = string.Empty;
+            var missingFilePaths = string.Empty;
             var acceptedFilePathList = new List<string>();
             var invalidFilesInList = false;
 
@@ -288,8 +288,8 @@ namespace Convert2IDML
                 else
                 {
                     invalidFilesInList = true;
-                    if (unacceptedExtensions != string.Empty) unacceptedExtensions += ", ";
-                    unacceptedExtensions += filesToBeconverted[i];
+                    if (missingFilePaths != string.Empty) missingFilePaths += ", ";
+                    missingFilePaths += filesToBeconverted[i];
                 }
             }
 
@@ -299,11 +299,11 @@ namespace Convert2IDML
             {
                 if (acceptedFilePathList.Count == 0)
                 {
-                    MessageBox.Show("The following file(s) submitted on the command line are invalid, and no conversion will occur: " + unacceptedExtensions+".", "Invalid Files Submitted - Conversion Cancelled", MessageBoxButton.OK);
+                    MessageBox.Show("The following file(s) submitted on the command line are invalid, and no conversion will occur: " + missingFilePaths+".", "Invalid Files Submitted - Conversion Cancelled", MessageBoxButton.OK);
                 }
                 else
                 {
-                    MessageBox.Show("There are valid file(s) submitted on the command line that will be converted, but the following cannot be located and will not be converted: " + unacceptedExtensions+".", "Invalid Files Submitted", MessageBoxButton.OK);
+                    MessageBox.Show("There are valid file(s) submitted on the command line that will be converted, but the following cannot be located and will not be converted: " + missingFilePaths+".", "Invalid Files Submitted", MessageBoxButton.OK);
                 }
             }
 
@@ -326,8 +326,8 @@ namespace Convert2IDML
 			    applicationName         = applicationName.Replace(" ", "%20");
 			    var userName            = "";
 			    userName                = userName.Replace(" ", "%20");
-			    var urLtoCallWith       = utils.GetSupportUrl(applicationName, userName);
-			    utils.OpenInDefaultBrowser(urLtoCallWith);
+			    var urlToCallWith       = utils.GetSupportUrl(applicationName, userName);
+			    utils.OpenInDefaultBrowser(urlToCallWith);
 		    }
 		    catch (Exception ex)
 		    {
@@ -575,11 +575,11 @@ namespace Convert2IDML
         
 		private void btnBrowseIdmlOpenApplication_Click(object sender, RoutedEventArgs e)
 		{
-		    var iDmlOpenWith       = new OpenIdmlWithSelection {Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner};
+		    var openIdmlWithSelection = new OpenIdmlWithSelection {Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner};
 		    var point              = ((FrameworkElement)Content).PointToScreen(new Point(0, 0));
-		    iDmlOpenWith.Left      = point.X;
-		    iDmlOpenWith.Top       = point.Y;
-		    iDmlOpenWith.ShowDialog();
+		    openIdmlWithSelection.Left = point.X;
+		    openIdmlWithSelection.Top = point.Y;
+		    openIdmlWithSelection.ShowDialog();
 		}
 
         #endregion
@@ -767,7 +767,7 @@ namespace Convert2IDML
             EnsureMainWindowFileValidator().CancelDragOverValidation();
             _loggingService.AddInformationEntry("Drop Zone Drop - File Dropped");
             List<string> invalidFiles = new List<string>();
-            string validFiles = "";
+            string invalidFileNames = "";
             dropZone.AllowDrop = true;
             dropZone.Background = ThemeBrushes.DropZoneIdle;
             List<string> fileCollection = new List<string>();
@@ -787,8 +787,8 @@ namespace Convert2IDML
                     else
                     {
                         invalidFiles.Add(filePathAndName);
-                        if (validFiles != "") validFiles += ", ";
-                        validFiles += filePathAndName;
+                        if (invalidFileNames != "") invalidFileNames += ", ";
+                        invalidFileNames += filePathAndName;
                     }
                     
                 }
@@ -830,7 +830,7 @@ namespace Convert2IDML
                 if (fileCollection.Count == 0) MessageBox.Show($"All of the file(s) submitted are not {_c2IdmlApplication.ApplicationNameForEmbeddingInStrings()} files.  The file conversion process has been aborted.", "Invalid File", MessageBoxButton.OK);
                 else
                 {
-                    if (MessageBox.Show($"The following file(s) submitted are not {_c2IdmlApplication.ApplicationNameForEmbeddingInStrings()} files and have been removed from being converted: " + validFiles + $".  Would you still like to proceed with the remaining valid {_c2IdmlApplication.ApplicationNameForEmbeddingInStrings()} files?", "Invalid Files Identified", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
+                    if (MessageBox.Show($"The following file(s) submitted are not {_c2IdmlApplication.ApplicationNameForEmbeddingInStrings()} files and have been removed from being converted: " + invalidFileNames + $".  Would you still like to proceed with the remaining valid {_c2IdmlApplication.ApplicationNameForEmbeddingInStrings()} files?", "Invalid Files Identified", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                     {
                         if (IsOpenIdmlApplicationConfigurationValid() == false)
                         {
@@ -1283,7 +1283,7 @@ namespace Convert2IDML
             // loop, because new List throws on a null array.
             var otherFiles                   = new List<string>(filesToBeConverted);
             var invalidFiles                 = new List<string>();
-            var validFiles                   = "";
+            var invalidFileNames             = "";
             var build                        = _c2IdmlApplication.ApplicationBuildName();
             // Which files are checked depends on the build. For FENLELIOSE and QXPMARKZSE every
             // file is validated. For OMNIMARKZSE only ".mzjson" files are validated, ignoring
@@ -1303,8 +1303,8 @@ namespace Convert2IDML
                     if (requiresAuthentication && !validator.IsValidForBuild(file, build))
                     {
                         invalidFiles.Add(file);
-                        if (validFiles != "") validFiles += ", ";
-                        validFiles                += file;
+                        if (invalidFileNames != "") invalidFileNames += ", ";
+                        invalidFileNames          += file;
                     }
                 }
 
@@ -1335,7 +1335,7 @@ namespace Convert2IDML
                 if (otherFiles.Count == 0) MessageBox.Show("All of the file(s) submitted are not InDesign files.  The file conversion process has been aborted.", "Invalid File", MessageBoxButton.OK);
                 else
                 {
-                    if (MessageBox.Show($"The following file(s) submitted are not InDesign files and have been removed from being converted: " + validFiles + $".  Would you still like to proceed with the remaining valid {_c2IdmlApplication.ApplicationNameForEmbeddingInStrings()} files?", "Invalid Files Identified", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
+                    if (MessageBox.Show($"The following file(s) submitted are not InDesign files and have been removed from being converted: " + invalidFileNames + $".  Would you still like to proceed with the remaining valid {_c2IdmlApplication.ApplicationNameForEmbeddingInStrings()} files?", "Invalid Files Identified", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                     {
                         if (IsOpenIdmlApplicationConfigurationValid() == false)
                         {
@@ -1425,14 +1425,14 @@ namespace Convert2IDML
             // The list can still be empty or replaced while the scan runs, so only applications
             // reported as present on this machine are offered. "Choose another app" is always
             // added last.
-            foreach (var menu in _compatibleIdmlApplications ?? Enumerable.Empty<CompatibleApplications>())
+            foreach (var application in _compatibleIdmlApplications ?? Enumerable.Empty<CompatibleApplications>())
             {
-                if (menu.IsOnCurrentMachine)
+                if (application.IsOnCurrentMachine)
                 {
-                    var eachFile             = new MenuItem();
-                    eachFile.Header          = menu.ApplicationName;
-                    eachFile.Click          += mnuItemSetIdmlApplicationToOpenWith_Click;
-                    themedContextMenu.Items.Add(eachFile);
+                    var applicationMenuItem  = new MenuItem();
+                    applicationMenuItem.Header = application.ApplicationName;
+                    applicationMenuItem.Click += mnuItemSetIdmlApplicationToOpenWith_Click;
+                    themedContextMenu.Items.Add(applicationMenuItem);
                 }
                 
             }
@@ -1456,11 +1456,11 @@ namespace Convert2IDML
             // If the name is not in the scanned list, a blank entry is stored, and the executable
             // name falls back to an empty string.
             CompatibleApplications newApp          = new CompatibleApplications();
-            foreach (var file in _compatibleIdmlApplications ?? Enumerable.Empty<CompatibleApplications>())
+            foreach (var application in _compatibleIdmlApplications ?? Enumerable.Empty<CompatibleApplications>())
             {
-                if (file.ApplicationName == applicationName)
+                if (application.ApplicationName == applicationName)
                 {
-                    newApp = file;
+                    newApp = application;
                     break;
                 }
             }
@@ -1630,8 +1630,8 @@ namespace Convert2IDML
                 applicationName           = applicationName.Replace(" ", "%20");
                 var userName              = "";
                 userName                  = userName.Replace(" ", "%20");
-                var urLtoCallWith         = utils.GetSupportUrl(applicationName, userName);
-                utils.OpenInDefaultBrowser(urLtoCallWith);
+                var urlToCallWith         = utils.GetSupportUrl(applicationName, userName);
+                utils.OpenInDefaultBrowser(urlToCallWith);
             }
             catch (Exception ex)
             {
@@ -1645,8 +1645,8 @@ namespace Convert2IDML
             try
             {
                 utils.GetSystemDefaultBrowser();
-                var urLtoCallWith     = _c2IdmlApplication.DocumentationLinkURLString();
-                utils.OpenInDefaultBrowser(urLtoCallWith);
+                var urlToCallWith     = _c2IdmlApplication.DocumentationLinkURLString();
+                utils.OpenInDefaultBrowser(urlToCallWith);
             }
             catch (Exception ex)
             {

@@ -137,7 +137,7 @@ public static class ConversionWizardOverviewBreakdown
         var extraPercents = new Dictionary<int, int>();
         // This ranks indices rather than drafts so extras can be mapped back while the output
         // keeps the caller's order.
-        var drafted = drafts
+        var rankedIndices = drafts
             .Select((draft, index) => (Draft: draft, Index: index))
             .OrderByDescending(x => x.Draft.Remainder)
             .ThenByDescending(x => x.Draft.Count)
@@ -146,9 +146,9 @@ public static class ConversionWizardOverviewBreakdown
             .ToList();
         // Points go one per key in remainder order. Leftover is below the key count, so no key
         // gets more than one extra, and the wrap-around only guards the loop.
-        for (int pass = 0; leftover > 0 && drafted.Count > 0; pass++)
+        for (int pass = 0; leftover > 0 && rankedIndices.Count > 0; pass++)
         {
-            int index = drafted[pass % drafted.Count];
+            int index = rankedIndices[pass % rankedIndices.Count];
             extraPercents[index] = extraPercents.GetValueOrDefault(index) + 1;
             leftover--;
         }

@@ -97,8 +97,8 @@ namespace Convert2IDML.FileConversionSE
                 var directoryPath = Path.GetDirectoryName(validatedFileList[0]);
 
                 // create an output folder to store the converted IDML file
-                PreconversionDirectoryOutputPreparation directorOutputPreperation = new PreconversionDirectoryOutputPreparation(_loggingService, directoryPath);
-                string outputPath = directorOutputPreperation.ConfigureOutputPath();
+                PreconversionDirectoryOutputPreparation directoryOutputPreparation = new PreconversionDirectoryOutputPreparation(_loggingService, directoryPath);
+                string outputPath = directoryOutputPreparation.ConfigureOutputPath();
 
                 if (outputPath == "error" || string.IsNullOrEmpty(outputPath))
                 {
@@ -278,13 +278,13 @@ namespace Convert2IDML.FileConversionSE
                                 _loggingService.AddInformationEntry("ConversionWorker called to convert file: " + aFileConversion.TargetFileName);
 
                                 var sourceType = resolveSourceType(aFileConversion);
-                                FileConversionResults aFileConverionResult;
+                                FileConversionResults aFileConversionResult;
                                 if (string.IsNullOrEmpty(sourceType))
                                 {
                                     _loggingService.AddInformationEntry(
                                         "ConvertUnknownToIDML: no matching type (or worker unavailable) for file: " +
                                         aFileConversion.TargetFileName);
-                                    aFileConverionResult = new FileConversionResults
+                                    aFileConversionResult = new FileConversionResults
                                     {
                                         StatusCode = -1,
                                         TimeConversionFinished = DateTime.Now
@@ -294,13 +294,13 @@ namespace Convert2IDML.FileConversionSE
                                 {
                                     try
                                     {
-                                        aFileConverionResult =
+                                        aFileConversionResult =
                                             _workerClient.Convert(aFileConversion, sourceType);
                                     }
                                     catch (Exception error)
                                     {
                                         // A failed worker call ends this file with an error, not the batch.
-                                        aFileConverionResult = new FileConversionResults
+                                        aFileConversionResult = new FileConversionResults
                                         {
                                             StatusCode = -1,
                                             ErrorDetail = error.Message,
@@ -311,16 +311,16 @@ namespace Convert2IDML.FileConversionSE
 
 
 
-                                _loggingService.AddInformationEntry($"ConversionWorker finished with return code: {aFileConverionResult.StatusCode}");
+                                _loggingService.AddInformationEntry($"ConversionWorker finished with return code: {aFileConversionResult.StatusCode}");
 
 
-                                results.Add(aFileConverionResult);
+                                results.Add(aFileConversionResult);
 
 
 
                                 Task.Factory.StartNew(() =>
                                 {
-                                    ApplyMainWindowWorkerResult(aFileConversion, aFileConverionResult,
+                                    ApplyMainWindowWorkerResult(aFileConversion, aFileConversionResult,
                                         countlyAnalytics);
                                 }, CancellationToken.None, TaskCreationOptions.None, uiContext);
 
@@ -342,10 +342,10 @@ namespace Convert2IDML.FileConversionSE
 
         private void ApplyMainWindowWorkerResult(
             FileTracking aFileConversion,
-            FileConversionResults aFileConverionResult,
+            FileConversionResults aFileConversionResult,
             CountlyAnalytics countlyAnalytics)
         {
-            if (aFileConverionResult.StatusCode == 0)
+            if (aFileConversionResult.StatusCode == 0)
             {
                 if (_fileConversionTrackingDictionary[aFileConversion.FileTrackingId].Status == FenleLioSeEnums.ConversionStatusStates.CancellationRequested)
                 {
@@ -365,7 +365,7 @@ namespace Convert2IDML.FileConversionSE
                     _loggingService.AddInformationEntry("File Conversion process completed succesfully for file: " + _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].TargetFileName);
 
                     _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].Status = FenleLioSeEnums.ConversionStatusStates.CompletedSuccessfully;
-                    _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].TimeConversionStopped = aFileConverionResult.TimeConversionFinished;
+                    _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].TimeConversionStopped = aFileConversionResult.TimeConversionFinished;
                     _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].FileConversionStatusText = "Conversion Completed";
                     _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].ConversionStatusStatesDisplayText = "Completed";
                     FinalizeConvertedIdml(_fileConversionTrackingDictionary[aFileConversion.FileTrackingId]);
@@ -378,12 +378,12 @@ namespace Convert2IDML.FileConversionSE
                     _fileStatusUpdateDispatcher.BroadcastFileConversionList(_fileConversionTrackingDictionary);
                 }
             }
-            else if (aFileConverionResult.StatusCode == ConversionNativeWarningStatuses.GlyphNotPresent)
+            else if (aFileConversionResult.StatusCode == ConversionNativeWarningStatuses.GlyphNotPresent)
             {
                 _loggingService.AddInformationEntry("File Conversion process completed succesfully but glyphs not converted for file: " + _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].TargetFileName);
 
                 _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].Status = FenleLioSeEnums.ConversionStatusStates.CompletedWithMessages;
-                _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].TimeConversionStopped = aFileConverionResult.TimeConversionFinished;
+                _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].TimeConversionStopped = aFileConversionResult.TimeConversionFinished;
                 _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].FileConversionStatusText = "Conversion Completed but Glyph Characters Substituted with Tilde (~)";
                 _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].ConversionStatusStatesDisplayText = "Completed With Messages";
 
@@ -397,11 +397,11 @@ namespace Convert2IDML.FileConversionSE
                 ShowStatusWindow();
                 _fileStatusUpdateDispatcher.BroadcastFileConversionList(_fileConversionTrackingDictionary);
             }
-            else if (aFileConverionResult.StatusCode == ConversionNativeWarningStatuses.DocumentHasNoText)
+            else if (aFileConversionResult.StatusCode == ConversionNativeWarningStatuses.DocumentHasNoText)
             {
                 _loggingService.AddInformationEntry("This PDF document contains no text: " + _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].TargetFileName);
                 _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].Status = FenleLioSeEnums.ConversionStatusStates.CompletedWithMessages;
-                _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].TimeConversionStopped = aFileConverionResult.TimeConversionFinished;
+                _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].TimeConversionStopped = aFileConversionResult.TimeConversionFinished;
                 _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].FileConversionStatusText = "This PDF document contains no text";
                 _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].ConversionStatusStatesDisplayText = "Completed With Messages";
 
@@ -416,7 +416,7 @@ namespace Convert2IDML.FileConversionSE
                 _fileStatusUpdateDispatcher.BroadcastFileConversionList(_fileConversionTrackingDictionary);
             }
             // A file the user cancelled also ends with -2; it goes to the cancellation branch below.
-            else if (aFileConverionResult.StatusCode == -2
+            else if (aFileConversionResult.StatusCode == -2
                      && _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].Status != FenleLioSeEnums.ConversionStatusStates.CancellationRequested)
             {
                 _loggingService.AddInformationEntry("This PDF document is password protected: " + _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].TargetFileName);
@@ -433,7 +433,7 @@ namespace Convert2IDML.FileConversionSE
                 {
                 }
 
-                _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].TimeConversionStopped = aFileConverionResult.TimeConversionFinished;
+                _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].TimeConversionStopped = aFileConversionResult.TimeConversionFinished;
                 _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].FileConversionStatusText = "This PDF document is password protected";
                 _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].ConversionStatusStatesDisplayText = "Password Protected";
 
@@ -465,8 +465,8 @@ namespace Convert2IDML.FileConversionSE
                 {
                     LogAbortedWithError(
                         _fileConversionTrackingDictionary[aFileConversion.FileTrackingId],
-                        aFileConverionResult.StatusCode,
-                        aFileConverionResult.ErrorDetail);
+                        aFileConversionResult.StatusCode,
+                        aFileConversionResult.ErrorDetail);
 
                     _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].Status = FenleLioSeEnums.ConversionStatusStates.AbortedWithError;
                     _fileConversionTrackingDictionary[aFileConversion.FileTrackingId].ConversionStatusStatesDisplayText = "Error Encountered";

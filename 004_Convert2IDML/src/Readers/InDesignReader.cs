@@ -53,12 +53,12 @@ namespace Convert2IDML.Readers
                 // on the UI thread.
                 pathID = Guid.Parse(fileTrackingId);
 
-                ConversionStatusUtilities.StatusDispatcher sd = ((MainWindow)Application.Current.MainWindow).FileStatusEventDispatcher;
+                ConversionStatusUtilities.StatusDispatcher fileStatusEventDispatcher = ((MainWindow)Application.Current.MainWindow).FileStatusEventDispatcher;
                 fileConversionTrackingList = ((MainWindow)Application.Current.MainWindow).FileConversionTrackingDictionary;
 
                 fileConversionTrackingList[pathID].PercentageComplete = percentCompleteValue;
 
-                sd.BroadcastFileConversionList(fileConversionTrackingList);
+                fileStatusEventDispatcher.BroadcastFileConversionList(fileConversionTrackingList);
             });
         }
 
@@ -73,12 +73,12 @@ namespace Convert2IDML.Readers
                 Dictionary<Guid, FileTracking> fileConversionTrackingList = new Dictionary<Guid, FileTracking>();
                 pathID = Guid.Parse(fileTrackingId);
 
-                ConversionStatusUtilities.StatusDispatcher sd = ((MainWindow)Application.Current.MainWindow).FileStatusEventDispatcher;
+                ConversionStatusUtilities.StatusDispatcher fileStatusEventDispatcher = ((MainWindow)Application.Current.MainWindow).FileStatusEventDispatcher;
                 fileConversionTrackingList = ((MainWindow)Application.Current.MainWindow).FileConversionTrackingDictionary;
 
                 fileConversionTrackingList[pathID].FileConversionStatusText = fileStatusMessage;
 
-                sd.BroadcastFileConversionList(fileConversionTrackingList);
+                fileStatusEventDispatcher.BroadcastFileConversionList(fileConversionTrackingList);
             });
         }
 
@@ -108,22 +108,22 @@ namespace Convert2IDML.Readers
                 _loggingService.AddInformationEntry($"Low Resolution Preference Setting State: {createLowResolutionImagesMode} ");
                 _loggingService.AddInformationEntry($"Link to Low Resolution State: {linkLowResolutionImages} ");
 
-                string outputDirecoryCorrected;
+                string outputDirectoryCorrected;
 
                 // One trailing backslash is removed before the engine gets the path; "C:\Out\"
                 // becomes "C:\Out".
                 if (outputDirectoryCheck == @"\")
                 {
-                    outputDirecoryCorrected = outputDirectory.Substring(0, outputDirectory.Length - 1);
+                    outputDirectoryCorrected = outputDirectory.Substring(0, outputDirectory.Length - 1);
                 }
                 else
                 {
-                    outputDirecoryCorrected = outputDirectory;
+                    outputDirectoryCorrected = outputDirectory;
                 }
 
                 // Conversions ///////////////////////////////////
                 inputDirectoryPointer = Marshal.StringToHGlobalUni(inputDirectoryFile);
-                outputDirectoryPointer = Marshal.StringToHGlobalUni(outputDirecoryCorrected);
+                outputDirectoryPointer = Marshal.StringToHGlobalUni(outputDirectoryCorrected);
                 applicationNameVersionPointer = Marshal.StringToHGlobalUni(applicationNameVersion);
                 applicationLicenseIdPointer = Marshal.StringToHGlobalUni(applicationLicenseId);
                 fileTrackingIdPointer = Marshal.StringToHGlobalUni(fileTrackingId);

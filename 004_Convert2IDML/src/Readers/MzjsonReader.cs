@@ -55,11 +55,11 @@ namespace Convert2IDML.Readers
                 // this throws on the UI thread.
                 Guid pathID = Guid.Parse(fileTrackingId);
 
-                ConversionStatusUtilities.StatusDispatcher sd = ((MainWindow)Application.Current.MainWindow).FileStatusEventDispatcher;
+                ConversionStatusUtilities.StatusDispatcher fileStatusEventDispatcher = ((MainWindow)Application.Current.MainWindow).FileStatusEventDispatcher;
 
                 fileConversionTrackingList[pathID].PercentageComplete = percentCompleteValue;
 
-                sd.BroadcastFileConversionList(fileConversionTrackingList);
+                fileStatusEventDispatcher.BroadcastFileConversionList(fileConversionTrackingList);
             });
         }
 
@@ -73,11 +73,11 @@ namespace Convert2IDML.Readers
                 Dictionary<Guid, FileTracking> fileConversionTrackingList = ((MainWindow)Application.Current.MainWindow).FileConversionTrackingDictionary;
                 Guid pathID = Guid.Parse(fileTrackingId);
 
-                ConversionStatusUtilities.StatusDispatcher sd = ((MainWindow)Application.Current.MainWindow).FileStatusEventDispatcher;
+                ConversionStatusUtilities.StatusDispatcher fileStatusEventDispatcher = ((MainWindow)Application.Current.MainWindow).FileStatusEventDispatcher;
 
                 fileConversionTrackingList[pathID].FileConversionStatusText = fileStatusMessage;
 
-                sd.BroadcastFileConversionList(fileConversionTrackingList);
+                fileStatusEventDispatcher.BroadcastFileConversionList(fileConversionTrackingList);
             });
         }
 

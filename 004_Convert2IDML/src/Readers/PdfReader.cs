@@ -121,7 +121,7 @@ namespace Convert2IDML.Readers
 
                 // Throws on an empty outputDirectory, because Length - 1 is then -1; the catch
                 // below turns that into -999.
-                var charac = outputDirectory.Substring(outputDirectory.Length - 1, 1);
+                var outputDirectoryCheck = outputDirectory.Substring(outputDirectory.Length - 1, 1);
 
                 // if we are not creating the low res images then we need to ensure we can not use them when linking the InDesign images.
                 if (createLowResolutionImagesMode == FenleLioSeEnums.LowResolutionPreferenceStates.None)
@@ -136,7 +136,7 @@ namespace Convert2IDML.Readers
                 string newOutputDirectory;
                 // Only one trailing backslash is stripped, e.g. "C:\out\" becomes "C:\out"; a
                 // trailing forward slash is passed through unchanged.
-                if (charac == "\\")
+                if (outputDirectoryCheck == "\\")
                 {
                     newOutputDirectory = outputDirectory.Substring(0, outputDirectory.Length - 1);
                 }

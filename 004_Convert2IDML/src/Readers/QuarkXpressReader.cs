@@ -116,7 +116,7 @@ namespace Convert2IDML.Readers
                 _loggingService.AddInformationEntry("Entered ConvertQuarkXPressFile()");
 
                 // An empty outputDirectory throws here, before any allocation, and yields -999.
-                var charac = outputDirectory.Substring(outputDirectory.Length - 1, 1);
+                var outputDirectoryCheck = outputDirectory.Substring(outputDirectory.Length - 1, 1);
 
                 // if we are not creating the low res images then we need to ensure we can not use them when linking the InDesign images.
                 if (createLowResolutionImagesMode == FenleLioSeEnums.LowResolutionPreferenceStates.None)
@@ -130,7 +130,7 @@ namespace Convert2IDML.Readers
 
                 // One trailing backslash is removed before the path goes to the library, e.g.
                 // "D:\jobs\" becomes "D:\jobs".
-                if (charac == "\\")
+                if (outputDirectoryCheck == "\\")
                 {
                     newOutputDirectory = outputDirectory.Substring(0, outputDirectory.Length - 1);
                 }

@@ -97,15 +97,15 @@ public sealed class SearchIndexWindow : Window
         _license = Line("Indexing is off until this app is licensed.");
         _stillUpdating = Line("Windows Search is still updating the index.");
         _contents = Line("Windows Search is not indexing file contents for one or more of these file types.");
-        var licenseNoRows = Line("Folders excluded from Windows Search are not included.");
-        var licenseNoMetadata = Line("Documents with no stored text or metadata are not included.");
-        licenseNoRows.Visibility = Visibility.Visible;
-        licenseNoMetadata.Visibility = Visibility.Visible;
+        var excludedFoldersNote = Line("Folders excluded from Windows Search are not included.");
+        var noMetadataNote = Line("Documents with no stored text or metadata are not included.");
+        excludedFoldersNote.Visibility = Visibility.Visible;
+        noMetadataNote.Visibility = Visibility.Visible;
         panel.Children.Add(_license);
         panel.Children.Add(_stillUpdating);
         panel.Children.Add(_contents);
-        panel.Children.Add(licenseNoRows);
-        panel.Children.Add(licenseNoMetadata);
+        panel.Children.Add(excludedFoldersNote);
+        panel.Children.Add(noMetadataNote);
 
         var grid = new Grid { Margin = new Thickness(0, 12, 0, 0) };
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -134,7 +134,7 @@ public sealed class SearchIndexWindow : Window
         }
 
         // The total row sits one past the last file-type row. With 4 rows it goes into grid row 4.
-        var total = _rows.Count;
+        var totalRow = _rows.Count;
         grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         var totalName = new TextBlock
         {
@@ -148,9 +148,9 @@ public sealed class SearchIndexWindow : Window
             Margin = new Thickness(0, 8, 0, 4),
             HorizontalAlignment = System.Windows.HorizontalAlignment.Right
         };
-        Grid.SetRow(totalName, total);
+        Grid.SetRow(totalName, totalRow);
         Grid.SetColumn(totalName, 0);
-        Grid.SetRow(_total, total);
+        Grid.SetRow(_total, totalRow);
         Grid.SetColumn(_total, 1);
         grid.Children.Add(totalName);
         grid.Children.Add(_total);

@@ -6,14 +6,14 @@ namespace Convert2IDML.Utilities
     public class LogUtilities
     {
         private StreamWriter _tmpLogSw;
-        private StreamReader _sourceLogSw;
+        private StreamReader _sourceLogReader;
         private string _sourceLogFile;
         private string _tempLogFile;
 
         public LogUtilities()
         {
             _tmpLogSw = null;
-            _sourceLogSw = null;
+            _sourceLogReader = null;
             _sourceLogFile = string.Empty;
             _tempLogFile = string.Empty;
         }
@@ -70,7 +70,7 @@ namespace Convert2IDML.Utilities
 
                 string line = "";
                 var keepLine = true;
-                while ((line = _sourceLogSw.ReadLine()) != null)
+                while ((line = _sourceLogReader.ReadLine()) != null)
                 {
                     // A line that does not start with a 10-character date, such as a blank line or
                     // a stack trace line, is kept or dropped with the dated line above it.
@@ -86,7 +86,7 @@ namespace Convert2IDML.Utilities
                 }
 
                 _tmpLogSw.Close();
-                _sourceLogSw.Close();
+                _sourceLogReader.Close();
             }
 
             catch (Exception) { }
@@ -111,14 +111,14 @@ namespace Convert2IDML.Utilities
 
         private bool OpenLogFile(string logFileName)
         {
-            bool Success = true;
+            bool success = true;
             try
             {
-                _sourceLogSw = File.OpenText(logFileName);
+                _sourceLogReader = File.OpenText(logFileName);
             }
-            catch (Exception) { Success = false; }
+            catch (Exception) { success = false; }
 
-            return Success;
+            return success;
         }
 
         private bool CreateTempLogFile(string fileName)

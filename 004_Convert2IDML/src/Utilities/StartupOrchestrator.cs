@@ -48,8 +48,8 @@ namespace Convert2IDML.Utilities
             // mode.
             Application.Current.MainWindow = splash;
 
-            var kioskAnalytics = new CountlyAnalytics(mainWindow!);
-            kioskAnalytics.BeginSession();
+            var analytics = new CountlyAnalytics(mainWindow!);
+            analytics.BeginSession();
             _logService.AddInformationEntry("Startup: analytics session started (unlicensed preview)");
 
             CloseSplash(splash);

@@ -231,11 +231,11 @@ namespace Convert2IDML.WindowsForms
 
         private void btnRegister_Click(object sender, RoutedEventArgs e)
         {
-            Registration registrationKey = new Registration(_mainWindow);
-            registrationKey.Owner = _mainWindow;
+            Registration registrationWindow = new Registration(_mainWindow);
+            registrationWindow.Owner = _mainWindow;
             this.Close();
-            registrationKey.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-            registrationKey.ShowDialog();
+            registrationWindow.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+            registrationWindow.ShowDialog();
         }
 
         private void btnSupport_Click(object sender, RoutedEventArgs e)
@@ -247,9 +247,9 @@ namespace Convert2IDML.WindowsForms
                 talveviaSupport.GetSystemDefaultBrowser();
                 // Spaces are encoded as %20 so the name can sit in the support URL.
                 thisApp = thisApp.Replace(" ", "%20");
-                string Subject = "";
-                Subject = Subject.Replace(" ", "%20");
-                string url = talveviaSupport.GetSupportUrl(thisApp, Subject);
+                string subject = "";
+                subject = subject.Replace(" ", "%20");
+                string url = talveviaSupport.GetSupportUrl(thisApp, subject);
                 talveviaSupport.OpenInDefaultBrowser(url);
             }
             catch (Exception)
