@@ -15,7 +15,7 @@ public static class SystemThemeWatcher
 
   /// <summary>
   /// Starts or stops listening for Windows theme changes based on the active appearance mode.
-  /// Call this from ApplyAppearanceMode whenever the mode changes.
+  /// ThemeManager.ApplyTheme calls this whenever the mode changes.
   /// </summary>
   public static void Update(AppAppearanceMode mode)
   {
